@@ -1,0 +1,13 @@
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.UIElements;
+
+namespace AdminMenu {
+internal struct PanelCandidate {
+  public bool IsToast;
+  public bool HasTheme;
+  public bool HasTargetTexture;
+}
+
+internal enum ToggleDecision { Open, Close, HostOnly, NotInLevel, GameMenuOpen }
+}

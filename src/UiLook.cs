@@ -1,0 +1,727 @@
+using System;
+using System.Collections.Generic;
+using BepInEx;
+using HarmonyLib;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace AdminMenu
+{
+    public static class UiLook
+    {
+        public static Func<string, Texture2D> Texture;
+        public static Func<string, Sprite> Sprite;
+        public static Func<string, Color> Color;
+        public static Action<Image, string> Style;
+        public static Func<string, RectOffset> Border;
+        public static Func<string, RectOffset> Overflow;
+
+        public static Font Font;
+        public static Font BoldFont;
+
+        public static event Action<RectTransform> WindowCreated;
+        internal static void Created(RectTransform root)
+        {
+            // Copied to a local first, so a handler that unsubscribes between the null check and
+            // the call cannot cause a null call.
+            Action<RectTransform> created = WindowCreated;
+            if (created != null) created(root);
+        }
+
+        public static int Version;
+    }
+
+    // ---- Свои правила мира --------------------------------------------
+    // Кладутся глобальными ключами ZoneSystem (переживают перезаход; снять –
+    // убрать ключ).
+    internal sealed class RuleSet
+    {
+        internal readonly Dictionary<string, int> Stacks = new Dictionary<string, int>();
+        internal readonly Dictionary<string, Vector2Int> Chests = new Dictionary<string, Vector2Int>();
+        internal readonly Dictionary<string, float> Speeds = new Dictionary<string, float>();
+        internal float? RepairRadius;
+        internal float? StackMultiplier;
+        internal Dictionary<string, RecipeRule> Recipes = new Dictionary<string, RecipeRule>();
+        internal Dictionary<string, List<DropCellRule>> Drops = new Dictionary<string, List<DropCellRule>>();
+
+        /// <summary>
+        /// Repair radius and stack multiplier count once each when set; each table entry counts
+        /// once.
+        /// </summary>
+        internal int Count { get { return (RepairRadius.HasValue ? 1 : 0) + (StackMultiplier.HasValue ? 1 : 0) + Stacks.Count + Chests.Count + Speeds.Count + Recipes.Count + Drops.Count; } }
+
+        internal float? Speed(string name)
+        {
+            float value;
+            // The name is lowercased before lookup, so only lowercase keys can match.
+            return name != null && Speeds.TryGetValue(name.ToLowerInvariant(), out value) ? value : (float?)null;
+        }
+    }
+
+    /// <summary>
+    /// Two layers: world rules from global keys, and game rules. Game rules come from the local
+    /// file, or from the host's copy on someone else's server. A world value always overrides a
+    /// game value for the same rule.
+    /// </summary>
+    internal static class WorldRules
+    {
+        private const string RepairKey = "adminmenu_repair";
+        private const string StackMulKey = "adminmenu_stackmul";
+        private const string StacksKey = "adminmenu_stacks";
+        private const string ChestsKey = "adminmenu_chests";
+        private const string SpeedKey = "adminmenu_speed";
+        private const string RecipesKey = "adminmenu_recipes";
+        private const string DropsKey = "adminmenu_drops";
+        /// <summary>
+        /// Every layer holds all of these keys, so raw[key] lookups never throw. This order is also
+        /// the save order of the file.
+        /// </summary>
+        private static readonly string[] Keys = { RepairKey, StackMulKey, StacksKey, ChestsKey, SpeedKey, RecipesKey, DropsKey };
+
+        internal const string Craft = "craft";
+        internal const string Production = "prod";
+        internal const string Plants = "plant";
+        internal const string Pickables = "pick";
+        internal const string Pregnancy = "preg";
+        internal const string Growing = "grow";
+        internal const string Hand = "hand";
+
+        private static readonly Dictionary<string, string> world = NewLayer();
+        private static readonly Dictionary<string, string> localGame = NewLayer();
+        private static Dictionary<string, string> hostGame = NewLayer();
+        private static int gameVersion;
+        /// <summary>
+        /// Starts at -1 so the first Read always parses, even when nothing has changed.
+        /// </summary>
+        private static int appliedGameVersion = -1;
+        private static float nextRead;
+        /// <summary>
+        /// The ObjectDB the rules were last applied to. A new instance forces a full reapply even
+        /// if no rule text changed.
+        /// </summary>
+        private static ObjectDB appliedTo;
+
+        private static RuleSet worldSet = new RuleSet();
+        private static RuleSet gameSet = new RuleSet();
+
+        internal static float RepairRadius { get; private set; }
+        internal static float StackMultiplier { get; private set; } = 1f;
+        internal static readonly Dictionary<string, int> Stacks = new Dictionary<string, int>();
+        internal static readonly Dictionary<string, Vector2Int> Chests = new Dictionary<string, Vector2Int>();
+        internal static readonly Dictionary<string, float> Speeds = new Dictionary<string, float>();
+
+        internal static bool OnOthersServer { get { return ZNet.instance && !ZNet.instance.IsServer(); } }
+
+        internal static bool HostRulesPending { get; private set; }
+
+        private static string GameFile { get { return System.IO.Path.Combine(BepInEx.Paths.ConfigPath, "AdminMenu.game-rules.txt"); } }
+
+        private static Dictionary<string, string> NewLayer()
+        {
+            Dictionary<string, string> layer = new Dictionary<string, string>(StringComparer.Ordinal);
+            foreach (string key in Keys) layer[key] = "";
+            return layer;
+        }
+
+        internal static RuleSet Layer(RuleScope scope) { return scope == RuleScope.World ? worldSet : gameSet; }
+
+        internal static void Update()
+        {
+            try
+            {
+                if (Time.unscaledTime >= nextRead)
+                {
+                    // Global keys are polled at most once a second.
+                    nextRead = Time.unscaledTime + 1f;
+                    Read();
+                }
+                CraftSpeed.Tick();
+            }
+            catch (Exception e) { Guard.Report("world rules", e); }
+        }
+
+        private static void Read()
+        {
+            ZoneSystem zones = ZoneSystem.instance;
+            bool changed = appliedGameVersion != gameVersion;
+
+            foreach (string key in Keys)
+            {
+                string value;
+                string text = "";
+                // A missing key reads as empty, so a removed key clears its rule.
+                if (zones && zones.GetGlobalKey(key, out value)) text = value ?? "";
+                if (world[key] != text)
+                {
+                    world[key] = text;
+                    changed = true;
+                }
+            }
+
+            // Fast path: nothing changed, so only recipe and drop rules that report themselves
+            // stale are reapplied.
+            if (!changed && appliedTo == ObjectDB.instance)
+            {
+                if (RecipeRules.Stale) RecipeRules.ApplyNew();
+                if (DropRules.Stale) DropRules.Apply();
+                return;
+            }
+
+            Parse();
+            Apply();
+        }
+
+        private static void Parse() 
+        {
+            appliedGameVersion = gameVersion;
+            worldSet = ParseLayer(world);
+            gameSet = ParseLayer(localGame);
+            // gameSet is always the local file so it can still be shown. On another's server the
+            // effective game layer is the host's instead.
+            RuleSet game = OnOthersServer ? ParseLayer(hostGame) : gameSet;
+
+            float? repair = worldSet.RepairRadius;
+            // Precedence is world, then game, then default. For example, no world value and game
+            // 10 gives 10; neither gives 0.
+            RepairRadius = repair ?? game.RepairRadius ?? 0f;
+            float? stack = worldSet.StackMultiplier;
+            StackMultiplier = stack ?? game.StackMultiplier ?? 1f;
+
+            // Merged into the shared readonly dictionaries in place, so every holder of a
+            // reference sees the new rules.
+            Merge(Stacks, game.Stacks, worldSet.Stacks);
+            Merge(Chests, game.Chests, worldSet.Chests);
+            Merge(Speeds, game.Speeds, worldSet.Speeds);
+
+            // A copy is made so world overrides never write into the game layer's dictionary. A
+            // world entry replaces the whole game entry for that key, drop list included.
+            Dictionary<string, RecipeRule> recipes = new Dictionary<string, RecipeRule>(game.Recipes);
+            foreach (KeyValuePair<string, RecipeRule> one in worldSet.Recipes) recipes[one.Key] = one.Value;
+            RecipeRules.Rules = recipes;
+
+            Dictionary<string, List<DropCellRule>> drops = new Dictionary<string, List<DropCellRule>>(game.Drops);
+            foreach (KeyValuePair<string, List<DropCellRule>> one in worldSet.Drops) drops[one.Key] = one.Value;
+            DropRules.Rules = drops;
+        }
+
+        private static void Merge<T>(Dictionary<string, T> into, Dictionary<string, T> game, Dictionary<string, T> world)
+        {
+            // Cleared first, so rules removed from both layers disappear.
+            into.Clear();
+            foreach (KeyValuePair<string, T> one in game) into[one.Key] = one.Value;
+            foreach (KeyValuePair<string, T> one in world) into[one.Key] = one.Value;
+        }
+
+        private static RuleSet ParseLayer(Dictionary<string, string> raw)
+        {
+            RuleSet set = new RuleSet();
+
+            // Empty text means unset (null), which is different from a value equal to the default.
+            // Unparsable text becomes 0, and the value is kept within 0..50.
+            if (raw[RepairKey].Length > 0)
+                set.RepairRadius = Mathf.Clamp(Number(raw[RepairKey], 0f), 0f, 50f);
+
+            if (raw[StackMulKey].Length > 0)
+                set.StackMultiplier = Mathf.Clamp(Number(raw[StackMulKey], 1f), 0.1f, 100f);
+
+            foreach (KeyValuePair<string, string> one in Table(raw[StacksKey]))
+            {
+                int stack;
+                // Only positive whole numbers are kept. Other stack entries are dropped silently.
+                if (int.TryParse(one.Value, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out stack) && stack > 0)
+                    set.Stacks[one.Key] = stack;
+            }
+
+            foreach (KeyValuePair<string, string> one in Table(raw[ChestsKey]))
+            {
+                // Value is "WxH", for example "6x4" gives 6 wide and 4 high. Anything else, or a
+                // side of 0 or less, is dropped.
+                string[] parts = one.Value.Split('x');
+                int w, h;
+                if (parts.Length == 2 && int.TryParse(parts[0], out w) && int.TryParse(parts[1], out h) && w > 0 && h > 0)
+                    set.Chests[one.Key] = new Vector2Int(w, h);
+            }
+
+            foreach (KeyValuePair<string, string> one in Table(raw[SpeedKey]))
+            {
+                float speed = Number(one.Value, 0f);
+                // Zero, negative and unparsable speeds are dropped.
+                if (speed > 0f) set.Speeds[one.Key] = speed;
+            }
+
+            set.Recipes = RecipeRuleText.ParseTable(raw[RecipesKey]);
+            set.Drops = DropRuleText.ParseTable(raw[DropsKey]);
+            return set;
+        }
+
+        private static void Apply()
+        {
+            // Recorded first, so Read's fast path holds for this ObjectDB afterwards.
+            appliedTo = ObjectDB.instance;
+            StackSizes.Apply();
+            ContainerSizes.ApplyAll();
+            ProductionSpeed.ApplyAll();
+            RecipeRules.Apply();
+            DropRules.Apply();
+        }
+
+        private static float Number(string text, float fallback)
+        {
+            float value;
+            // Invariant culture, so "1.5" parses the same whatever the system locale. F writes
+            // with the same culture.
+            return float.TryParse(text, System.Globalization.NumberStyles.Float,
+                System.Globalization.CultureInfo.InvariantCulture, out value) ? value : fallback;
+        }
+
+        private static IEnumerable<KeyValuePair<string, string>> Table(string text)
+        {
+            // "a=1;b=2" yields (a,1) and (b,2). Parts with no '=' or an empty name are skipped,
+            // and a later duplicate overwrites the earlier one in the parser's table.
+            if (string.IsNullOrEmpty(text)) yield break;
+            foreach (string part in text.Split(';'))
+            {
+                int split = part.IndexOf('=');
+                if (split > 0) yield return new KeyValuePair<string, string>(part.Substring(0, split).Trim(), part.Substring(split + 1).Trim());
+            }
+        }
+
+        internal static bool NeedModEverywhere
+        {
+            get
+            {
+                // True as soon as any rule differs from the game's default behaviour.
+                return WorldSettings.InventoryRows > 0 || WorldSettings.CreaturesFrozen || RepairRadius > 0f || !Mathf.Approximately(StackMultiplier, 1f)
+                    || Stacks.Count > 0 || Chests.Count > 0 || Speeds.Count > 0 || RecipeRules.Rules.Count > 0 || DropRules.Rules.Count > 0 || ServerCharacters.Enabled;
+            }
+        }
+
+        /// <summary>
+        /// Reads the merged effective speeds, not a single layer.
+        /// </summary>
+        internal static float? Speed(string name)
+        {
+            float value;
+            return name != null && Speeds.TryGetValue(name.ToLowerInvariant(), out value) ? value : (float?)null;
+        }
+
+        // ---- Локальные правила и правила хоста ----
+
+        internal static void LoadGameRules()
+        {
+            try
+            {
+                if (!System.IO.File.Exists(GameFile)) return;
+                // One "key value" per line. Unknown keys are skipped, and a key with no value
+                // clears it. Keys and values are lowercased. Nothing is cleared first; Reload does
+                // that.
+                foreach (string line in System.IO.File.ReadAllLines(GameFile))
+                {
+                    int split = line.IndexOf(' ');
+                    string key = (split < 0 ? line : line.Substring(0, split)).Trim().ToLowerInvariant();
+                    if (!localGame.ContainsKey(key)) continue;
+                    localGame[key] = split < 0 ? "" : line.Substring(split + 1).Trim().ToLowerInvariant();
+                }
+                ++gameVersion;
+            }
+            catch (Exception e) { Guard.Report("game rules file", e); }
+        }
+
+        internal static void Reload()
+        {
+            foreach (string key in Keys) localGame[key] = "";
+            LoadGameRules();
+            // Dropping appliedTo forces Read past the fast path, so everything is reapplied.
+            appliedTo = null;
+            ++gameVersion;
+            if (ZNet.instance && ZNet.instance.IsServer()) HostLink.SendGameRules(0L);
+            Read();
+        }
+
+        private static void SaveGameRules()
+        {
+            List<string> lines = new List<string>();
+            foreach (string key in Keys) if (localGame[key].Length > 0) lines.Add(key + " " + localGame[key]);
+            string path = GameFile, fresh = path + ".new";
+            // Written to a side file first, so an interrupted write never replaces the real file.
+            // Replace keeps the previous file as .old and needs an existing target; otherwise the
+            // file is moved.
+            System.IO.File.WriteAllLines(fresh, lines.ToArray());
+            if (System.IO.File.Exists(path)) System.IO.File.Replace(fresh, path, path + ".old");
+            else System.IO.File.Move(fresh, path);
+        }
+
+        internal static Dictionary<string, string> GameRulesToSend()
+        {
+            Dictionary<string, string> copy = new Dictionary<string, string>(StringComparer.Ordinal);
+            // Only set keys are sent, in a new dictionary that is separate from localGame.
+            foreach (string key in Keys) if (localGame[key].Length > 0) copy[key] = localGame[key];
+            return copy;
+        }
+
+        internal static void SetHostRules(Dictionary<string, string> rules)
+        {
+            // Unknown keys are dropped, null becomes empty, and values are lowercased to match the
+            // local layer.
+            Dictionary<string, string> fresh = NewLayer();
+            foreach (KeyValuePair<string, string> one in rules)
+                if (fresh.ContainsKey(one.Key)) fresh[one.Key] = (one.Value ?? "").ToLowerInvariant();
+            hostGame = fresh;
+            HostRulesPending = false;
+            ++gameVersion;
+        }
+
+        internal static void ResetHostRules(bool pending)
+        {
+            hostGame = NewLayer();
+            // pending stays true while host rules are expected but have not arrived yet.
+            HostRulesPending = pending;
+            ++gameVersion;
+        }
+
+        internal static int CountOf(Dictionary<string, string> rules)
+        {
+            Dictionary<string, string> one = NewLayer();
+            foreach (KeyValuePair<string, string> set in rules) if (one.ContainsKey(set.Key)) one[set.Key] = set.Value ?? "";
+            // Counts valid rules in a table without storing or applying it.
+            return ParseLayer(one).Count;
+        }
+
+        // ---- Запись ------------------------------------------------------
+
+        internal static void SetRepairRadius(RuleScope scope, float radius) { Write(scope, RepairKey, radius > 0f ? F(Mathf.Clamp(radius, 0f, 50f)) : null); }
+
+        /// <summary>
+        /// 1 is the default, so setting it removes the rule.
+        /// </summary>
+        internal static void SetStackMultiplier(RuleScope scope, float multiplier) { Write(scope, StackMulKey, Mathf.Approximately(multiplier, 1f) ? null : F(multiplier)); }
+
+        internal static void SetStack(RuleScope scope, string prefab, int stack)
+        {
+            Dictionary<string, string> table = new Dictionary<string, string>();
+            // Rebuilt from the parsed layer, not the raw text, so invalid entries vanish on the
+            // next write.
+            foreach (KeyValuePair<string, int> one in Layer(scope).Stacks) table[one.Key] = one.Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            Put(table, prefab, stack > 0 ? stack.ToString(System.Globalization.CultureInfo.InvariantCulture) : null);
+            Write(scope, StacksKey, Join(table));
+        }
+
+        internal static void SetChests(RuleScope scope, Dictionary<string, Vector2Int> sizes)
+        {
+            Dictionary<string, string> table = new Dictionary<string, string>();
+            // Replaces the whole table. Names are lowercased to match lookups.
+            foreach (KeyValuePair<string, Vector2Int> one in sizes) table[one.Key.ToLowerInvariant()] = one.Value.x + "x" + one.Value.y;
+            Write(scope, ChestsKey, Join(table));
+        }
+
+        internal static void SetSpeed(RuleScope scope, string name, float speed)
+        {
+            Dictionary<string, string> table = new Dictionary<string, string>();
+            foreach (KeyValuePair<string, float> one in Layer(scope).Speeds) table[one.Key] = F(one.Value);
+            // A speed of 1, 0 or less removes the entry.
+            Put(table, name, speed > 0f && !Mathf.Approximately(speed, 1f) ? F(speed) : null);
+            Write(scope, SpeedKey, Join(table));
+        }
+
+        internal static void SetRecipes(RuleScope scope, string table) { Write(scope, RecipesKey, table); }
+
+        internal static void ResetAll(RuleScope scope)
+        {
+            if (scope == RuleScope.World)
+            {
+                ZoneSystem zones = ZoneSystem.instance;
+                if (!zones) return;
+                foreach (string key in Keys)
+                {
+                    if (world[key].Length > 0) { zones.RemoveGlobalKey(key); world[key] = ""; }
+                }
+                // The local copy is updated directly and polling is held off for two seconds.
+                nextRead = Time.unscaledTime + 2f;
+            }
+            else
+            {
+                foreach (string key in Keys) localGame[key] = "";
+                ++gameVersion;
+                try { SaveGameRules(); }
+                catch (Exception e) { Guard.Report("game rules file", e); }
+                if (ZNet.instance && ZNet.instance.IsServer()) HostLink.SendGameRules(0L);
+            }
+            Parse();
+            Apply();
+        }
+
+        internal static void SetDrops(RuleScope scope, string table) { Write(scope, DropsKey, table); }
+
+        private static void Put(Dictionary<string, string> table, string name, string value)
+        {
+            name = name.ToLowerInvariant();
+            // A null value removes the entry; names are always lowercased.
+            if (value == null) table.Remove(name);
+            else table[name] = value;
+        }
+
+        private static string Join(Dictionary<string, string> table)
+        {
+            // An empty table returns null, which Write turns into removing the key.
+            if (table.Count == 0) return null;
+            System.Text.StringBuilder sb = new System.Text.StringBuilder();
+            foreach (KeyValuePair<string, string> one in table)
+            {
+                if (sb.Length > 0) sb.Append(';');
+                sb.Append(one.Key).Append('=').Append(one.Value);
+            }
+            return sb.ToString();
+        }
+
+        private static void Write(RuleScope scope, string key, string value)
+        {
+            if (scope == RuleScope.World)
+            {
+                ZoneSystem zones = ZoneSystem.instance;
+                if (!zones) return;
+                if (value == null) zones.RemoveGlobalKey(key);
+                else zones.SetGlobalKey(key + " " + value);
+                world[key] = (value ?? "").ToLowerInvariant();
+                nextRead = Time.unscaledTime + 2f;
+            }
+            else
+            {
+                localGame[key] = (value ?? "").ToLowerInvariant();
+                ++gameVersion;
+                try { SaveGameRules(); }
+                catch (Exception e) { Guard.Report("game rules file", e); }
+                if (ZNet.instance && ZNet.instance.IsServer()) HostLink.SendGameRules(0L);
+            }
+            Parse();
+            Apply();
+        }
+
+        /// <summary>
+        /// At most two decimals, for example 1.256 gives "1.26" and 2 gives "2".
+        /// </summary>
+        internal static string F(float value) { return value.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture); }
+    }
+
+    internal static class StackSizes
+    {
+        /// <summary>
+        /// The game's own max stack, recorded the first time it is seen. Multipliers always scale
+        /// from this value and never from an earlier result. For example, 50 becomes 100 at ×2, and
+        /// later 150 at ×3, not 300.
+        /// </summary>
+        private static readonly Dictionary<ItemDrop.ItemData.SharedData, int> original = new Dictionary<ItemDrop.ItemData.SharedData, int>();
+
+        internal static int Original(ItemDrop.ItemData.SharedData shared)
+        {
+            int value;
+            return original.TryGetValue(shared, out value) ? value : shared.m_maxStackSize;
+        }
+
+        internal static void Apply()
+        {
+            ObjectDB objects = ObjectDB.instance;
+            if (!objects) return;
+
+            foreach (GameObject item in objects.m_items)
+            {
+                ItemDrop drop = item ? item.GetComponent<ItemDrop>() : null;
+                ItemDrop.ItemData.SharedData shared = drop ? drop.m_itemData?.m_shared : null;
+                if (shared == null) continue;
+
+                int real;
+                if (!original.TryGetValue(shared, out real)) original[shared] = real = shared.m_maxStackSize;
+                if (real <= 1) continue;   // Оружие/броню не трогаем.
+                int stack;
+                // A per-item stack overrides the multiplier. For example, 50 at ×0.1 gives 5, and
+                // 3 at ×0.1 rounds to 0 and is raised to 1.
+                int size = WorldRules.Stacks.TryGetValue(item.name.ToLowerInvariant(), out stack)
+                    ? stack
+                    : Mathf.Max(1, Mathf.RoundToInt(real * WorldRules.StackMultiplier));
+                shared.m_maxStackSize = Mathf.Clamp(size, 1, 1000000);
+            }
+
+            // Items already in the world and in inventories pick up the new size too.
+            foreach (ItemDrop drop in UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None))
+                Sync(drop.m_itemData);
+
+            foreach (Player player in Player.GetAllPlayers())
+                if (player) SyncAll(player.GetInventory());
+
+            foreach (Container container in UnityEngine.Object.FindObjectsByType<Container>(FindObjectsSortMode.None)) SyncAll(container.GetInventory());
+        }
+
+        private static void SyncAll(Inventory inventory)
+        {
+            if (inventory == null) return;
+            foreach (ItemDrop.ItemData item in inventory.GetAllItems()) Sync(item);
+        }
+
+        internal static void Sync(ItemDrop.ItemData item)
+        {
+            if ((item != null ? item.m_shared : null) == null || !item.m_dropPrefab) return;
+            ItemDrop drop = item.m_dropPrefab.GetComponent<ItemDrop>();
+            ItemDrop.ItemData.SharedData prefab = drop ? drop.m_itemData?.m_shared : null;
+            // Only items holding their own SharedData object with the prefab's name are updated.
+            // Items sharing the prefab's object already changed in the loop above.
+            if (prefab == null || prefab == item.m_shared || item.m_shared.m_name != prefab.m_name) return;
+            item.m_shared.m_maxStackSize = prefab.m_maxStackSize;
+        }
+
+        // ---- Создание предмета в мире ----
+
+        [HarmonyPatch(typeof(ItemDrop), "Awake")]
+        private static class OnDrop
+        {
+            private static void Postfix(ItemDrop __instance)
+            {
+                try { Sync(__instance.m_itemData); }
+                catch (Exception e) { Guard.Report("stack size", e); }
+            }
+        }
+    }
+
+    // ---- Размер контейнеров ------------------------------------------
+    [HarmonyPatch(typeof(Container), "Awake")]
+    internal static class ContainerSizes
+    {
+        /// <summary>
+        /// Upper limits for grid width and height; rule sizes are clamped to these.
+        /// </summary>
+        internal const int MaxColumns = 8;
+        internal const int MaxRows = 20;
+
+        /// <summary>
+        /// Direct access to the inventory's grid size, so existing inventories can be resized in
+        /// place.
+        /// </summary>
+        private static readonly HarmonyLib.AccessTools.FieldRef<Inventory, int> Width = HarmonyLib.AccessTools.FieldRefAccess<Inventory, int>("m_width");
+        private static readonly HarmonyLib.AccessTools.FieldRef<Inventory, int> Height = HarmonyLib.AccessTools.FieldRefAccess<Inventory, int>("m_height");
+        private static readonly HarmonyLib.AccessTools.FieldRef<Container, ZNetView> View = HarmonyLib.AccessTools.FieldRefAccess<Container, ZNetView>("m_nview");
+        private static readonly Func<Inventory, bool, Vector2i> FindEmptySlot =
+            HarmonyLib.AccessTools.MethodDelegate<Func<Inventory, bool, Vector2i>>(HarmonyLib.AccessTools.Method(typeof(Inventory), "FindEmptySlot", new[] { typeof(bool) }));
+        private static readonly Action<Inventory, bool, bool> Changed =
+            HarmonyLib.AccessTools.MethodDelegate<Action<Inventory, bool, bool>>(HarmonyLib.AccessTools.Method(typeof(Inventory), "Changed", new[] { typeof(bool), typeof(bool) }));
+
+        // Какой это контейнер: имя префаба корня, а не m_name.
+        internal static string PrefabOf(Container container)
+        {
+            Transform root = container.m_rootObjectOverride ? container.m_rootObjectOverride.transform : container.transform;
+            ZNetView view = root.GetComponentInParent<ZNetView>();
+            return Utils.GetPrefabName(view ? view.gameObject : root.gameObject);
+        }
+
+        internal static bool Resizable(Container container)
+        {
+            // Tombstones are never resized.
+            return !(bool)container.GetComponentInParent<TombStone>();
+        }
+
+        /// <summary>
+        /// Containers given a rule size. Only these are reset to the prefab size once their rule is
+        /// gone.
+        /// </summary>
+        private static readonly HashSet<Container> resized = new HashSet<Container>();
+
+        // false – сетку не меняем.
+        private static bool Wanted(Container container, out int w, out int h)
+        {
+            w = h = 0;
+            if (!Resizable(container)) return false;
+            string prefab = PrefabOf(container).ToLowerInvariant();
+
+            Vector2Int size;
+            if (WorldRules.Chests.TryGetValue(prefab, out size))
+            {
+                w = Mathf.Clamp(size.x, 1, MaxColumns);
+                h = Mathf.Clamp(size.y, 1, MaxRows);
+                resized.Add(container);
+                return true;
+            }
+            // Removing it here means the reset to the prefab size happens only once.
+            if (!resized.Remove(container)) return false;
+
+            // Исходный размер – по префабу.
+            GameObject prefabObject = ZNetScene.instance ? ZNetScene.instance.GetPrefab(PrefabOf(container)) : null;
+            Container source = prefabObject ? prefabObject.GetComponentInChildren<Container>(true) : null;
+            if (!source) return false;
+            w = source.m_width;
+            h = source.m_height;
+            return true;
+        }
+
+        /// <summary>
+        /// Sets the grid before the game's Awake runs for this container.
+        /// </summary>
+        private static void Prefix(Container __instance)
+        {
+            try
+            {
+                int w, h;
+                if (Wanted(__instance, out w, out h)) { __instance.m_width = w; __instance.m_height = h; }
+            }
+            catch (Exception e) { Guard.Report("container size", e); }
+        }
+
+        internal static void ApplyAll()
+        {
+            // Drops destroyed containers, which Unity reports as false.
+            resized.RemoveWhere(container => !container);
+            foreach (Container container in UnityEngine.Object.FindObjectsByType<Container>(FindObjectsSortMode.None))
+            {
+                Inventory inventory = container.GetInventory();
+                if (inventory == null) continue;
+                int w, h;
+                if (!Wanted(container, out w, out h)) continue;
+                container.m_width = w;
+                container.m_height = h;
+                // The inventory already has this size, so nothing needs moving.
+                if (inventory.GetWidth() == w && inventory.GetHeight() == h) continue;
+                Width(inventory) = w;
+                Height(inventory) = h;
+                Fit(container);
+            }
+        }
+
+        // Вещи за пределами новой сетки – в свободные клетки или на землю.
+        private static void Fit(Container container)
+        {
+            try
+            {
+                ZNetView view = View(container);
+                Inventory inventory = container.GetInventory();
+                // Only the owner moves items. Other clients leave the contents as they are.
+                if (!view || !view.IsValid() || !view.IsOwner() || inventory == null) return;
+                int w = inventory.GetWidth(), h = inventory.GetHeight();
+                bool moved = false;
+                // Iterates over a copy because RemoveItem changes the inventory's list.
+                foreach (ItemDrop.ItemData item in new List<ItemDrop.ItemData>(inventory.GetAllItems()))
+                {
+                    if (item.m_gridPos.x < w && item.m_gridPos.y < h) continue;
+                    Vector2i empty = FindEmptySlot(inventory, false);
+                    // Moved to the first empty slot; when the grid is full the item is dropped
+                    // just above the container.
+                    if (empty.x >= 0) item.m_gridPos = empty;
+                    else
+                    {
+                        inventory.RemoveItem(item);
+                        ItemDrop.DropItem(item, 0, container.transform.position + Vector3.up + UnityEngine.Random.insideUnitSphere * 0.3f, Quaternion.identity);
+                    }
+                    moved = true;
+                }
+                // One change notification after all moves, not one per item.
+                if (moved) Changed(inventory, false, false);
+            }
+            catch (Exception e) { Guard.Report("container fit", e); }
+        }
+
+        [HarmonyPatch(typeof(Container), "Load")]
+        private static class AfterLoad
+        {
+            private static void Postfix(Container __instance, bool __result)
+            {
+                // Saved contents may lie outside a grid that has since shrunk.
+                if (__result) Fit(__instance);
+            }
+        }
+    }
+}
