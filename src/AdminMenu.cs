@@ -348,7 +348,7 @@ internal static class Amounts
     public const float MaxMoney = 1000000f;
 
     // Accepts what an admin would type ("250", "$250", "250.5") and rejects the rest: no
-    // culture-dependent separators, and no zero, negative or absurdly large money.
+    // culture-dependent separators, and no money below 1 or absurdly large money.
     public static bool TryParseMoney(string? text, out float amount)
     {
         amount = 0f;
@@ -364,8 +364,9 @@ internal static class Amounts
         }
 
         // The invariant culture also accepts "NaN" and "Infinity", so those are rejected here.
-        // MaxMoney itself is accepted and anything above it is refused; on failure amount stays 0.
-        if (float.IsNaN(parsed) || float.IsInfinity(parsed) || parsed <= 0f || parsed > MaxMoney)
+        // Below 1 is refused, MaxMoney itself is accepted and anything above it is refused; on
+        // failure amount stays 0.
+        if (float.IsNaN(parsed) || float.IsInfinity(parsed) || parsed < 1f || parsed > MaxMoney)
         {
             return false;
         }

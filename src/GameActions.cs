@@ -1,10 +1,12 @@
 using System.Collections.Generic;
 using System.Linq;
-using Trash;
 using Unity.Netcode;
 using UnityEngine;
 
 namespace AdminMenu;
+
+// Inside the namespace, so the cart game's PlayerController wins over Valheim's global one.
+using Trash;
 
 /// Everything the menu can do, done through the game's own methods.
 internal static partial class GameActions
@@ -137,7 +139,7 @@ internal static partial class GameActions
 
     public static string AddMoney(float amount)
     {
-        if (amount <= 0 || amount > MaxMoney)
+        if (amount < 1 || amount > MaxMoney)
             throw new System.InvalidOperationException($"amount must be between 1 and {MaxMoney:N0}");
         if (!TeamInventory.Instance.TryGet(out TeamInventory team) || team == null)
             throw new System.InvalidOperationException("no team money in this level");
@@ -279,6 +281,12 @@ internal static partial class GameActions
         if (!PlayerSpawner.TryGetPlayerOwnedBy(clientId, out PlayerController body) || body == null)
             throw new System.InvalidOperationException($"{name} has no character right now");
         return body;
+    }
+
+    public static bool TryGetCart(out ShoppingCartController cart)
+    {
+        cart = Object.FindObjectsByType<ShoppingCartController>(FindObjectsSortMode.None).FirstOrDefault(c => c != null);
+        return cart != null;
     }
 
     private static ShoppingCartController RequireCart()

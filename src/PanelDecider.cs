@@ -8,6 +8,4 @@ internal struct PanelCandidate {
   public bool HasTheme;
   public bool HasTargetTexture;
 }
-
-internal enum ToggleDecision { Open, Close, HostOnly, NotInLevel, GameMenuOpen }
 }

@@ -2,23 +2,6 @@ using System.Collections.Generic;
 
 namespace AdminMenu
 {
-    /// <summary>
-    /// One UIDocument found in the scene.
-    /// </summary>
-    public readonly struct PanelCandidate
-    {
-        public readonly bool HasTheme;
-        public readonly bool HasTargetTexture; // document renders offscreen, not to the screen
-        public readonly bool IsToast;
-
-        public PanelCandidate(bool hasTheme, bool hasTargetTexture, bool isToast)
-        {
-            HasTheme = hasTheme;
-            HasTargetTexture = hasTargetTexture;
-            IsToast = isToast;
-        }
-    }
-
     internal static class PanelSource
     {
         /// <summary>

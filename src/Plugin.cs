@@ -58,7 +58,7 @@ namespace AdminMenu
                 Log.LogError($"Patching failed, likely a game update; invincibility is unavailable, the rest of the menu still works. {e}");
                 // Rolls back patches applied before the failure so none stay half-installed.
                 // PatchesApplied stays false.
-                _harmony.UnpatchSelf();
+                _harmony.UnpatchAll(_harmony.Id);
             }
 
             // The controller lives on its own object that survives scene loads. HideAndDontSave
@@ -74,7 +74,7 @@ namespace AdminMenu
         private void OnDestroy()
         {
             // Null-conditional in case Awake never created the Harmony instance.
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(_harmony.Id);
         }
     }
 }

@@ -27,12 +27,15 @@ internal static class Ui {
     // Declared before construction so the click handler can capture it and change its own label.
     Button button = null;
     var armed = false;
+    IVisualElementScheduledItem disarm = null;
     button = new Button(() => {
+      // Only the latest arming's timer may disarm, so an earlier one is stopped first.
+      disarm?.Pause();
       if (!armed) {
         armed = true;
         button.text = "Click again: " + text;
         // With no second click, this puts the label back and disarms after 3000 ms.
-        button.schedule.Execute(() => { armed = false; button.text = text; }).ExecuteLater(3000);
+        disarm = button.schedule.Execute(() => { armed = false; button.text = text; }).ExecuteLater(3000);
       } else {
         armed = false;
         button.text = text;
