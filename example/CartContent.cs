@@ -102,7 +102,7 @@ namespace Example
             var body = new GameObject(name);
             body.transform.position = position;
             body.AddComponent<PlayerHealth>().OwnerClientId = id;
-            body.AddComponent<PlayerController>().OwnerClientId = id;
+            body.AddComponent<Trash.PlayerController>().OwnerClientId = id;
             if (dead) body.GetComponent<PlayerHealth>().Current = 0f;
         }
 

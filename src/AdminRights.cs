@@ -121,7 +121,7 @@ namespace AdminMenu
                 if (!already) Plugin.UnlockedFor.Value = ids.Trim().Length == 0 ? me : ids.Trim() + "," + me;
             }
             Plugin.PanelLocked.Value = true;
-            Plugin.Log("panel locked by its own button" + (keepMine ? ", still open for " + me : ""));
+            Plugin.Log.LogInfo("panel locked by its own button" + (keepMine ? ", still open for " + me : ""));
         }
 
         /// <summary>Whether the user is this server's own player, by name or by id in either form.</summary>

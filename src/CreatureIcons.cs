@@ -53,7 +53,7 @@ namespace AdminMenu
                 wanted.RemoveAt(0);
                 Sprite sprite = null;
                 try { sprite = Render(prefab); }
-                catch (System.Exception e) { Plugin.Log("no icon for " + (prefab ? prefab.name : "?") + ": " + e.Message); }
+                catch (System.Exception e) { Plugin.Log.LogInfo("no icon for " + (prefab ? prefab.name : "?") + ": " + e.Message); }
                 // null is a verdict too: a prefab that gave no icon must never
                 // be asked again every few frames.
                 if (prefab) done[prefab] = sprite;

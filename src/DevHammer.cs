@@ -171,7 +171,7 @@ namespace AdminMenu
             items.Sort((a, b) => string.Compare(a.GroupKey + "|" + a.Name, b.GroupKey + "|" + b.Name, StringComparison.Ordinal));
             if (BuildMenuInstalled) WriteBuildMenuOverrides();
             QueueIcons();
-            Plugin.Log("Dev hammer: " + items.Count + " pieces in " + Groups().Count + " groups");
+            Plugin.Log.LogInfo("Dev hammer: " + items.Count + " pieces in " + Groups().Count + " groups");
         }
 
         static void Clear()

@@ -136,7 +136,7 @@ namespace AdminMenu {
         if (kickAt.TryGetValue(p.m_uid, out float k)) {
           if (Time.unscaledTime >= k) {
             kickAt.Remove(p.m_uid);
-            Plugin.Log($"kicking {p.m_playerName}: AdminMenu {ClientVersion(p.m_uid) ?? "missing"}");
+            Plugin.Log.LogInfo($"kicking {p.m_playerName}: AdminMenu {ClientVersion(p.m_uid) ?? "missing"}");
             InternalKick(ZNet.instance, p);
           }
           continue;
@@ -310,7 +310,7 @@ namespace AdminMenu {
             var zdo = ZDOMan.instance.GetZDO(to);
             if (zdo == null) { Tell(sender, "host.no_player"); break; }
             ZRoutedRpc.instance.InvokeRoutedRPC(target, "RPC_TeleportPlayer", new object[] { zdo.GetPosition(), zdo.GetRotation(), true });
-            Plugin.Log($"{peer.m_playerName} teleports {NameOf(target)} to {NameOf(to.UserID)}");
+            Plugin.Log.LogInfo($"{peer.m_playerName} teleports {NameOf(target)} to {NameOf(to.UserID)}");
             break;
           }
 
@@ -330,7 +330,7 @@ namespace AdminMenu {
             // If the asker's character is not found, the event starts at the peer's reference
             // position.
             RandEventSystem.instance.SetRandomEventByName(name, zdo != null ? zdo.GetPosition() : peer.GetRefPos());
-            Plugin.Log($"{peer.m_playerName} starts event {name}");
+            Plugin.Log.LogInfo($"{peer.m_playerName} starts event {name}");
             break;
           }
 
@@ -345,7 +345,7 @@ namespace AdminMenu {
             double by = pkg.ReadDouble();
             // Clamped at 0. At 100 s, skipping by -300 gives 0, not -200.
             ZNet.instance.SetNetTime(Math.Max(0d, ZNet.instance.GetTimeSeconds() + by));
-            Plugin.Log($"{peer.m_playerName} moves time by {by:0} s");
+            Plugin.Log.LogInfo($"{peer.m_playerName} moves time by {by:0} s");
             break;
           }
 

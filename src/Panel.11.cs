@@ -538,6 +538,40 @@ internal static class InfiniteStamina
   }
 }
 
+[HarmonyPatch(typeof(Location), "IsInsideNoBuildLocation")]
+internal static class BuildAnywhere
+{
+  internal static bool Enabled;
+
+  // Only while cheats are enabled.
+  internal static bool Active => Enabled && Console.instance && Console.instance.IsCheatsEnabled();
+
+  private static bool Prefix(ref bool __result)
+  {
+    // No place forbids building, demolishing or digging while this is on.
+    if (!Active) return true;
+    __result = false;
+    return false;
+  }
+}
+
+[HarmonyPatch(typeof(PrivateArea), "CheckAccess")]
+internal static class IgnoreWards
+{
+  internal static bool Enabled;
+
+  // Only while cheats are enabled.
+  internal static bool Active => Enabled && Console.instance && Console.instance.IsCheatsEnabled();
+
+  private static bool Prefix(ref bool __result)
+  {
+    // Every ward lets the local player through while this is on.
+    if (!Active) return true;
+    __result = true;
+    return false;
+  }
+}
+
 [HarmonyPatch(typeof(BaseAI), "UpdateAI")]
 internal static class FreezeCreatures
 {

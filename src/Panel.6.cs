@@ -16,7 +16,7 @@ internal static partial class Panel
         GUILayout.BeginHorizontal();
         GUILayout.Label(L.T(titleKey), Skin.Section);
         GUILayout.FlexibleSpace();
-        if (Press(L.T("recipe.back"), Button, null, L.T("recipe.back_hint"), GUILayout.Width(Px(110f))))
+        if (Press(L.T("recipe.back"), Skin.Button, null, L.T("recipe.back_hint"), GUILayout.Width(Px(110f))))
             later.Add(back);
         GUILayout.EndHorizontal();
 
@@ -132,7 +132,7 @@ internal static partial class Panel
         GUILayout.BeginHorizontal();
         GUILayout.Label(L.T("recipe.pick_station"), Skin.Section);
         GUILayout.FlexibleSpace();
-        if (Press(L.T("recipe.back"), Button, null, L.T("recipe.back_hint"), GUILayout.Width(Px(110f))))
+        if (Press(L.T("recipe.back"), Skin.Button, null, L.T("recipe.back_hint"), GUILayout.Width(Px(110f))))
             later.Add(() => recipePickStation = false);
         GUILayout.EndHorizontal();
 
@@ -237,15 +237,15 @@ internal static partial class Panel
         // allowed.
         string blocker = ScopeBlocker();
         ScopeNote();
-        if (ruleScope == RuleScope.Campaign) GUILayout.Label(L.T("rules.note"), Dim);
+        if (ruleScope == RuleScope.World) GUILayout.Label(L.T("rules.note"), Dim);
         else if (!WorldRules.OnOthersServer) GUILayout.Label(L.T("scope.game_note"), Dim);
         RulesSummary(blocker);
         if (Section(L.T("lock.title"), "lock")) LockSection();
         if (blocker != null) GUILayout.Label(blocker, Warn);
         GUILayout.Label(WorldRules.NeedModEverywhere ? L.F("rules.on_note", "0.10.4") : L.T("rules.off_note"),
             WorldRules.NeedModEverywhere ? Warn : Dim);
-        if (ruleScope == RuleScope.Campaign && InWorld) WorldSettingsSection();
-        if (ruleScope == RuleScope.Campaign && InWorld && Section(L.T("rules.server_characters"), null))
+        if (ruleScope == RuleScope.World && InWorld) WorldSettingsSection();
+        if (ruleScope == RuleScope.World && InWorld && Section(L.T("rules.server_characters"), null))
         {
             bool on = ServerCharacters.Enabled;
             // Toggles from the value read in this pass. The row is disabled while a blocker is
@@ -256,7 +256,7 @@ internal static partial class Panel
             GUILayout.Label(ServerCharacters.Status, Dim);
             GUILayout.Label(L.T("rules.characters_releasing"), Dim);
         }
-        if (ruleScope == RuleScope.Campaign && InWorld && Section(L.T("cat.creatures"), null)) FreezeRow();
+        if (ruleScope == RuleScope.World && InWorld && Section(L.T("cat.creatures"), null)) FreezeRow();
         if (Section(L.T("rules.repair"), null)) RepairSection(blocker);
         if (Section(L.T("rules.stacks"), null)) StacksSection(blocker);
         if (Section(L.T("rules.chests"), null)) ChestsSection(blocker);
@@ -354,7 +354,7 @@ internal static partial class Panel
         // The slider value and the layer are captured now, so the queued apply uses this frame's
         // value and the layer shown, even if the selection changes before it runs.
         float value = repairRadius;
-        if (Press(L.T("common.apply"), Button, blocker, L.F("rules.now", layer.RepairRadius.GetValueOrDefault() > 0f ? L.F("unit.meters", Int(layer.RepairRadius.GetValueOrDefault())) : L.T("rules.as_in_game")), GUILayout.Width(Px(110f))))
+        if (Press(L.T("common.apply"), Skin.Button, blocker, L.F("rules.now", layer.RepairRadius.GetValueOrDefault() > 0f ? L.F("unit.meters", Int(layer.RepairRadius.GetValueOrDefault())) : L.T("rules.as_in_game")), GUILayout.Width(Px(110f))))
         {
             RuleScope scope = ruleScope;
             later.Add(() => WorldRules.SetRepairRadius(scope, value));
@@ -368,7 +368,7 @@ internal static partial class Panel
         float now = repairNowRadius;
         // Blocked without a local player. The queued action reads Player.m_localPlayer again when
         // it runs.
-        if (Press(L.T("rules.repair_button"), Button, Player.m_localPlayer ? Commands.Blocker("god") : L.T("common.world_not_loaded"), L.T("rules.repair_button_hint"), GUILayout.Width(Px(110f))))
+        if (Press(L.T("rules.repair_button"), Skin.Button, Player.m_localPlayer ? Commands.Blocker("god") : L.T("common.world_not_loaded"), L.T("rules.repair_button_hint"), GUILayout.Width(Px(110f))))
             later.Add(() =>
             {
                 int repaired = RepairAround.Around(Player.m_localPlayer.transform.position, now, false);
@@ -400,7 +400,7 @@ internal static partial class Panel
             GUILayout.BeginHorizontal();
             GUILayout.Label(ItemName(prefab), RowLabel);
             GUILayout.Label(rule.Value.ToString(), Value, GUILayout.Width(Px(70f)));
-            if (Press("×", Button, blocker, L.T("rules.own_stack_remove"), GUILayout.Width(Px(32f))))
+            if (Press("×", Skin.Button, blocker, L.T("rules.own_stack_remove"), GUILayout.Width(Px(32f))))
             {
                 RuleScope scope = ruleScope;
                 // A size of 0 removes the layer's own stack size for this item.
@@ -454,17 +454,17 @@ internal static partial class Panel
             GUILayout.Label(chest.Name, RowLabel);
             GUILayout.Label(width + " × " + height + (changed ? "" : L.T("rules.as_in_game_paren")), changed ? Value : RowDim, GUILayout.Width(Px(130f)));
             // The buttons keep sizes within 1..8 columns and 1..20 rows.
-            if (Press("−", Button, blocker ?? (width <= 1 ? "" : null), L.T("rules.fewer_columns"), GUILayout.Width(Px(28f))))
+            if (Press("−", Skin.Button, blocker ?? (width <= 1 ? "" : null), L.T("rules.fewer_columns"), GUILayout.Width(Px(28f))))
                 later.Add(() => SetChest(c, width - 1, height));
-            if (Press("+", Button, blocker ?? (width >= 8 ? L.T("rules.too_wide") : null), L.T("rules.more_columns"), GUILayout.Width(Px(28f))))
+            if (Press("+", Skin.Button, blocker ?? (width >= 8 ? L.T("rules.too_wide") : null), L.T("rules.more_columns"), GUILayout.Width(Px(28f))))
                 later.Add(() => SetChest(c, width + 1, height));
             GUILayout.Label(L.T("rules.columns_short"), RowDim, GUILayout.Width(Px(30f)));
-            if (Press("−", Button, blocker ?? (height <= 1 ? "" : null), L.T("rules.fewer_rows"), GUILayout.Width(Px(28f))))
+            if (Press("−", Skin.Button, blocker ?? (height <= 1 ? "" : null), L.T("rules.fewer_rows"), GUILayout.Width(Px(28f))))
                 later.Add(() => SetChest(c, width, height - 1));
-            if (Press("+", Button, blocker ?? (height >= 20 ? L.F("rules.max_rows", 20) : null), L.T("rules.more_rows"), GUILayout.Width(Px(28f))))
+            if (Press("+", Skin.Button, blocker ?? (height >= 20 ? L.F("rules.max_rows", 20) : null), L.T("rules.more_rows"), GUILayout.Width(Px(28f))))
                 later.Add(() => SetChest(c, width, height + 1));
             GUILayout.Label(L.T("rules.rows_short"), RowDim, GUILayout.Width(Px(30f)));
-            if (Press("×", Button, blocker ?? (changed ? null : L.T("rules.size_default")), L.T("rules.size_reset"), GUILayout.Width(Px(28f))))
+            if (Press("×", Skin.Button, blocker ?? (changed ? null : L.T("rules.size_default")), L.T("rules.size_reset"), GUILayout.Width(Px(28f))))
                 later.Add(() => SetChest(c, 0, 0));
             GUILayout.EndHorizontal();
             // The hint always gives the prefab's own size, not the layer's.

@@ -237,7 +237,8 @@ namespace AdminMenu
         // its layout.
         later.Add(delegate { searchShown = searchText.Trim(); });
       }
-      if (searchText.Length > 0 && GUILayout.Button("×", Skin.Tab, GUILayout.Width(Skin.Px(28)))) later.Add(ClearSearch);
+      // Decided on the text the layout pass saw, so a typed key never adds a control mid-event.
+      if (before.Length > 0 && GUILayout.Button("×", Skin.Tab, GUILayout.Width(Skin.Px(28)))) later.Add(ClearSearch);
       GUILayout.EndHorizontal();
       Hover(fieldRect, L.T("find.hint"));
       if (searchModesOpen) SearchModes();
@@ -313,7 +314,7 @@ namespace AdminMenu
       foreach (SearchCatalog.Thing thing in all)
       {
         // Dev-category items stay hidden unless showDev is on.
-        if (thing.Kind == Kind.Item && !showDev && thing.Entry.Category == "cat.dev") continue;
+        if (thing.Kind == SearchCatalog.Kind.Item && !showDev && thing.Entry.Category == "cat.dev") continue;
         string tell;
         switch (mode)
         {

@@ -333,7 +333,7 @@ namespace AdminMenu
                 foreach (var name in folds.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries)) folded.Add(name);
             }
             logOpen = Plugin.StateLogOpen.Value;
-            ruleScope = Plugin.StateRulesForGame.Value ? RuleScope.Game : RuleScope.Server;
+            ruleScope = Plugin.StateRulesForGame.Value ? RuleScope.Game : RuleScope.World;
             if (!string.IsNullOrEmpty(Plugin.StateSpawnCategory.Value))
                 spawnCategory = Plugin.StateSpawnCategory.Value;
             // Starting from the loaded state means loading alone never counts as a change to save.
@@ -404,14 +404,14 @@ namespace AdminMenu
             if (Section(L.T("settings.sections"), "settings:sections"))
             {
                 GUILayout.BeginHorizontal();
-                if (Press(L.T("settings.unfold_all"), Skin.Button, hint: L.T("settings.unfold_all_hint")))
+                if (Press(L.T("settings.unfold_all"), Skin.Button, null, L.T("settings.unfold_all_hint")))
                     later.Add(() => folded.Clear());
-                if (Press(L.T("settings.fold_tabs"), Skin.Button, hint: L.T("settings.fold_tabs_hint")))
+                if (Press(L.T("settings.fold_tabs"), Skin.Button, null, L.T("settings.fold_tabs_hint")))
                     later.Add(FoldAllPages);
                 GUILayout.EndHorizontal();
                 // Restores the default folds, closes the log and resets the category, but leaves
                 // the page as it is.
-                if (Press(L.T("settings.forget"), Skin.Button, hint: L.T("settings.forget_hint")))
+                if (Press(L.T("settings.forget"), Skin.Button, null, L.T("settings.forget_hint")))
                     later.Add(() =>
                     {
                         folded.Clear();

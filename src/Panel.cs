@@ -17,22 +17,19 @@ namespace AdminMenu
     {
         internal static bool Open;
 
-        static readonly string[] Pages =
-        {
-            "tab.player", "tab.world", "tab.time", "tab.spawn",
-            "tab.effects", "tab.search", "tab.hosting", "tab.server_rules", "tab.mods"
-        };
+        // The page keys and the other tables below are set in the static constructor.
+        static readonly string[] Pages;
         /// <summary>
-        /// Each entry is an index into Pages, drawn in rows of four: player, server rules, effects
-        /// and spawn, then world, mods, hosting and search. Page 2 is left out because the world
-        /// page shows it.
+        /// Each entry is an index into Pages, drawn in rows of four: player, world, spawn and
+        /// effects, then search, server and rules. Page 2 is left out because the world page
+        /// shows it.
         /// </summary>
-        static readonly int[] TabOrder = { 0, 7, 4, 3, 1, 8, 6, 5 };
+        static readonly int[] TabOrder;
         static bool InGame => Player.m_localPlayer && Console.instance && Hud.instance && GameCamera.instance;
         static bool InMenu => !Player.m_localPlayer && FejdStartup.instance && ObjectDB.instance;
         static bool InWorld => Player.m_localPlayer && ZNet.instance;
         // Pages the main menu can use.
-        static readonly int[] MenuPages = { 0, 1, 3, 4, 8, 6, 5, 2 };
+        static readonly int[] MenuPages;
         const int ModsPageIndex = 8;
         /// <summary>
         /// This number lies outside the built-in page indices, so it never collides with them.
@@ -51,11 +48,10 @@ namespace AdminMenu
         /// <summary>
         /// This binds the game's private field by name.
         /// </summary>
-        static readonly HarmonyLib.AccessTools.FieldRef<Game, int> ForcedPlayers =
-            HarmonyLib.AccessTools.FieldRefAccess<Game, int>("m_amountPlayersForced");
+        static readonly HarmonyLib.AccessTools.FieldRef<Game, int> ForcedPlayers;
 
         static readonly string[] DefaultFolded;
-        static readonly HashSet<string> folded = new HashSet<string>();
+        static readonly HashSet<string> folded;
         static bool logOpen;
         static readonly HashSet<long> openCards = new HashSet<long>();
         static string hoverLast;
@@ -701,11 +697,7 @@ namespace AdminMenu
         }
 
         // a small picture in each tab's corner, a quick way to find a page
-        static readonly string[] TabIconItems =
-        {
-            "Karve", "PortalBase", "Candle", "Crossbow", "WolfFang", "BlackMetal",
-            "Ruby", "GreydwarfEye", "FineWood", "ArrowBronze", "ArrowFire", "ArrowSilver", "WaterVine", "WolfFur"
-        };
+        static readonly string[] TabIconItems;
         static readonly Dictionary<int, Sprite> tabIcons = new Dictionary<int, Sprite>();
         static ObjectDB tabIconsFrom;
 

@@ -24,7 +24,7 @@ internal static partial class Panel
         Player self = Player.m_localPlayer;
         bool self_target = WhomRow("fx.target_self");
         if (!self_target && CheckRow(L.T("fx.on_target"), effectOnTarget,
-                null, L.T("fx.on_target_hint")))
+                null, L.T("fx.on_target_hint"), true))
             later.Add(delegate { effectOnTarget = !effectOnTarget; });
         // When self_target is true, this is the picked player's character, or null if it is not
         // loaded here. Otherwise it is the hovered creature (possibly null) or the local player.

@@ -281,7 +281,7 @@ namespace AdminMenu
             things = fresh;
             // Bumped once for each published catalog, so readers can tell that it was replaced.
             Version++;
-            Plugin.Log($"search catalog: {fresh.Count} things; mod names from Jotunn {fromJotunn}, from asset bundles {mods.Count - fromJotunn}; "
+            Plugin.Log.LogInfo($"search catalog: {fresh.Count} things; mod names from Jotunn {fromJotunn}, from asset bundles {mods.Count - fromJotunn}; "
                 + $"game text tokens {vanilla.Count}; unknown source {fresh.FindAll(t => t.Mod == unknown).Count}; English descriptions {english.Count}");
         }
 

@@ -225,4 +225,30 @@ namespace AdminMenu
       ServerCharacters.BeforeMapSave(__instance);
     }
   }
+  /// <summary>
+  /// Characters kept on the server.
+  /// </summary>
+  internal static class ServerCharacters
+  {
+    internal static bool Enabled { get; private set; }
+    internal static bool Hold { get { return false; } }
+    internal static bool BlockSaving { get { return false; } }
+    internal static bool HasDialog { get { return false; } }
+    internal static bool DialogTakesInput { get { return false; } }
+    internal static long SaveRequests { get; private set; }
+    internal static string Status { get { return L.T("sc.status_local"); } }
+
+    internal static void Begin(Game game) { }
+    internal static void Register(ZNetPeer peer) { }
+    internal static void Introduce(ZRpc rpc) { }
+    internal static bool BeforePeerInfo(ZRpc rpc) { return true; }
+    internal static bool AllowRuleChange(long sender, string name) { return true; }
+    internal static void BeforeGameUpdate() { }
+    internal static void Push(bool force) { }
+    internal static bool BeforeLogout(bool save, bool changeToStartScene) { return true; }
+    internal static void AppearanceFailed(Exception e) { }
+    internal static void MapLoaded(Minimap map) { }
+    internal static void BeforeMapSave(Minimap map) { }
+    internal static void SetEnabled(bool on) { Enabled = on; }
+  }
 }

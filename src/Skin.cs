@@ -480,7 +480,7 @@ namespace AdminMenu
                 new Color(0.48f, 0.46f, 0.42f)));
             CheckOn = Paint(32, 32, (x, y) =>
             {
-                Color fill = Stroke(new Vector2(x, y), 3f,
+                float fill = Stroke(new Vector2(x, y), 3f,
                     new Vector2(8, 16.5f), new Vector2(13.5f, 11), new Vector2(24, 22.5f));
                 // The tick darkens the gold box by its coverage. The box's transparent margin
                 // stays transparent outside the tick.

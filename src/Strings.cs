@@ -920,4 +920,140 @@ namespace AdminMenu
 			{ "prop.duration", "Длительность", "Duration" }
 		};
 	}
+	/// <summary>
+	/// The panel's language: Auto follows the game.
+	/// </summary>
+	internal enum LanguageMode
+	{
+		Auto,
+		English,
+		Russian,
+	}
+
+	/// <summary>
+	/// The screen edge the panel stands at.
+	/// </summary>
+	internal enum PanelSide
+	{
+		Left,
+		Right,
+	}
+
+	/// <summary>
+	/// Texts from Strings.Entries in the panel's language.
+	/// </summary>
+	internal static class L
+	{
+		// Marks a message sent as its key and arguments, for a client that reads keys.
+		const char Mark = '\u001F';
+		static Dictionary<string, int> rows;
+		static bool russian;
+		static int generation = 1;
+
+		static Dictionary<string, int> Rows
+		{
+			get
+			{
+				if (rows != null) return rows;
+				rows = new Dictionary<string, int>(StringComparer.Ordinal);
+				for (int i = 0; i < Strings.Entries.GetLength(0); i++) rows[Strings.Entries[i, 0]] = i;
+				return rows;
+			}
+		}
+
+		/// <summary>
+		/// True while the panel speaks Russian: by choice, or under Auto when the game does.
+		/// </summary>
+		internal static bool Russian
+		{
+			get
+			{
+				LanguageMode mode = Plugin.Language != null ? Plugin.Language.Value : LanguageMode.Auto;
+				bool now = mode == LanguageMode.Russian || mode == LanguageMode.Auto && Localization.instance != null
+					&& Localization.instance.GetSelectedLanguage() == "Russian";
+				// Every change of language makes the texts cached under the old one stale.
+				if (now != russian)
+				{
+					russian = now;
+					generation++;
+				}
+				return russian;
+			}
+		}
+
+		/// <summary>
+		/// Grows whenever the language changes.
+		/// </summary>
+		internal static int Generation { get { bool _ = Russian; return generation; } }
+
+		internal static IEnumerable<string> Keys
+		{
+			get { for (int i = 0; i < Strings.Entries.GetLength(0); i++) yield return Strings.Entries[i, 0]; }
+		}
+
+		internal static string Ru(string key) { return Column(key, 1); }
+
+		internal static string En(string key) { return Column(key, 2); }
+
+		// An unknown key stands for itself.
+		static string Column(string key, int column)
+		{
+			int row;
+			return key != null && Rows.TryGetValue(key, out row) ? Strings.Entries[row, column] : key;
+		}
+
+		internal static string T(string key) { return Column(key, Russian ? 1 : 2); }
+
+		internal static string F(string key, params object[] args)
+		{
+			return string.Format(System.Globalization.CultureInfo.InvariantCulture, T(key), args);
+		}
+
+		/// <summary>
+		/// The word form for count from the key's "|" variants: Russian one|few|many, English one|other.
+		/// </summary>
+		internal static string N(string key, int count)
+		{
+			string[] forms = T(key).Split('|');
+			int n = Math.Abs(count) % 100, last = n % 10;
+			int form = !Russian ? (count == 1 ? 0 : 1)
+				: last == 1 && n != 11 ? 0 : last >= 2 && last <= 4 && (n < 12 || n > 14) ? 1 : 2;
+			return forms[Math.Min(form, forms.Length - 1)];
+		}
+
+		/// <summary>
+		/// Both languages, for a receiver whose language is unknown.
+		/// </summary>
+		internal static string Both(string key, params object[] args)
+		{
+			var culture = System.Globalization.CultureInfo.InvariantCulture;
+			return string.Format(culture, Ru(key), args) + "\n" + string.Format(culture, En(key), args);
+		}
+
+		/// <summary>
+		/// Clients from 0.10 on read messages sent as keys and show them in their own language.
+		/// </summary>
+		internal static bool KnowsKeys(string clientVersion)
+		{
+			System.Version version;
+			return System.Version.TryParse(clientVersion ?? "", out version) && version >= new System.Version(0, 10);
+		}
+
+		internal static string ForVersion(string versionOrNull, string key, object[] args)
+		{
+			if (!KnowsKeys(versionOrNull)) return Both(key, args);
+			var culture = System.Globalization.CultureInfo.InvariantCulture;
+			return Mark + key + string.Concat(args.Select(a => Mark + Convert.ToString(a, culture)));
+		}
+
+		/// <summary>
+		/// A message sent as a key in this panel's language; plain text unchanged.
+		/// </summary>
+		internal static string Decode(string text)
+		{
+			if (string.IsNullOrEmpty(text) || text[0] != Mark) return text;
+			string[] parts = text.Substring(1).Split(Mark);
+			return F(parts[0], parts.Skip(1).Cast<object>().ToArray());
+		}
+	}
 }

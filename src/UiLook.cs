@@ -724,4 +724,49 @@ namespace AdminMenu
             }
         }
     }
+    /// <summary>
+    /// Where a rule edit goes: the world (its global keys) or the whole game (the rules file).
+    /// </summary>
+    internal enum RuleScope
+    {
+        World,
+        Game,
+    }
+
+    /// <summary>
+    /// Settings for every player in the world.
+    /// </summary>
+    internal static class WorldSettings
+    {
+        internal static int InventoryRows { get; private set; }
+        internal static bool CreaturesFrozen { get; private set; }
+
+        internal static void SetInventoryRows(int rows) { InventoryRows = rows; }
+
+        internal static void SetCreaturesFrozen(bool frozen) { CreaturesFrozen = frozen; }
+    }
+
+    /// <summary>
+    /// Crafting speed rules.
+    /// </summary>
+    internal static class CraftSpeed
+    {
+        internal static void Tick() { }
+    }
+
+    /// <summary>
+    /// Production and growth speed rules.
+    /// </summary>
+    internal static class ProductionSpeed
+    {
+        internal static void ApplyAll() { }
+    }
+
+    /// <summary>
+    /// Repairs the pieces around a point.
+    /// </summary>
+    internal static class RepairAround
+    {
+        internal static int Around(Vector3 center, float radius, bool respectAccess) { return 0; }
+    }
 }

@@ -338,7 +338,7 @@ namespace AdminMenu
                 if (item.m_equipped) player.UnequipItem(item);
                 inventory.RemoveItem(item);
                 string what = item.m_dropPrefab ? item.m_dropPrefab.name : item.m_shared.m_name;
-                Plugin.Log("removed an item without an icon from the inventory: " + what);
+                Plugin.Log.LogInfo("removed an item without an icon from the inventory: " + what);
                 Commands.AddLog("<color=#e0a040>" + L.F("log.removed_iconless", what) + "</color>");
             }
         }

@@ -1,6 +1,6 @@
-// Stand-in for the Unity player's part of the host: the frame loop that sends the Unity messages,
-// the one keyboard state, the `screen` listing and the commands that the example host and the
-// tests pass on (see README: "The example host").
+// Stand-in for the Unity player's part of the host: the frame loop that sends the Unity messages
+// and runs the IMGUI passes, the one keyboard and mouse state, the `screen` listing and the
+// commands that the example host and the tests pass on (see README: "The example host").
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -12,25 +12,37 @@ using Object = UnityEngine.Object;
 
 namespace Stubs
 {
-    /// The keys held in this frame and those that went down in it.
+    /// The keys and mouse buttons (KeyCode.Mouse0 and on) held in this frame and those that went
+    /// down in it; and where the mouse is.
     public static class Keys
     {
         private static readonly HashSet<KeyCode> HeldNow = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> DownNow = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> Queued = new HashSet<KeyCode>();
+        private static readonly HashSet<KeyCode> Holding = new HashSet<KeyCode>();
+        private static readonly Vector2 Middle = new Vector2(UnityEngine.Screen.width / 2f, UnityEngine.Screen.height / 2f);
 
         public static bool Held(KeyCode code) => HeldNow.Contains(code);
         public static bool Down(KeyCode code) => DownNow.Contains(code);
 
+        /// The mouse in GUI coordinates: from the top left of the screen, y downward.
+        public static Vector2 Mouse { get; internal set; } = Middle;
+
         /// Pressed in the next frame, then released.
         public static void Press(IEnumerable<KeyCode> codes) => Queued.UnionWith(codes);
 
+        /// Held from the next frame until released.
+        internal static void Hold(IEnumerable<KeyCode> codes) => Holding.UnionWith(codes);
+        internal static void Release(IEnumerable<KeyCode> codes) => Holding.ExceptWith(codes);
+
         internal static void BeginFrame()
         {
-            DownNow.Clear();
-            DownNow.UnionWith(Queued);
+            var before = new HashSet<KeyCode>(HeldNow);
             HeldNow.Clear();
             HeldNow.UnionWith(Queued);
+            HeldNow.UnionWith(Holding);
+            DownNow.Clear();
+            DownNow.UnionWith(HeldNow.Where(k => !before.Contains(k) || Queued.Contains(k)));
             Queued.Clear();
         }
 
@@ -39,6 +51,8 @@ namespace Stubs
             HeldNow.Clear();
             DownNow.Clear();
             Queued.Clear();
+            Holding.Clear();
+            Mouse = Middle;
         }
     }
 
@@ -63,7 +77,7 @@ namespace Stubs
         public static void Print(string line)
         {
             Output.Add(line);
-            if (Echo) Console.WriteLine(line);
+            if (Echo) System.Console.WriteLine(line);
         }
 
         /// A line of what the game did, as `game: ...`.
@@ -71,7 +85,7 @@ namespace Stubs
 
         // ---- Unity messages
 
-        internal static void Send(Component c, string message)
+        private static MethodInfo Message(Component c, string message)
         {
             var key = (c.GetType(), message);
             if (!Messages.TryGetValue(key, out var method))
@@ -80,14 +94,23 @@ namespace Stubs
                     method = t.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
                 Messages[key] = method;
             }
+            return method;
+        }
+
+        internal static void Send(Component c, string message)
+        {
+            var method = Message(c, message);
             if (method == null) return;
             try
             {
                 method.Invoke(c, null);
             }
-            catch (TargetInvocationException e)
+            catch (TargetInvocationException e) when (!(e.InnerException is ExitGUIException))
             {
                 Print($"[Error  :     Unity] {message} of {c.GetType().Name}: {e.InnerException}");
+            }
+            catch (TargetInvocationException)
+            {
             }
         }
 
@@ -100,7 +123,7 @@ namespace Stubs
 
         internal static void ActivationChanged(GameObject go, bool active)
         {
-            foreach (var c in go.Self().SelectMany(g => g.Components).OfType<MonoBehaviour>().ToList())
+            foreach (var c in go.ActiveBelow().SelectMany(g => g.Components).OfType<MonoBehaviour>().Where(c => !c.Destroyed).ToList())
             {
                 if (active && !Awoken.Contains(c)) Awaken(c);
                 else if (c.enabled) Send(c, active ? "OnEnable" : "OnDisable");
@@ -109,10 +132,16 @@ namespace Stubs
 
         internal static void DestroyLater(Object o) => PendingDestroy.Add(o);
 
-        private static void DestroyNow(Object o)
+        internal static void DestroyNow(Object o)
         {
             if (o.Destroyed) return;
-            var components = o is GameObject go ? go.Self().SelectMany(g => g.Components).ToList() : new List<Component> { (Component)o };
+            if (!(o is GameObject) && !(o is Component))
+            {
+                o.Destroyed = true;
+                return;
+            }
+            var components = (o is GameObject go ? go.Self().SelectMany(g => g.Components).ToList() : new List<Component> { (Component)o })
+                .Where(c => !c.Destroyed).ToList();
             foreach (var c in components.OfType<MonoBehaviour>())
             {
                 if (c.enabled && c.gameObject.activeInHierarchy && Awoken.Contains(c)) Send(c, "OnDisable");
@@ -125,19 +154,25 @@ namespace Stubs
                 Started.Remove(c);
             }
             if (o is GameObject g2)
+            {
+                g2.transform.SetParent(null, true);
                 foreach (var each in g2.Self().ToList())
                 {
                     each.Destroyed = true;
                     Live.Remove(each);
                 }
+            }
         }
 
         private static List<MonoBehaviour> Running() => Live.Where(g => g.activeInHierarchy)
             .SelectMany(g => g.Components).OfType<MonoBehaviour>().Where(c => c.enabled && !c.Destroyed).ToList();
 
         /// One frame: Start for new behaviours, then FixedUpdate, Update, LateUpdate, the UI's
-        /// scheduled items and OnGUI; objects destroyed in it go at its end.
-        public static void Frame()
+        /// scheduled items and the OnGUI passes; objects destroyed in it go at its end.
+        public static void Frame() => Frame(null);
+
+        /// A frame whose OnGUI passes carry the input event (a mouse or key event).
+        private static void Frame(Event input)
         {
             Time.frameCount++;
             Keys.BeginFrame();
@@ -145,7 +180,7 @@ namespace Stubs
             foreach (var message in new[] { "FixedUpdate", "Update", "LateUpdate" })
                 foreach (var c in Running()) Send(c, message);
             ScheduledItem.Tick();
-            foreach (var c in Running()) Send(c, "OnGUI");
+            Imgui.Frame(Running().Where(c => Message(c, "OnGUI") != null).ToList(), c => Send(c, "OnGUI"), input, Keys.Mouse);
             foreach (var o in PendingDestroy.ToList()) DestroyNow(o);
             PendingDestroy.Clear();
         }
@@ -161,6 +196,7 @@ namespace Stubs
             GameVerbs.Clear();
             Output.Clear();
             Keys.Reset();
+            Imgui.Reset();
             _listed.Clear();
         }
 
@@ -169,8 +205,15 @@ namespace Stubs
         private static IEnumerable<UIDocument> Documents() => Live.Where(g => g.activeInHierarchy)
             .SelectMany(g => g.Components).OfType<UIDocument>().Where(d => d.enabled && d.rootVisualElement.panel != null);
 
+        /// What the last frame showed: the IMGUI controls of its Repaint pass, then the UI trees.
         private static IEnumerable<(string Kind, string Text, object Control)> Controls()
         {
+            foreach (var d in Imgui.Controls)
+            {
+                string off = d.Enabled || d.Kind == "label" || d.Kind == "image" ? "" : "disabled ";
+                string range = d.Kind == "slider" ? $"{d.Min.ToString("0.##", CultureInfo.InvariantCulture)}-{d.Max.ToString("0.##", CultureInfo.InvariantCulture)} " : "";
+                yield return ($"{d.Kind} {off}{range}", d.Text, d);
+            }
             foreach (var doc in Documents())
                 foreach (var e in doc.rootVisualElement.Query<VisualElement>().Where(e => e.Displayed))
                 {
@@ -192,23 +235,113 @@ namespace Stubs
             return string.Join("\n", _listed.Select((c, i) => $"[{i}] {c.Kind}\"{c.Text}\""));
         }
 
+        /// Text and pictures only show; they are clicked when nothing else has the text.
+        private static bool Passive(object control) => control is Label || control is Drawn d && (d.Kind == "label" || d.Kind == "image");
+
         private static object Find(string what)
         {
             if (what.StartsWith("#") && int.TryParse(what.Substring(1), out int n))
                 return n < _listed.Count ? _listed[n].Control : null;
-            var all = Controls().Where(c => !(c.Control is Label)).ToList();
+            var all = Controls().Where(c => !(c.Control is Label)).OrderBy(c => Passive(c.Control)).ToList();
             return all.FirstOrDefault(c => c.Text == what).Control
                 ?? all.FirstOrDefault(c => c.Text != null && c.Text.Contains(what)).Control;
         }
 
-        private static void Click(object control)
+        /// The same control in the last frame: the one of that kind and text drawn as often before.
+        private static Drawn Same(Drawn d) => Imgui.Controls.FirstOrDefault(c => c.Kind == d.Kind && c.Text == d.Text && c.Occurrence == d.Occurrence);
+
+        /// Scrolls the views around the control until it shows, as the wheel would; null when it
+        /// is gone.
+        private static Drawn Reveal(Drawn d)
+        {
+            for (int tries = 0; tries < 8; tries++)
+            {
+                var now = Same(d);
+                if (now == null) return null;
+                if (now.Visible.width > 0 && now.Visible.height > 0) return now;
+                int moved = -1;
+                for (int i = 0; i < now.Scrolls.Length && moved < 0; i++)
+                {
+                    int number = now.Scrolls[i];
+                    if (number >= Imgui.Scrolls.Count) break;
+                    var view = Imgui.Scrolls[number];
+                    Rect target = i + 1 < now.Scrolls.Length && now.Scrolls[i + 1] < Imgui.Scrolls.Count ? Imgui.Scrolls[now.Scrolls[i + 1]].Port : now.Screen;
+                    if (target.center.y >= view.View.y && target.center.y < view.View.yMax) continue;
+                    // The target's middle within the content goes to the middle of the view.
+                    float middle = target.center.y - view.Port.y + view.Position.y;
+                    Imgui.ScrollNextFrame(number, new Vector2(0, Math.Max(0, middle - view.Port.height / 2)));
+                    moved = number;
+                }
+                if (moved < 0) return now;
+                Frame();
+            }
+            return Same(d);
+        }
+
+        /// Presses the mouse button over the control in one frame, lets go in the next, and
+        /// leaves one more frame for what the click queued.
+        private static void ClickAt(Vector2 at, int button, KeyCode[] modifiers, float? slid = null)
+        {
+            var mouse = new[] { KeyCode.Mouse0 + button };
+            Keys.Mouse = at;
+            Keys.Hold(modifiers.Concat(mouse));
+            Frame(new Event { type = EventType.MouseDown, button = button, Slid = slid });
+            Keys.Release(mouse);
+            Frame(new Event { type = EventType.MouseUp, button = button });
+            Keys.Release(modifiers);
+            Frame();
+        }
+
+        private static void Click(object control, int button, KeyCode[] modifiers)
         {
             switch (control)
             {
-                case Button b: b.Click(); break;
-                case Toggle t when t.enabledInHierarchy: t.value = !t.value; break;
+                case Drawn d:
+                    var shown = Reveal(d);
+                    if (shown != null && shown.Visible.width > 0 && shown.Visible.height > 0)
+                    {
+                        ClickAt(shown.Centre, button, modifiers);
+                        return;
+                    }
+                    Print($"host: \"{d.Text}\" is {(shown == null ? "gone" : "out of view")}");
+                    break;
+                case Button b when button == 0: b.Click(); break;
+                case Toggle t when button == 0 && t.enabledInHierarchy: t.value = !t.value; break;
             }
+            Frame();
         }
+
+        private static readonly KeyCode[] ModifierKeys =
+        {
+            KeyCode.LeftShift, KeyCode.RightShift, KeyCode.LeftAlt, KeyCode.RightAlt,
+            KeyCode.LeftControl, KeyCode.RightControl, KeyCode.LeftCommand, KeyCode.RightCommand,
+        };
+
+        /// `click [MODIFIERS] T`: a first word such as LeftShift or LeftShift+LeftAlt is held
+        /// during the click.
+        private static void ClickCommand(string rest, int button)
+        {
+            var modifiers = new KeyCode[0];
+            var words = rest.Split(new[] { ' ' }, 2);
+            if (words.Length == 2)
+            {
+                var keys = words[0].Split('+').Select(k => Enum.TryParse(k, out KeyCode code) ? code : KeyCode.None).ToArray();
+                if (keys.All(k => ModifierKeys.Contains(k)))
+                {
+                    modifiers = keys;
+                    rest = words[1].Trim();
+                }
+            }
+            var control = Find(rest);
+            if (control == null)
+            {
+                Print($"host: no control \"{rest}\"");
+                Frame();
+            }
+            else Click(control, button, modifiers);
+        }
+
+        private static object Listed(string number) => int.TryParse(number, out int n) && n >= 0 && n < _listed.Count ? _listed[n].Control : null;
 
         /// Runs one command of the host (README: "The example host"); returns what it prints.
         public static string Run(string line)
@@ -222,22 +355,66 @@ namespace Stubs
                     break;
                 case "key":
                     // A tap: down in one frame, up in the next.
-                    Keys.Press(rest.Split('+').Select(k => (KeyCode)Enum.Parse(typeof(KeyCode), k.Trim(), true)));
-                    Frame();
-                    Frame();
+                    var codes = rest.Split('+').Select(k => (KeyCode)Enum.Parse(typeof(KeyCode), k.Trim(), true)).ToArray();
+                    Keys.Press(codes);
+                    Frame(new Event { type = EventType.KeyDown });
+                    Frame(new Event { type = EventType.KeyUp });
                     break;
                 case "click":
-                    var control = Find(rest);
-                    if (control == null) Print($"host: no control \"{rest}\"");
-                    else Click(control);
-                    Frame();
+                    ClickCommand(rest, 0);
+                    break;
+                case "rclick":
+                    ClickCommand(rest, 1);
+                    break;
+                case "hover":
+                    // The mouse rests there for half a second, long enough for a tooltip.
+                    var hovered = Find(rest) as Drawn;
+                    var over = hovered != null ? Reveal(hovered) : null;
+                    if (over == null || over.Visible.width <= 0 || over.Visible.height <= 0) Print($"host: no control \"{rest}\" to hover");
+                    else Keys.Mouse = over.Centre;
+                    for (int i = 0; i < 30; i++) Frame();
                     break;
                 case "type":
                     var words = rest.Split(new[] { ' ' }, 2);
-                    if (int.Parse(words[0]) < _listed.Count && _listed[int.Parse(words[0])].Control is TextField field)
-                        field.value = words.Length > 1 ? words[1] : "";
-                    else Print($"host: no text field {words[0]}");
-                    Frame();
+                    string text = words.Length > 1 ? words[1] : "";
+                    switch (Listed(words[0]))
+                    {
+                        case TextField field:
+                            field.value = text;
+                            Frame();
+                            break;
+                        case Drawn d when d.Kind == "field":
+                            // Clicked into, then the text replaces what it held.
+                            Click(d, 0, new KeyCode[0]);
+                            Frame(new Event { type = EventType.KeyDown, Typed = text });
+                            break;
+                        default:
+                            Print($"host: no text field {words[0]}");
+                            Frame();
+                            break;
+                    }
+                    break;
+                case "slide":
+                    var args2 = rest.Split(new[] { ' ' }, 2);
+                    if (Listed(args2[0]) is Drawn slider && slider.Kind == "slider" && args2.Length == 2
+                        && float.TryParse(args2[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float value))
+                    {
+                        var at = Reveal(slider);
+                        if (at == null)
+                        {
+                            Print($"host: slider {args2[0]} is gone");
+                            Frame();
+                            break;
+                        }
+                        float t = at.Max != at.Min ? Mathf.Clamp01((value - at.Min) / (at.Max - at.Min)) : 0;
+                        var point = new Vector2(at.Screen.x + at.Thumb / 2 + t * (at.Screen.width - at.Thumb), at.Screen.center.y);
+                        ClickAt(point, 0, new KeyCode[0], value);
+                    }
+                    else
+                    {
+                        Print($"host: no slider {rest}");
+                        Frame();
+                    }
                     break;
                 case "frames":
                     for (int i = int.Parse(rest, CultureInfo.InvariantCulture); i > 0; i--) Frame();

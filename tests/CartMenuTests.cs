@@ -12,7 +12,7 @@ namespace Tests
     /// One test a job of the cart game's admin menu, through the example host.
     public class CartMenuTests
     {
-        private static PlayerController Body(string name)
+        private static Trash.PlayerController Body(string name)
         {
             var online = OnlinePlayer.All.First(p => p.PlayerName.Value == name);
             PlayerSpawner.TryGetPlayerOwnedBy(online.OwnerClientId, out var body);

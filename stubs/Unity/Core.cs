@@ -55,17 +55,42 @@ namespace UnityEngine
             => FindObjectsByType<T>(FindObjectsInactive.Exclude, mode);
 
         public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode mode) where T : Object
-            => Stubs.Host.Live.SelectMany(g => g.Components).OfType<T>()
+            => Stubs.Host.Live.SelectMany(g => g.Components).Where(c => !c.Destroyed).OfType<T>()
                 .Where(c => inactive == FindObjectsInactive.Include || (c as Component).gameObject.activeInHierarchy)
                 .ToArray();
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
             var source = original as GameObject ?? (original as Component)?.gameObject;
-            var copy = source.Clone(null);
-            copy.transform.position = position;
-            copy.transform.rotation = rotation;
+            var copy = source.Clone(null, true, g =>
+            {
+                g.transform.position = position;
+                g.transform.rotation = rotation;
+            });
             return original is GameObject ? copy as T : copy.GetComponent(original.GetType()) as T;
+        }
+
+        /// A copy under the parent; its scripts wake only if it is active there.
+        public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object
+        {
+            var source = original as GameObject ?? (original as Component)?.gameObject;
+            var copy = source.Clone(null, true, g =>
+            {
+                if (parent == null) return;
+                if (instantiateInWorldSpace)
+                {
+                    g.transform.position = source.transform.position;
+                    g.transform.rotation = source.transform.rotation;
+                }
+                g.transform.SetParent(parent, instantiateInWorldSpace);
+            });
+            return original is GameObject ? copy as T : copy.GetComponent(original.GetType()) as T;
+        }
+
+        /// At once, not at the end of the frame.
+        public static void DestroyImmediate(Object o)
+        {
+            if (o) Stubs.Host.DestroyNow(o);
         }
     }
 
@@ -75,8 +100,10 @@ namespace UnityEngine
         public Transform transform => gameObject.transform;
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
+        public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
-        public T[] GetComponentsInChildren<T>() => gameObject.Self().Where(g => g.activeInHierarchy).SelectMany(g => g.Components).OfType<T>().ToArray();
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
+        public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
     }
 
     public class Behaviour : Component
@@ -112,12 +139,23 @@ namespace UnityEngine
         public GameObject(string name = "GameObject")
         {
             this.name = name;
-            var t = new Transform();
-            Attach(t);
+            Attach(new Transform());
             Stubs.Host.Live.Add(this);
         }
 
+        /// A RectTransform among the types takes the place of the plain Transform.
+        public GameObject(string name, params Type[] components)
+        {
+            this.name = name;
+            var place = components.FirstOrDefault(t => typeof(Transform).IsAssignableFrom(t));
+            Attach(place != null ? (Component)Activator.CreateInstance(place, true) : new Transform());
+            Stubs.Host.Live.Add(this);
+            foreach (var type in components.Where(t => t != place)) AddComponent(type);
+        }
+
+        public GameObject gameObject => this;
         public Transform transform => (Transform)Components[0];
+        public int layer { get; set; }
         public bool activeSelf => _active;
         public bool activeInHierarchy => _active && !Destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
@@ -148,6 +186,22 @@ namespace UnityEngine
 
         public T GetComponent<T>() => Components.Where(c => !c.Destroyed).OfType<T>().FirstOrDefault();
 
+        public T[] GetComponents<T>() => Components.Where(c => !c.Destroyed).OfType<T>().ToArray();
+
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false)
+            => Self().Where(g => includeInactive || g.activeInHierarchy).SelectMany(g => g.Components)
+                .Where(c => !c.Destroyed).OfType<T>().ToArray();
+
+        public T GetComponentInParent<T>()
+        {
+            for (var t = transform; t != null; t = t.parent)
+            {
+                var found = t.gameObject.GetComponent<T>();
+                if (found != null) return found;
+            }
+            return default;
+        }
+
         public Component GetComponent(Type type) => Components.FirstOrDefault(c => !c.Destroyed && type.IsInstanceOfType(c));
 
         public T GetComponentInChildren<T>(bool includeInactive = false)
@@ -165,21 +219,30 @@ namespace UnityEngine
 
         internal IEnumerable<GameObject> Self() => new[] { this }.Concat(transform.Children.SelectMany(c => c.gameObject.Self()));
 
-        /// A copy of this object and its children with member-wise copies of their components.
-        internal GameObject Clone(Transform parent)
+        /// This object and the children below it that are active of themselves.
+        internal IEnumerable<GameObject> ActiveBelow() => new[] { this }.Concat(transform.Children
+            .Where(c => c.gameObject.activeSelf).SelectMany(c => c.gameObject.ActiveBelow()));
+
+        /// A copy of this object and its children with member-wise copies of their components;
+        /// placed by `place`, then its scripts wake where it is active.
+        internal GameObject Clone(Transform parent, bool root, Action<GameObject> place = null)
         {
-            var copy = new GameObject(name + (parent == null ? "(Clone)" : ""));
-            copy.transform.position = transform.position;
-            copy.transform.rotation = transform.rotation;
+            var copy = new GameObject(name + (root ? "(Clone)" : "")) { layer = layer, _active = _active };
             copy.transform.SetParent(parent, false);
-            foreach (var c in Components.Skip(1))
+            copy.transform.localPosition = transform.localPosition;
+            copy.transform.localRotation = transform.localRotation;
+            foreach (var c in Components.Skip(1).Where(c => !c.Destroyed))
             {
                 var clone = (Component)c.MemberwiseCloneOf();
+                clone.Destroyed = false;
                 copy.Attach(clone);
             }
             foreach (var child in transform.Children.ToList())
-                child.gameObject.Clone(copy.transform);
-            foreach (var c in copy.Components.Skip(1)) Stubs.Host.Awaken(c);
+                child.gameObject.Clone(copy.transform, false);
+            if (!root) return copy;
+            place?.Invoke(copy);
+            foreach (var c in copy.Self().Where(g => g.activeInHierarchy).SelectMany(g => g.Components.Skip(1)).ToList())
+                Stubs.Host.Awaken(c);
             return copy;
         }
     }
@@ -192,22 +255,42 @@ namespace UnityEngine
         public static object MemberwiseCloneOf(this object o) => Memberwise.Invoke(o, null);
     }
 
+    /// Position and rotation are kept relative to the parent (no scale).
     public class Transform : Component
     {
         internal readonly List<Transform> Children = new List<Transform>();
 
-        public Vector3 position { get; set; }
-        public Quaternion rotation { get; set; } = Quaternion.identity;
+        public Vector3 localPosition { get; set; }
+        public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Transform parent { get; private set; }
+        public int childCount => Children.Count;
+
+        public Vector3 position
+        {
+            get => parent == null ? localPosition : parent.position + parent.rotation * localPosition;
+            set => localPosition = parent == null ? value : parent.rotation.Inverse() * (value - parent.position);
+        }
+
+        public Quaternion rotation
+        {
+            get => parent == null ? localRotation : parent.rotation * localRotation;
+            set => localRotation = parent == null ? value : parent.rotation.Inverse() * value;
+        }
+
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 up => rotation * Vector3.up;
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value.x, value.y, value.z); }
 
         public void SetParent(Transform p, bool worldPositionStays)
         {
+            Vector3 at = position;
+            Quaternion turned = rotation;
             parent?.Children.Remove(this);
             parent = p;
             p?.Children.Add(this);
+            if (!worldPositionStays) return;
+            position = at;
+            rotation = turned;
         }
     }
 
@@ -215,7 +298,42 @@ namespace UnityEngine
     {
         public float x, y;
         public Vector2(float x, float y) { this.x = x; this.y = y; }
+
+        public static Vector2 zero => new Vector2(0, 0);
+        public float sqrMagnitude => x * x + y * y;
+        public float magnitude => (float)Math.Sqrt(sqrMagnitude);
+        public Vector2 normalized => magnitude > 1e-5f ? this / magnitude : zero;
+
+        public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
+        public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
+        public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
+        public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
+        public static float Dot(Vector2 a, Vector2 b) => a.x * b.x + a.y * b.y;
+        public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
+        public static Vector2 Min(Vector2 a, Vector2 b) => new Vector2(Math.Min(a.x, b.x), Math.Min(a.y, b.y));
+        public static Vector2 Max(Vector2 a, Vector2 b) => new Vector2(Math.Max(a.x, b.x), Math.Max(a.y, b.y));
+
         public override string ToString() => $"({x:0.##}, {y:0.##})";
+    }
+
+    /// A rectangle in GUI coordinates: y grows downward.
+    public struct Rect
+    {
+        public float x, y, width, height;
+
+        public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
+        public Rect(Vector2 position, Vector2 size) : this(position.x, position.y, size.x, size.y) { }
+
+        public static Rect zero => new Rect(0, 0, 0, 0);
+        public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax) => new Rect(xmin, ymin, xmax - xmin, ymax - ymin);
+
+        public float xMax => x + width;
+        public float yMax => y + height;
+        public Vector2 center => new Vector2(x + width / 2f, y + height / 2f);
+        public Vector2 position => new Vector2(x, y);
+        public Vector2 size => new Vector2(width, height);
+
+        public bool Contains(Vector2 point) => point.x >= x && point.x < xMax && point.y >= y && point.y < yMax;
     }
 
     public struct Vector2Int
@@ -231,6 +349,7 @@ namespace UnityEngine
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
 
         public static Vector3 zero => new Vector3(0, 0, 0);
+        public static Vector3 one => new Vector3(1, 1, 1);
         public static Vector3 up => new Vector3(0, 1, 0);
         public static Vector3 forward => new Vector3(0, 0, 1);
         public float sqrMagnitude => x * x + y * y + z * z;
@@ -258,6 +377,8 @@ namespace UnityEngine
 
         public static Quaternion identity => new Quaternion(0, 0, 0, 1);
 
+        internal Quaternion Inverse() => new Quaternion(-x, -y, -z, w);
+
         public static Quaternion operator *(Quaternion a, Quaternion b) => new Quaternion(
             a.w * b.x + a.x * b.w + a.y * b.z - a.z * b.y,
             a.w * b.y + a.y * b.w + a.z * b.x - a.x * b.z,
@@ -281,6 +402,24 @@ namespace UnityEngine
         /// Unity's order: around z, then x, then y.
         public static Quaternion Euler(float x, float y, float z)
             => Axis(Vector3.up, y) * Axis(new Vector3(1, 0, 0), x) * Axis(new Vector3(0, 0, 1), z);
+
+        /// The shortest turn that takes one direction to the other.
+        public static Quaternion FromToRotation(Vector3 fromDirection, Vector3 toDirection)
+        {
+            var a = fromDirection.normalized;
+            var b = toDirection.normalized;
+            float dot = Vector3.Dot(a, b);
+            if (dot < -0.999999f)
+            {
+                var axis = Vector3.Cross(new Vector3(1, 0, 0), a);
+                if (axis.sqrMagnitude < 1e-6f) axis = Vector3.Cross(new Vector3(0, 1, 0), a);
+                return Axis(axis.normalized, 180f);
+            }
+            var c = Vector3.Cross(a, b);
+            var q = new Quaternion(c.x, c.y, c.z, 1f + dot);
+            float n = (float)Math.Sqrt(q.x * q.x + q.y * q.y + q.z * q.z + q.w * q.w);
+            return new Quaternion(q.x / n, q.y / n, q.z / n, q.w / n);
+        }
 
         public static Quaternion LookRotation(Vector3 forward)
         {
@@ -312,12 +451,43 @@ namespace UnityEngine
         public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
         public static Color white => new Color(1, 1, 1);
         public static Color clear => new Color(0, 0, 0, 0);
+
+        public static Color Lerp(Color a, Color b, float t)
+        {
+            t = Mathf.Clamp01(t);
+            return new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
+        }
+
+        public override string ToString() => $"RGBA({r:0.000}, {g:0.000}, {b:0.000}, {a:0.000})";
     }
 
     public static class Random
     {
         private static readonly System.Random Source = new System.Random(1);
         public static float Range(float min, float max) => min + (float)Source.NextDouble() * (max - min);
+
+        /// From min up to, but not including, max.
+        public static int Range(int min, int max) => max > min ? Source.Next(min, max) : min;
+
+        public static Vector3 insideUnitSphere
+        {
+            get
+            {
+                Vector3 p;
+                do p = new Vector3(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f)); while (p.sqrMagnitude > 1f);
+                return p;
+            }
+        }
+
+        public static Vector2 insideUnitCircle
+        {
+            get
+            {
+                Vector2 p;
+                do p = new Vector2(Range(-1f, 1f), Range(-1f, 1f)); while (p.sqrMagnitude > 1f);
+                return p;
+            }
+        }
     }
 
     public static class Time
@@ -325,6 +495,7 @@ namespace UnityEngine
         public const float Step = 1f / 60f;
         public static float time => frameCount * Step;
         public static float unscaledTime => time;
+        public static float realtimeSinceStartup => time;
         public static float deltaTime => Step;
         public static float unscaledDeltaTime => Step;
         public static int frameCount { get; internal set; }

@@ -5,11 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace UnityEngine
-{
-    public class RenderTexture : Object { }
-}
-
 namespace UnityEngine.UIElements
 {
     public enum FlexDirection { Column, ColumnReverse, Row, RowReverse }
