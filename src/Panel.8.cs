@@ -334,8 +334,11 @@ namespace AdminMenu
             }
             logOpen = Plugin.StateLogOpen.Value;
             ruleScope = Plugin.StateRulesForGame.Value ? RuleScope.Game : RuleScope.World;
-            if (!string.IsNullOrEmpty(Plugin.StateSpawnCategory.Value))
-                spawnCategory = Plugin.StateSpawnCategory.Value;
+            // Only an item category with a tab comes back; the creature list and the dev entries
+            // are not shown at start.
+            string category = Plugin.StateSpawnCategory.Value;
+            spawnCategory = category != "cat.dev" && Array.IndexOf(Spawner.ItemCategories, category) >= 0
+                ? category : AllCategories;
             // Starting from the loaded state means loading alone never counts as a change to save.
             savedState = StateText();
         }
@@ -405,7 +408,7 @@ namespace AdminMenu
             {
                 GUILayout.BeginHorizontal();
                 if (Press(L.T("settings.unfold_all"), Skin.Button, null, L.T("settings.unfold_all_hint")))
-                    later.Add(() => folded.Clear());
+                    later.Add(() => { folded.Clear(); foldAll = false; });
                 if (Press(L.T("settings.fold_tabs"), Skin.Button, null, L.T("settings.fold_tabs_hint")))
                     later.Add(FoldAllPages);
                 GUILayout.EndHorizontal();
@@ -416,6 +419,7 @@ namespace AdminMenu
                     {
                         folded.Clear();
                         foreach (var name in DefaultFolded) folded.Add(name);
+                        foldAll = false;
                         logOpen = false;
                         spawnCategory = AllCategories;
                     });

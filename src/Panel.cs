@@ -476,7 +476,7 @@ namespace AdminMenu
         {
             if (!Open) return Rect.zero;
             float grip = Skin.Px(8f);
-            return new Rect((Plugin.Side.Value == PanelSide.Left ? panelRect.x : panelRect.xMax) - grip / 2f,
+            return new Rect((Plugin.Side.Value == PanelSide.Left ? panelRect.xMax : panelRect.x) - grip / 2f,
                 panelRect.y, grip, panelRect.height);
         }
 

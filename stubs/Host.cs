@@ -232,8 +232,12 @@ namespace Stubs
         public static string Screen()
         {
             _listed = Controls().ToList();
-            return string.Join("\n", _listed.Select((c, i) => $"[{i}] {c.Kind}\"{c.Text}\""));
+            return string.Join("\n", _listed.Select((c, i) => $"[{i}] {c.Kind}\"{c.Text}\"{Where(c.Control)}"));
         }
+
+        /// Where an IMGUI control stands on the screen, for `drag`.
+        private static string Where(object control) => control is Drawn d
+            ? FormattableString.Invariant($" at {d.Screen.x:0},{d.Screen.y:0} {d.Screen.width:0}x{d.Screen.height:0}") : "";
 
         /// Text and pictures only show; they are clicked when nothing else has the text.
         private static bool Passive(object control) => control is Label || control is Drawn d && (d.Kind == "label" || d.Kind == "image");
@@ -415,6 +419,27 @@ namespace Stubs
                         Print($"host: no slider {rest}");
                         Frame();
                     }
+                    break;
+                case "drag":
+                    // Pressed at the first point, dragged to the second and let go there (screen
+                    // pixels from the top left); the mouse stays there.
+                    var points = rest.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)
+                        .Select(w => float.TryParse(w, NumberStyles.Float, CultureInfo.InvariantCulture, out float v) ? v : float.NaN).ToArray();
+                    if (points.Length != 4 || points.Any(float.IsNaN))
+                    {
+                        Print("host: usage: drag X1 Y1 X2 Y2");
+                        Frame();
+                        break;
+                    }
+                    var leftButton = new[] { KeyCode.Mouse0 };
+                    Keys.Mouse = new Vector2(points[0], points[1]);
+                    Keys.Hold(leftButton);
+                    Frame(new Event { type = EventType.MouseDown });
+                    Keys.Mouse = new Vector2(points[2], points[3]);
+                    Frame(new Event { type = EventType.MouseDrag });
+                    Keys.Release(leftButton);
+                    Frame(new Event { type = EventType.MouseUp });
+                    Frame();
                     break;
                 case "frames":
                     for (int i = int.Parse(rest, CultureInfo.InvariantCulture); i > 0; i--) Frame();

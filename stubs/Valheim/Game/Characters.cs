@@ -139,6 +139,7 @@ public class Player : Humanoid
     internal Vector3 SkinColor = Vector3.one, HairColor = Vector3.one;
     internal Character Hovering;
     internal Piece SelectedPiece;
+    private bool m_teleporting;
     internal readonly Dictionary<string, string> Uniques = new Dictionary<string, string>();
     internal readonly HashSet<string> KnownRecipes = new HashSet<string>();
     internal readonly List<Piece> AvailablePieces = new List<Piece>();
@@ -213,12 +214,13 @@ public class Player : Humanoid
     {
         transform.position = pos;
         transform.rotation = rot;
+        m_teleporting = true;
         Host.Game($"{PlayerName} teleported to ({Mathf.RoundToInt(pos.x)}, {Mathf.RoundToInt(pos.y)}, {Mathf.RoundToInt(pos.z)})");
         return true;
     }
 
-    /// Teleports take no time here.
-    public bool IsTeleporting() => false;
+    /// A teleport lasts until the player's next update (the area there is ready at once).
+    public bool IsTeleporting() => m_teleporting;
 
     public bool IsAttached() => false;
 
@@ -302,6 +304,7 @@ public class Player : Humanoid
     protected override void Update()
     {
         base.Update();
+        m_teleporting = false;
         if (m_guardianPowerCooldown > 0f) m_guardianPowerCooldown = Mathf.Max(0f, m_guardianPowerCooldown - Time.deltaTime);
     }
 

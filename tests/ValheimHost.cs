@@ -1,0 +1,61 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using AdminMenu;
+using Example;
+using Stubs;
+
+namespace Tests
+{
+    /// Starts the example host on Valheim, as `dotnet run --project example` does.
+    internal sealed class ValheimHost
+    {
+        public readonly string Dir;
+
+        public ValheimHost(string dir = null, params string[] options)
+        {
+            Dir = dir ?? Path.Combine(Path.GetTempPath(), "adminmenu-tests", Guid.NewGuid().ToString("N"));
+            NewProcess();
+            Launcher.Start(new[] { "--game", "valheim", "--dir", Dir }.Concat(options).ToArray());
+        }
+
+        private const BindingFlags Statics = BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
+
+        /// The panel's session state as a new process has it (its static constructor's values).
+        private static readonly Dictionary<FieldInfo, object> Fresh = FreshPanel();
+
+        private static Dictionary<FieldInfo, object> FreshPanel()
+        {
+            RuntimeHelpers.RunClassConstructor(typeof(Panel).TypeHandle);
+            return typeof(Panel).GetFields(Statics).Where(f => !f.IsInitOnly && !f.IsLiteral).ToDictionary(f => f, f => f.GetValue(null));
+        }
+
+        /// Each host is a new run of the game: the plug-in's static panel state (open, page, folded
+        /// sections, loaded state), command log and game rules from the file start as in a new process.
+        private static void NewProcess()
+        {
+            foreach (var field in Fresh) field.Key.SetValue(null, field.Value);
+            var folded = (HashSet<string>)typeof(Panel).GetField("folded", Statics).GetValue(null);
+            folded.Clear();
+            folded.UnionWith((string[])typeof(Panel).GetField("DefaultFolded", Statics).GetValue(null));
+            ((HashSet<string>)typeof(Panel).GetField("foldedByAll", Statics).GetValue(null)).Clear();
+            Commands.Log.Clear();
+            var gameRules = (Dictionary<string, string>)typeof(WorldRules).GetField("localGame", Statics).GetValue(null);
+            foreach (var key in gameRules.Keys.ToList()) gameRules[key] = "";
+        }
+
+        public string Run(params string[] commands) => string.Join("\n", commands.Select(Host.Run));
+
+        public string Screen() => Host.Screen();
+
+        /// Opens the panel with its hotkey, turns cheats on and confirms them.
+        public ValheimHost WithCheats()
+        {
+            Run("key F2", "click Cheat mode", "click Confirm cheats");
+            return this;
+        }
+    }
+}
