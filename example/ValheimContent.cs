@@ -1,9 +1,11 @@
 // Valheim's content for `--game valheim`: the items (a weapon with qualities and its recipe at the
-// forge, armour, food, a mead and its fermenter input, materials, trophies, the hammer with its
-// piece table, a hair and a beard), status effects, the scene's prefabs (a tameable boar with a
-// drop list, a greydwarf, a boss, a chest, the workbench, the forge with its extension, a smelter,
-// a fermenter, a plant, a pickable, a tree and a rock), item sets, the text tables, and the local
-// player with what stands around them when a world is entered.
+// forge, a bow, arrows, a shield, a staff, armour, food, a mead and its fermenter input, materials,
+// trophies, the greydwarf's own throw, the hammer with its piece table, a hair and a beard), status
+// effects, the scene's prefabs (a tameable boar with a drop list, a greydwarf, a boss, a flying
+// deathsquito, a piglet that grows up, a chest and a treasure chest, the workbench, the forge with
+// its extension, walls, a smelter, a fermenter, a cooking station, a beehive, a sap extractor, a
+// plant, a pickable, a tree and a rock), item sets, the text tables, and the local player with what
+// stands around them when a world is entered.
 using System.Collections.Generic;
 using System.Linq;
 using Stubs;
@@ -62,6 +64,13 @@ namespace Example
             });
             NewItem("HelmetBronze", "Bronze helmet", "Бронзовый шлем", ItemDrop.ItemData.ItemType.Helmet,
                 s => { s.m_maxQuality = 4; s.m_weight = 3f; s.m_maxDurability = 1000f; s.m_armor = 8f; s.m_movementModifier = -0.05f; });
+            NewItem("Bow", "Crude bow", "Простой лук", ItemDrop.ItemData.ItemType.Bow,
+                s => { s.m_maxQuality = 4; s.m_weight = 1f; s.m_maxDurability = 100f; s.m_skillType = Skills.SkillType.Bows; s.m_damages.m_pierce = 22f; });
+            NewItem("ArrowWood", "Wood arrow", "Деревянная стрела", ItemDrop.ItemData.ItemType.Ammo, s => { s.m_maxStackSize = 100; s.m_weight = 0.1f; s.m_damages.m_pierce = 22f; });
+            NewItem("ShieldWood", "Wood shield", "Деревянный щит", ItemDrop.ItemData.ItemType.Shield, s => { s.m_maxQuality = 3; s.m_weight = 4f; s.m_blockPower = 10f; });
+            NewItem("StaffFireball", "Staff of embers", "Посох углей", ItemDrop.ItemData.ItemType.TwoHandedWeapon,
+                s => { s.m_weight = 2f; s.m_skillType = Skills.SkillType.ElementalMagic; s.m_damages.m_fire = 80f; });
+            NewItem("Greydwarf_throw", "Greydwarf stone throw", "Бросок камня", ItemDrop.ItemData.ItemType.OneHandedWeapon, s => { s.m_damages.m_blunt = 10f; });
             NewItem("Wishbone", "Wishbone", "Вилочка", ItemDrop.ItemData.ItemType.Utility, s => { s.m_weight = 0.1f; });
             NewItem("Lantern", "Dvergr lantern", "Фонарь двергов", ItemDrop.ItemData.ItemType.Utility, s => { s.m_weight = 1f; s.m_maxDurability = 200f; });
             NewItem("TrophyBoar", "Boar trophy", "Трофей: кабан", ItemDrop.ItemData.ItemType.Trophy, s => { s.m_maxStackSize = 20; s.m_weight = 2f; });
@@ -83,13 +92,24 @@ namespace Example
             box.m_width = 5;
             box.m_height = 2;
             Text("piece_chestwood", "Chest", "Сундук");
-            NewPiece(Prefab("smelter"), "$piece_smelter").gameObject.AddComponent<Smelter>();
+            NewPiece(Prefab("smelter"), "$piece_smelter").gameObject.AddComponent<Smelter>().Conversions[Drop("Copper")] = Drop("Bronze");
             Text("piece_smelter", "Smelter", "Плавильня");
             var vat = NewPiece(Prefab("fermenter"), "$piece_fermenter").gameObject.AddComponent<Fermenter>();
             vat.m_conversion.Add(new Fermenter.ItemConversion { m_from = Drop("MeadBaseHealthMinor"), m_to = Drop("MeadHealthMinor") });
             Text("piece_fermenter", "Fermenter", "Бродильный чан");
             NewPiece(Prefab("wood_wall"), "$piece_woodwall");
             Text("piece_woodwall", "Wood wall", "Деревянная стена");
+            NewPiece(Prefab("piece_cookingstation"), "$piece_cookingstation").gameObject.AddComponent<CookingStation>()
+                .m_conversion.Add(new CookingStation.ItemConversion { m_from = Drop("RawMeat"), m_to = Drop("CookedMeat") });
+            Text("piece_cookingstation", "Cooking station", "Вертел");
+            NewPiece(Prefab("piece_beehive"), "$piece_beehive").gameObject.AddComponent<Beehive>();
+            Text("piece_beehive", "Beehive", "Улей");
+            NewPiece(Prefab("piece_sapcollector"), "$piece_sapcollector").gameObject.AddComponent<SapCollector>();
+            Text("piece_sapcollector", "Sap extractor", "Сборщик сока");
+            var treasure = Prefab("TreasureChest_meadows").AddComponent<Container>();
+            treasure.m_name = "$piece_chesttreasure";
+            treasure.m_width = treasure.m_height = 2;
+            Text("piece_chesttreasure", "Treasure chest", "Сундук с сокровищами");
             foreach (var name in new[] { "piece_workbench", "forge", "forge_ext1", "piece_chest_wood", "smelter", "fermenter", "wood_wall" })
                 hammerTable.m_pieces.Add(Prefabs[name]);
             workbench.GetComponent<Piece>().m_category = Piece.PieceCategory.Crafting;
@@ -99,6 +119,7 @@ namespace Example
             var pick = Prefab("Pickable_Mushroom").AddComponent<Pickable>();
             pick.m_itemPrefab = Prefabs["Mushroom"];
             Prefab("Beech1").AddComponent<TreeBase>().m_dropWhenDestroyed.m_drops.Add(new DropTable.DropData { m_item = Prefabs["Wood"] });
+            Prefabs["Beech1"].AddComponent<SphereCollider>().center = Vector3.up * 2f;
             Text("prop_beech", "Beech", "Бук");
             var rock = Prefab("Rock_3");
             rock.AddComponent<Destructible>();
@@ -110,15 +131,20 @@ namespace Example
             boar.gameObject.AddComponent<Tameable>();
             Drops(boar, ("RawMeat", 1, 2, 1f), ("LeatherScraps", 1, 1, 0.5f), ("TrophyBoar", 1, 1, 0.1f));
             var greydwarf = NewCreature<Humanoid>("Greydwarf", "Greydwarf", "Серый карлик", Character.Faction.ForestMonsters, 40f);
-            greydwarf.m_defaultItems = new[] { Prefabs["Stone"] };
+            greydwarf.m_defaultItems = new[] { Prefabs["Greydwarf_throw"] };
             Drops(greydwarf, ("Wood", 1, 2, 1f), ("TrophyGreydwarf", 1, 1, 0.05f));
             var eikthyr = NewCreature<Character>("Eikthyr", "Eikthyr", "Эйктюр", Character.Faction.Boss, 500f);
             eikthyr.m_boss = true;
             Drops(eikthyr, ("TrophyEikthyr", 1, 1, 1f));
+            NewCreature<Character>("Deathsquito", "Deathsquito", "Смертокомар", Character.Faction.PlainsMonsters, 10f).m_flying = true;
+            var piggy = NewCreature<Character>("Piglet", "Piglet", "Поросёнок", Character.Faction.AnimalsVeg, 5f);
+            piggy.gameObject.AddComponent<Growup>().GrownPrefab = boar.gameObject;
+            boar.gameObject.AddComponent<Procreation>().Offspring = piggy.gameObject;
 
             // ---- Recipes
             NewRecipe("Recipe_Hammer", "Hammer", null, 1, ("Wood", 3, 1), ("Stone", 2, 0));
-            NewRecipe("Recipe_SwordBronze", "SwordBronze", forge, 1, ("Bronze", 8, 4), ("Wood", 2, 0), ("LeatherScraps", 2, 1));
+            NewRecipe("Recipe_SwordBronze", "SwordBronze", forge, 1, ("Bronze", 8, 4), ("Wood", 2, 0), ("LeatherScraps", 2, 1), ("Tin", 0, 2));
+            Db.m_recipes.Last().m_resources.Last().m_upgraderResource = true;
             NewRecipe("Recipe_HelmetBronze", "HelmetBronze", forge, 1, ("Bronze", 5, 3), ("LeatherScraps", 2, 0));
             NewRecipe("Recipe_Bronze", "Bronze", forge, 1, ("Copper", 2, 0), ("Tin", 1, 0));
             NewRecipe("Recipe_CookedMeat", "CookedMeat", workbench, 1, ("RawMeat", 1, 0));
@@ -146,7 +172,10 @@ namespace Example
                 Items = { ("Hammer", 1, 1, true), ("Wood", 1, 50, false), ("Stone", 1, 50, false) },
             });
 
-            // ---- Texts of the world's places
+            // ---- Texts of the item tooltips and of the world's places
+            foreach (var (token, english, russian) in new[] { ("damage", "Damage", "Урон"), ("armor", "Armor", "Броня"), ("food_health", "Health", "Здоровье"),
+                ("quality", "Quality", "Качество"), ("weight", "Weight", "Вес") })
+                Text("item_" + token, english, russian);
             Text("location_forestcrypt", "Burial chambers", "Погребальные камеры");
             Text("lore_meadows_boars", "The boars of the meadows can be tamed with food", "Кабанов лугов можно приручить едой");
             Text("npc_haldor", "Haldor", "Халдор");
@@ -234,6 +263,10 @@ namespace Example
             Place("Beech1", 10, -2);
             Place("Beech1", 11, 3);
             Place("Rock_3", -8, -8);
+            foreach (var (piece, x, z) in new[] { ("forge", -4f, 4f), ("forge_ext1", -6f, 4f), ("wood_wall", -2f, -2f), ("wood_wall", 0f, -2f), ("wood_wall", 2f, -2f),
+                ("smelter", -10f, -4f), ("fermenter", -12f, -4f), ("piece_cookingstation", -14f, -4f), ("piece_beehive", -16f, -4f),
+                ("piece_sapcollector", -18f, -4f), ("sapling_carrot", -10f, -12f), ("Pickable_Mushroom", -12f, -12f), ("TreasureChest_meadows", -20f, 20f) })
+                Place(piece, x, z);
             var chest = Place("piece_chest_wood", 3, 0).GetComponent<Container>();
             foreach (var (item, amount) in new[] { ("Bronze", 10), ("Copper", 6), ("MeadBaseHealthMinor", 2) })
             {
@@ -286,6 +319,7 @@ namespace Example
             var piece = prefab.AddComponent<Piece>();
             piece.m_name = token;
             piece.m_icon = Icon(prefab.name);
+            prefab.AddComponent<WearNTear>();
             return piece;
         }
 
@@ -309,6 +343,7 @@ namespace Example
             creature.m_faction = faction;
             creature.m_health = health;
             prefab.AddComponent<BaseAI>();
+            prefab.AddComponent<Renderer>().bounds = new Bounds(Vector3.up, Vector3.one * 2f);
             Text("enemy_" + name.ToLowerInvariant(), english, russian);
             return creature;
         }

@@ -11,6 +11,7 @@ namespace AdminMenu
 
         private static readonly System.Collections.Generic.Dictionary<CharacterDrop, System.Collections.Generic.List<CharacterDrop.Drop>> originals =
             new System.Collections.Generic.Dictionary<CharacterDrop, System.Collections.Generic.List<CharacterDrop.Drop>>();
+        // Prefab drop lists changed by the last pass; creatures in the world follow their prefab.
         private static readonly System.Collections.Generic.HashSet<CharacterDrop> changed =
             new System.Collections.Generic.HashSet<CharacterDrop>();
         private static readonly System.Collections.Generic.HashSet<string> reported =
@@ -30,6 +31,8 @@ namespace AdminMenu
         // rules. Idempotent: call after receiving them and after the world loads.
         internal static void Apply()
         {
+            // Stock lists of the prefabs that had a rule, for their creatures in the world.
+            var stocks = new System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<CharacterDrop.Drop>>(System.StringComparer.Ordinal);
             foreach (CharacterDrop drop in changed)
             {
                 if (!drop || !originals.TryGetValue(drop, out System.Collections.Generic.List<CharacterDrop.Drop> stock))
@@ -39,19 +42,38 @@ namespace AdminMenu
                 // The stock list is copied, so a later change to m_drops never reaches the
                 // recorded list.
                 drop.m_drops = new System.Collections.Generic.List<CharacterDrop.Drop>(stock);
+                stocks[drop.gameObject.name] = stock;
             }
             // Touched lists are forgotten only after they have been restored. Apply then starts
             // from stock every time, which is what makes it idempotent.
             changed.Clear();
             ZNetScene scene = ZNetScene.instance;
-            // This is set before the early return, so Stale turns false even when there are no
-            // rules to apply.
+            // This is set even when there are no rules to apply, so Stale turns false.
             appliedScene = scene;
-            // With no rules, the restore above is the whole job.
-            if (!scene || Rules.Count == 0)
+            var built = new System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<CharacterDrop.Drop>>(System.StringComparer.Ordinal);
+            if (scene && Rules.Count > 0)
             {
-                return;
+                BuildAll(scene, built);
             }
+            // Creatures already standing in the world carry the table they were built from, the
+            // rule's or, once the rule is gone, the prefab's stock: also those made from a changed
+            // prefab, whose own list is never their stock.
+            foreach (CharacterDrop drop in UnityEngine.Object.FindObjectsByType<CharacterDrop>(UnityEngine.FindObjectsSortMode.None))
+            {
+                string name = drop ? Utils.GetPrefabName(drop.gameObject) : null;
+                // Instances in the world hold their own CharacterDrop, so changing the prefab
+                // alone would leave them on the old table.
+                if (name != null && (built.TryGetValue(name, out System.Collections.Generic.List<CharacterDrop.Drop> table) || stocks.TryGetValue(name, out table)))
+                {
+                    // Each instance gets its own copy, so no two creatures share one list object.
+                    drop.m_drops = new System.Collections.Generic.List<CharacterDrop.Drop>(table);
+                }
+            }
+        }
+
+        // Puts each ruled prefab's table in place, by prefab name in built.
+        private static void BuildAll(ZNetScene scene, System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<CharacterDrop.Drop>> built)
+        {
             var items = new System.Collections.Generic.Dictionary<string, UnityEngine.GameObject>(System.StringComparer.Ordinal);
             if (ObjectDB.instance)
             {
@@ -63,8 +85,6 @@ namespace AdminMenu
                     }
                 }
             }
-            // Built tables are kept by prefab name for the creatures already in the world.
-            var built = new System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<CharacterDrop.Drop>>(System.StringComparer.Ordinal);
             foreach (UnityEngine.GameObject prefab in scene.m_prefabs)
             {
                 if (!prefab
@@ -85,19 +105,6 @@ namespace AdminMenu
                 drop.m_drops = table;
                 changed.Add(drop);
                 built[prefab.name] = table;
-            }
-            // Creatures already standing in the world carry the table they were built from.
-            foreach (CharacterDrop drop in UnityEngine.Object.FindObjectsByType<CharacterDrop>(UnityEngine.FindObjectsSortMode.None))
-            {
-                // Instances in the world hold their own CharacterDrop, so changing the prefab
-                // alone would leave them on the old table.
-                if (drop && built.TryGetValue(Utils.GetPrefabName(drop.gameObject), out System.Collections.Generic.List<CharacterDrop.Drop> table))
-                {
-                    Remember(drop);
-                    // Each instance gets its own copy, so no two creatures share one list object.
-                    drop.m_drops = new System.Collections.Generic.List<CharacterDrop.Drop>(table);
-                    changed.Add(drop);
-                }
             }
         }
 

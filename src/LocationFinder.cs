@@ -127,6 +127,7 @@ namespace AdminMenu
             // builtVersion then differs from LocationScanner.Version unless the scanner reports
             // int.MinValue.
             builtVersion = int.MinValue;
+            LocationScanner.Failed.Clear();
         }
 
         internal static void SetRadius(float radius)
@@ -381,8 +382,9 @@ namespace AdminMenu
                         // hint goes under Lore, named by its pin text, or by its target when the
                         // pin text is empty or "Pin".
                         target = bossNamed.TryGetValue(hint.Target, out string known)
-                            ? Add(index, Hints, L.F("loc.hint_to", known), HintPin, prefab, spots)
-                            : Add(index, Lore, L.F("loc.vegvisir_to", Named(hint.Pin) ? hint.Pin : hint.Target), HintPin, prefab, spots);
+                            ? Add(index, Hints, L.F("loc.hint_to", known), HintPin, prefab, spots, "loc.hint_to " + known)
+                            : Add(index, Lore, L.F("loc.vegvisir_to", Named(hint.Pin) ? hint.Pin : hint.Target), HintPin, prefab, spots,
+                                "loc.vegvisir_to " + (Named(hint.Pin) ? hint.Pin : hint.Target));
                         // A room hint is listed as in a room only, even when it is also random.
                         if (hint.InRoom)
                         {
@@ -411,7 +413,7 @@ namespace AdminMenu
                         string name = CampNames.TryGetValue(prefab, out string known)
                             ? (known.StartsWith("$") ? known : L.T(known))
                             : prefab;
-                        Add(index, Camps, name, HousePin, prefab, spots);
+                        Add(index, Camps, name, HousePin, prefab, spots, known ?? prefab);
                         explained = true;
                     }
                     // Runes on this prefab — one row each, with the biome the location belongs to
@@ -555,9 +557,10 @@ namespace AdminMenu
         }
 
         private static Kind Add(Dictionary<string, Kind> kinds, string category, string name, Minimap.PinType icon,
-            string prefab, List<Vector3> places)
+            string prefab, List<Vector3> places, string id = null)
         {
-            string key = category + "/" + name;
+            // The id, where given, is the name before our own texts translate it.
+            string key = category + "/" + (id ?? name);
             if (!kinds.TryGetValue(key, out Kind kind))
             {
                 // Name is localized once when the kind is created, while Key keeps the unlocalized

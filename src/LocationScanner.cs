@@ -58,6 +58,8 @@ namespace AdminMenu
         /// </summary>
         private static readonly Dictionary<string, List<Hint>> roomHints = new Dictionary<string, List<Hint>>();
         private static readonly HashSet<string> roomsQueued = new HashSet<string>();
+        /// <summary>Locations whose prefab failed to load in this run; not asked for again.</summary>
+        internal static readonly HashSet<string> Failed = new HashSet<string>();
         private static readonly Queue<Work> queue = new Queue<Work>();
         private static readonly List<Work> loading = new List<Work>();
         private static bool cacheRead;
@@ -116,7 +118,7 @@ namespace AdminMenu
             {
                 string name = location.m_prefab.Name;
                 string asset = location.m_prefab.m_assetID.ToString();
-                if (string.IsNullOrEmpty(name) || !location.m_prefab.IsValid) continue;
+                if (string.IsNullOrEmpty(name) || !location.m_prefab.IsValid || Failed.Contains(name)) continue;
                 string seen;
                 // A location whose recorded asset id matches is skipped. Its facts came from the
                 // cache or from an earlier scan.
@@ -188,10 +190,10 @@ namespace AdminMenu
                 if (work.Location != null)
                 {
                     // A failed location still gets empty facts, so Get returns non-null. Its asset
-                    // id is dropped so the next Scan queues it again. The cache writes it with an
-                    // empty id, which never matches a real one.
+                    // id is dropped, and Scan leaves it until a reload forgets the failures. The
+                    // cache writes it with an empty id, which never matches a real one.
                     facts[work.Location] = prefab != null ? ReadLocation(work.Location, prefab) : new Facts();
-                    if (prefab == null) factsAsset.Remove(work.Location);
+                    if (prefab == null) { factsAsset.Remove(work.Location); Failed.Add(work.Location); }
                 }
                 else if (prefab != null)
                 {

@@ -201,9 +201,11 @@ internal static class WelvotraMenus
     {
       return false;
     }
+    // The panel hides while the other menu is up, and the close callback below brings it back if
+    // it was open.
+    bool wasOpen = Panel.Open;
     try
     {
-      // The panel hides while the other menu is up, and the close callback below shows it again.
       Panel.SetOpen(false);
       entry.Open.Invoke(null, new object[]
       {
@@ -211,7 +213,7 @@ internal static class WelvotraMenus
         {
           // Drop the cache so the input patches stop treating a menu as open.
           checkedFrame = -1;
-          Panel.SetOpen(true);
+          Panel.SetOpen(wasOpen);
           onClosed?.Invoke();
         })
       });
@@ -223,7 +225,7 @@ internal static class WelvotraMenus
     catch (Exception e)
     {
       // The panel was hidden before the call, so a failed open has to bring it back.
-      Panel.SetOpen(true);
+      Panel.SetOpen(wasOpen);
       Message = (e.InnerException ?? e).Message;
       Plugin.Warning("Welvotra settings open: " + Message);
       return false;

@@ -289,7 +289,7 @@ namespace AdminMenu
             // The window is kept 40 px inside the screen and centred. For example, a 600 px wide
             // screen gives a 560 px window.
             float w = Mathf.Min(Skin.Px(660), Screen.width - 40f);
-            float h = Mathf.Min(Skin.Px(620), Screen.height - 40f);
+            float h = Mathf.Min(Skin.Px(860), Screen.height - 40f);
             windowRect = new Rect((Screen.width - w) / 2f, (Screen.height - h) / 2f, w, h);
             GUI.ModalWindow(RecipeWindowId, windowRect, RecipeWindow, GUIContent.none, Skin.Window);
         }

@@ -112,7 +112,7 @@ internal static partial class Panel
     internal static void DrawSpawnTooltip()
     {
         // Only the spawn page, which is page 3, shows this tooltip.
-        if (!Open || page != 3 || spawnHover == null) return;
+        if (!Open || page != 3 || spawnHover == null || searchShown.Length > 0) return;
 
         // One width for measuring and for drawing: the style's own NORMAL
         // backdrop behind the wrapped text was clipped off the right by five
@@ -135,7 +135,8 @@ internal static partial class Panel
         int quality = Mathf.Clamp(spawnQuality, 1, entry.MaxQuality);
         // Item tooltips change with quality, so quality is part of the key. Prefab X at quality 2
         // is stored as "X#2". Creatures share a single "#c" entry.
-        string key = entry.Prefab + (spawnCreatures ? "#c" : "#" + quality);
+        // The language generation ends every key, so a language switch builds them anew.
+        string key = entry.Prefab + (spawnCreatures ? "#c" : "#" + quality) + "@" + L.Generation;
         if (tooltips.TryGetValue(key, out string cached)) return cached;
 
         System.Text.StringBuilder sb = new();
@@ -354,7 +355,7 @@ internal static partial class Panel
             problem = L.F("spawn.max_stacks", MaxStacks);
 
         // Caps the piece count at int's largest value, so the cast back cannot wrap.
-        return (int)Mathf.Min(wanted, int.MaxValue);
+        return (int)Math.Min(wanted, (long)int.MaxValue);
     }
 
     private static string Stacks(int count) => L.N("n.stacks", count);

@@ -37,12 +37,12 @@ namespace AdminMenu
         const int ModTabPage = 200;
         static string modTabId;
         /// <summary>
-        /// ModTabPage is allowed only while its mod tab is shown. Settings and mods are always
+        /// ModTabPage is allowed while its mod tab is shown or has failed. Settings and mods are always
         /// allowed. Page 2 is never allowed, even though MenuPages lists it. At the main menu only
         /// the MenuPages entries pass.
         /// </summary>
         static bool PageAllowed(int index) =>
-            index == ModTabPage ? ModTabs.Shown(ModTabs.Find(modTabId), InMenu)
+            index == ModTabPage ? ModTabs.Find(modTabId)?.Broken == true || ModTabs.Shown(ModTabs.Find(modTabId), InMenu)
             : index == SettingsPageIndex || index == ModsPageIndex ||
             (index != 2 && (!InMenu || Array.IndexOf(MenuPages, index) >= 0));
         /// <summary>
@@ -748,9 +748,10 @@ namespace AdminMenu
         {
             var tab = ModTabs.Find(modTabId);
             // The tab may have been removed or hidden since it was chosen; nothing is drawn then.
-            if (!ModTabs.Shown(tab, InMenu)) return;
+            // A failed tab is not drawn again, but its page says that it failed.
+            if (tab == null || !tab.Broken && !ModTabs.Shown(tab, InMenu)) return;
             GUILayout.BeginVertical();
-            ModTabs.Draw(tab, contentWidth);
+            if (!tab.Broken) ModTabs.Draw(tab, contentWidth);
             GUILayout.EndVertical();
             // The failure note comes after the draw, so it reflects this frame's attempt.
             if (tab.Broken)

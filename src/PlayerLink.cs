@@ -44,6 +44,9 @@ namespace AdminMenu
         internal static int ShownVersion;
         // When the last ask went out.
         internal static float AskedAt = -100f;
+        // Takes sent to each player and not yet answered.
+        static readonly System.Collections.Generic.Dictionary<long, int> takes =
+            new System.Collections.Generic.Dictionary<long, int>();
 
         internal sealed class Slot
         {
@@ -86,6 +89,9 @@ namespace AdminMenu
 
         internal static void Take(long player, Slot slot)
         {
+            int sent;
+            takes.TryGetValue(player, out sent);
+            takes[player] = sent + 1;
             Send(player, Op.Take, p => { WriteSlot(p, slot); });
         }
 
@@ -126,12 +132,18 @@ namespace AdminMenu
                 // ── The answers to this client's own asks, only from the player it asked ────
                 if (op == Op.Inventory || op == Op.Taken)
                 {
-                    // Only the player last asked is heard, so a late answer from an earlier target
-                    // cannot replace the list or hand out items.
-                    if (sender != ShownOf) return;
+                    // A list is heard only from the player last asked, so a late answer from an
+                    // earlier target cannot replace it. A taken item comes from any player with a
+                    // Take unanswered, so closing or switching the list before it loses nothing.
+                    int waiting = 0;
+                    if (op == Op.Inventory ? sender != ShownOf : !takes.TryGetValue(sender, out waiting) || waiting == 0) return;
 
                     if (op == Op.Inventory) ReadInventory(pkg);
-                    else Spawner.GiveItem(pkg.ReadString(), pkg.ReadInt(), pkg.ReadInt(), false);
+                    else
+                    {
+                        takes[sender] = waiting - 1;
+                        Spawner.GiveItem(pkg.ReadString(), pkg.ReadInt(), pkg.ReadInt(), false);
+                    }
                     return;
                 }
 

@@ -30,6 +30,7 @@ namespace AdminMenu
         internal static ConfigEntry<float> TabPosition;
         internal static ConfigEntry<LanguageMode> Language;
         internal static ConfigEntry<bool> FreeFlyLoadsWorld;
+        internal static ConfigEntry<bool> UseServerCharacters;
         internal static ConfigEntry<bool> PanelLocked;
         internal static ConfigEntry<string> UnlockedFor;
         internal static ConfigEntry<string> StatePage;
@@ -76,6 +77,8 @@ namespace AdminMenu
             Language = Config.Bind("Panel", "Language", LanguageMode.Auto, "Panel language; Auto follows the game.");
             FreeFlyLoadsWorld = Config.Bind("General", "FreeFlyLoadsWorld", false,
                 "In free fly, load the world around the camera instead of around the character.");
+            UseServerCharacters = Config.Bind("General", "UseServerCharacters", true,
+                "Lets a server that keeps characters store this one; off refuses joining such servers.");
             PanelLocked = Config.Bind("Access", "PanelLocked", false,
                 "Hides the panel and its arrow; the rules keep working.");
             UnlockedFor = Config.Bind("Access", "UnlockedFor", "",
@@ -145,6 +148,7 @@ namespace AdminMenu
         {
             Panel.Draw();
             HostLink.DrawWaiting();
+            ServerCharacters.Draw();
         }
 
         private void OnDestroy()

@@ -639,6 +639,8 @@ namespace AdminMenu
         internal static List<Condition> ParseConditions(string text, out string unknown)
         {
             unknown = null;
+            // Before the first build the names are not read yet.
+            foreach (var p in Properties) if (p.Ru == null) { p.Ru = L.Ru(p.Key).ToLowerInvariant(); p.En = L.En(p.Key).ToLowerInvariant(); }
             var result = new List<Condition>();
             foreach (var raw in text.Split(';'))
             {

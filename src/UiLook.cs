@@ -129,12 +129,14 @@ namespace AdminMenu
         {
             try
             {
-                if (Time.unscaledTime >= nextRead)
+                // A new ObjectDB (a world entered) is read at once, so the last world's rules never
+                // linger; otherwise global keys are polled at most once a second.
+                if (Time.unscaledTime >= nextRead || appliedTo != ObjectDB.instance)
                 {
-                    // Global keys are polled at most once a second.
                     nextRead = Time.unscaledTime + 1f;
                     Read();
                 }
+                WorldSettings.Update();
                 CraftSpeed.Tick();
             }
             catch (Exception e) { Guard.Report("world rules", e); }
@@ -522,6 +524,7 @@ namespace AdminMenu
             ObjectDB objects = ObjectDB.instance;
             if (!objects) return;
 
+            bool changed = false;
             foreach (GameObject item in objects.m_items)
             {
                 ItemDrop drop = item ? item.GetComponent<ItemDrop>() : null;
@@ -537,8 +540,11 @@ namespace AdminMenu
                 int size = WorldRules.Stacks.TryGetValue(item.name.ToLowerInvariant(), out stack)
                     ? stack
                     : Mathf.Max(1, Mathf.RoundToInt(real * WorldRules.StackMultiplier));
+                changed |= shared.m_maxStackSize != Mathf.Clamp(size, 1, 1000000);
                 shared.m_maxStackSize = Mathf.Clamp(size, 1, 1000000);
             }
+            // The search catalog read the old sizes; it is built again.
+            if (changed) SearchCatalog.Forget();
 
             // Items already in the world and in inventories pick up the new size too.
             foreach (ItemDrop drop in UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None))
@@ -734,39 +740,255 @@ namespace AdminMenu
     }
 
     /// <summary>
-    /// Settings for every player in the world.
+    /// Settings for every player in the world, kept as global keys like the world rules, so they
+    /// come back with the world and reach every player with AdminMenu.
     /// </summary>
     internal static class WorldSettings
     {
+        private const string RowsKey = "adminmenu_rows";
+        private const string FreezeKey = "adminmenu_freeze";
+        private static readonly HarmonyLib.AccessTools.FieldRef<Inventory, int> Height = HarmonyLib.AccessTools.FieldRefAccess<Inventory, int>("m_height");
+
+        /// <summary>Rows the world gives every player; 0 when each keeps their own.</summary>
         internal static int InventoryRows { get; private set; }
+        /// <summary>Cached, since every owned creature asks each AI update.</summary>
         internal static bool CreaturesFrozen { get; private set; }
 
-        internal static void SetInventoryRows(int rows) { InventoryRows = rows; }
+        private static float nextRead;
+        /// <summary>A new world is read at once, so the last world's values never linger.</summary>
+        private static ZoneSystem readFrom;
+        /// <summary>
+        /// The inventory given the world's rows, and its own rows before, so "As before" can give
+        /// them back.
+        /// </summary>
+        private static Inventory sized;
+        private static int ownRows;
 
-        internal static void SetCreaturesFrozen(bool frozen) { CreaturesFrozen = frozen; }
+        /// <summary>Reads the keys once a second and sizes the local player's inventory.</summary>
+        internal static void Update()
+        {
+            ZoneSystem zones = ZoneSystem.instance;
+            if (Time.unscaledTime < nextRead && zones == readFrom) return;
+            nextRead = Time.unscaledTime + 1f;
+            readFrom = zones;
+            string value;
+            int rows;
+            // Anything but 1..9 reads as no setting.
+            InventoryRows = zones && zones.GetGlobalKey(RowsKey, out value) && int.TryParse(value, System.Globalization.NumberStyles.Integer,
+                System.Globalization.CultureInfo.InvariantCulture, out rows) && rows >= 1 && rows <= 9 ? rows : 0;
+            CreaturesFrozen = zones && zones.GetGlobalKey(FreezeKey, out value);
+            ApplyRows();
+        }
+
+        /// <summary>1..9 rows for everyone; 0 or less removes the setting.</summary>
+        internal static void SetInventoryRows(int rows)
+        {
+            if (!Write(rows > 0 ? RowsKey + " " + Mathf.Clamp(rows, 1, 9) : null, RowsKey)) return;
+            InventoryRows = rows > 0 ? Mathf.Clamp(rows, 1, 9) : 0;
+            ApplyRows();
+            Commands.AddLog("<color=#8a857c>» " + (InventoryRows > 0 ? L.F("log.rows_all", InventoryRows) : L.T("log.rows_own")) + "</color>");
+        }
+
+        internal static void SetCreaturesFrozen(bool frozen)
+        {
+            if (!Write(frozen ? FreezeKey : null, FreezeKey)) return;
+            CreaturesFrozen = frozen;
+            Commands.AddLog("<color=#8a857c>» " + L.T(frozen ? "log.ai_off" : "log.ai_on") + "</color>");
+        }
+
+        /// <summary>A null key text removes the key. Polling waits two seconds for the key to arrive.</summary>
+        private static bool Write(string text, string key)
+        {
+            ZoneSystem zones = ZoneSystem.instance;
+            if (!zones) return false;
+            if (text == null) zones.RemoveGlobalKey(key);
+            else zones.SetGlobalKey(text);
+            nextRead = Time.unscaledTime + 2f;
+            return true;
+        }
+
+        private static void ApplyRows()
+        {
+            Player player = Player.m_localPlayer;
+            Inventory inventory = player ? player.GetInventory() : null;
+            if (inventory == null) return;
+            // A new player (or a new life) starts from its own size.
+            if (inventory != sized)
+            {
+                if (InventoryRows <= 0) return;
+                sized = inventory;
+                ownRows = inventory.GetHeight();
+            }
+            int rows = InventoryRows > 0 ? InventoryRows : ownRows;
+            if (InventoryRows <= 0) sized = null;
+            if (inventory.GetHeight() == rows) return;
+            Height(inventory) = rows;
+            // Items in the removed rows drop at the player's feet.
+            foreach (ItemDrop.ItemData item in new List<ItemDrop.ItemData>(inventory.GetAllItems()))
+            {
+                if (item.m_gridPos.y < rows) continue;
+                inventory.RemoveItem(item);
+                ItemDrop.DropItem(item, 0, player.transform.position + Vector3.up, Quaternion.identity);
+            }
+        }
     }
 
     /// <summary>
-    /// Crafting speed rules.
+    /// Crafting speed rules: the crafting window's duration follows the station the local player
+    /// crafts at, every frame.
     /// </summary>
     internal static class CraftSpeed
     {
-        internal static void Tick() { }
+        /// <summary>The window whose own duration is recorded; a new window records again.</summary>
+        private static InventoryGui recordedFor;
+        private static float gameDuration;
+
+        internal static void Tick()
+        {
+            InventoryGui gui = InventoryGui.instance;
+            if (!gui) return;
+            if (gui != recordedFor)
+            {
+                recordedFor = gui;
+                gameDuration = gui.m_craftDuration;
+            }
+            Player player = Player.m_localPlayer;
+            CraftingStation station = player ? player.GetCurrentCraftingStation() : null;
+            gui.m_craftDuration = gameDuration / (station ? For(Utils.GetPrefabName(station.gameObject), station.GetLevel()) : For(null, 0));
+        }
+
+        /// <summary>
+        /// The speed at a station's level, else the station's, else the general crafting speed;
+        /// without a station (null) the hand speed, else the general one; else 1.
+        /// </summary>
+        internal static float For(string station, int level)
+        {
+            if (string.IsNullOrEmpty(station)) return WorldRules.Speed(WorldRules.Hand) ?? WorldRules.Speed(WorldRules.Craft) ?? 1f;
+            return WorldRules.Speed(station + "@" + level) ?? WorldRules.Speed(station) ?? WorldRules.Speed(WorldRules.Craft) ?? 1f;
+        }
     }
 
     /// <summary>
-    /// Production and growth speed rules.
+    /// Production and growth speed rules: the time each producing or growing object takes is its
+    /// own time divided by the speed. Objects made later get it when they wake.
     /// </summary>
+    [HarmonyPatch]
     internal static class ProductionSpeed
     {
-        internal static void ApplyAll() { }
+        /// <summary>
+        /// The game's own time of each object (a cooking station's per conversion), recorded the
+        /// first time it is seen, so speeds always scale from it.
+        /// </summary>
+        private static readonly Dictionary<object, float> original = new Dictionary<object, float>();
+
+        private static IEnumerable<System.Reflection.MethodBase> TargetMethods()
+        {
+            foreach (Type type in new[] { typeof(Smelter), typeof(Fermenter), typeof(CookingStation), typeof(Beehive), typeof(SapCollector),
+                typeof(Plant), typeof(Pickable), typeof(Procreation), typeof(Growup) })
+                yield return AccessTools.Method(type, "Awake");
+        }
+
+        private static void Postfix(MonoBehaviour __instance)
+        {
+            try { Apply(__instance); }
+            catch (Exception e) { Guard.Report("production speed", e); }
+        }
+
+        internal static void ApplyAll()
+        {
+            // Drops destroyed objects, which Unity reports as false.
+            foreach (object gone in new List<object>(original.Keys))
+                if (gone is UnityEngine.Object o && !o) original.Remove(gone);
+            foreach (MonoBehaviour one in All<Smelter>()) Apply(one);
+            foreach (MonoBehaviour one in All<Fermenter>()) Apply(one);
+            foreach (MonoBehaviour one in All<CookingStation>()) Apply(one);
+            foreach (MonoBehaviour one in All<Beehive>()) Apply(one);
+            foreach (MonoBehaviour one in All<SapCollector>()) Apply(one);
+            foreach (MonoBehaviour one in All<Plant>()) Apply(one);
+            foreach (MonoBehaviour one in All<Pickable>()) Apply(one);
+            foreach (MonoBehaviour one in All<Procreation>()) Apply(one);
+            foreach (MonoBehaviour one in All<Growup>()) Apply(one);
+        }
+
+        private static T[] All<T>() where T : UnityEngine.Object { return UnityEngine.Object.FindObjectsByType<T>(FindObjectsSortMode.None); }
+
+        /// <summary>A station's own speed wins over the general production speed.</summary>
+        internal static float For(string prefab, string general)
+        {
+            return WorldRules.Speed(prefab) ?? WorldRules.Speed(general) ?? 1f;
+        }
+
+        private static void Apply(MonoBehaviour one)
+        {
+            string prefab = Utils.GetPrefabName(one.gameObject);
+            float production = For(prefab, WorldRules.Production);
+            if (one is Smelter smelter) smelter.m_secPerProduct = Scaled(smelter, smelter.m_secPerProduct, production);
+            else if (one is Fermenter fermenter) fermenter.m_fermentationDuration = Scaled(fermenter, fermenter.m_fermentationDuration, production);
+            else if (one is CookingStation cooking)
+            {
+                foreach (CookingStation.ItemConversion conversion in cooking.m_conversion)
+                    if (conversion != null) conversion.m_cookTime = Scaled(conversion, conversion.m_cookTime, production);
+            }
+            else if (one is Beehive hive) hive.m_secPerUnit = Scaled(hive, hive.m_secPerUnit, production);
+            else if (one is SapCollector sap) sap.m_secPerUnit = Scaled(sap, sap.m_secPerUnit, production);
+            else if (one is Plant plant) plant.m_growTime = Scaled(plant, plant.m_growTime, For(null, WorldRules.Plants));
+            else if (one is Pickable pickable) pickable.m_respawnTimeMinutes = Scaled(pickable, pickable.m_respawnTimeMinutes, For(null, WorldRules.Pickables));
+            else if (one is Procreation procreation) procreation.m_pregnancyDuration = Scaled(procreation, procreation.m_pregnancyDuration, For(null, WorldRules.Pregnancy));
+            else if (one is Growup growup) growup.m_growTime = Scaled(growup, growup.m_growTime, For(null, WorldRules.Growing));
+        }
+
+        private static float Scaled(object key, float now, float speed)
+        {
+            float real;
+            if (!original.TryGetValue(key, out real)) original[key] = real = now;
+            // For example, 30 s at ×2 takes 15 s, and ×1 gives the game's 30 s back.
+            return real / speed;
+        }
     }
 
     /// <summary>
-    /// Repairs the pieces around a point.
+    /// Repairs the pieces around a point: the "Repair now" button, and with a repair radius rule
+    /// every hammer repair of a piece.
     /// </summary>
     internal static class RepairAround
     {
-        internal static int Around(Vector3 center, float radius, bool respectAccess) { return 0; }
+        /// <summary>Set while pieces are repaired here, so those repairs do not spread again.</summary>
+        private static bool busy;
+
+        /// <summary>
+        /// Repairs every damaged piece within the radius and returns how many; with respectAccess
+        /// only where the local player has access (no other player's ward).
+        /// </summary>
+        internal static int Around(Vector3 center, float radius, bool respectAccess)
+        {
+            int repaired = 0;
+            busy = true;
+            try
+            {
+                foreach (WearNTear piece in UnityEngine.Object.FindObjectsByType<WearNTear>(FindObjectsSortMode.None))
+                {
+                    if (piece.GetHealthPercentage() >= 1f || Vector3.Distance(piece.transform.position, center) > radius) continue;
+                    if (respectAccess && !PrivateArea.CheckAccess(piece.transform.position, 0f, false, false)) continue;
+                    if (piece.Repair()) repaired++;
+                }
+            }
+            finally { busy = false; }
+            return repaired;
+        }
+
+        [HarmonyPatch(typeof(WearNTear), "Repair")]
+        private static class OnRepair
+        {
+            private static void Postfix(WearNTear __instance, bool __result)
+            {
+                if (!__result || busy || WorldRules.RepairRadius <= 0f) return;
+                try
+                {
+                    int count = Around(__instance.transform.position, WorldRules.RepairRadius, true);
+                    if (count > 0 && Player.m_localPlayer) Player.m_localPlayer.Message(MessageHud.MessageType.TopLeft, L.F("rules.repaired_around", count));
+                }
+                catch (Exception e) { Guard.Report("repair around", e); }
+            }
+        }
     }
 }

@@ -112,7 +112,7 @@ namespace AdminMenu
                 Sprite icon = shared.m_icons != null && shared.m_icons.Length > 0 ? shared.m_icons[0] : null;
                 string name = Name(shared.m_name, drop.gameObject.name);
                 // not a usable item: no icon, no translated name, or creature gear that nothing produces
-                bool hidden = !icon || name == drop.gameObject.name
+                bool hidden = !icon || Name(shared.m_name, "") == ""
                               || gear.Contains(drop.gameObject.name) && !used.Contains(drop.gameObject.name);
                 Items.Add(new Entry
                 {

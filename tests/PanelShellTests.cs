@@ -161,7 +161,7 @@ namespace Tests
         public void PageFoldsLogScopeAndSpawnCategoryComeBackAfterARestart()
         {
             var host = new ValheimHost().WithCheats();
-            host.Run("click Modes", "click Console log", "click Whole game", "click Spawn", "click Food (1)", "frames 70");
+            host.Run("click Modes", "click Console log", "click Whole game", "click Spawn", "click Food (", "frames 70");
 
             var again = new ValheimHost(host.Dir).WithCheats();
             var screen = again.Screen();

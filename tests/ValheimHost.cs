@@ -20,6 +20,8 @@ namespace Tests
             Dir = dir ?? Path.Combine(Path.GetTempPath(), "adminmenu-tests", Guid.NewGuid().ToString("N"));
             NewProcess();
             Launcher.Start(new[] { "--game", "valheim", "--dir", Dir }.Concat(options).ToArray());
+            // Bookmarks too (their file's path is taken once, when the first host has set the folders).
+            typeof(Bookmarks).GetField("all", Statics).SetValue(null, null);
         }
 
         private const BindingFlags Statics = BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
@@ -43,6 +45,22 @@ namespace Tests
             folded.UnionWith((string[])typeof(Panel).GetField("DefaultFolded", Statics).GetValue(null));
             ((HashSet<string>)typeof(Panel).GetField("foldedByAll", Statics).GetValue(null)).Clear();
             Commands.Log.Clear();
+            // Favourites and the places read so far are read anew from their files.
+            ((List<string>)typeof(Panel).GetField("favorites", Statics).GetValue(null)).Clear();
+            typeof(LocationScanner).GetField("cacheRead", Statics).SetValue(null, false);
+            foreach (var name in new[] { "facts", "factsAsset", "roomHints", "roomsQueued", "Failed" })
+            {
+                var read = typeof(LocationScanner).GetField(name, Statics).GetValue(null);
+                read.GetType().GetMethod("Clear").Invoke(read, null);
+            }
+            LocationFinder.Radius = 1000f;
+            // Other mods' tabs and menus are looked for at the first frame, and no tab has failed;
+            // the console has only the commands registered at the start.
+            typeof(ModTabs).GetField("next", Statics).SetValue(null, 0f);
+            typeof(WelvotraMenus).GetField("next", Statics).SetValue(null, 0f);
+            ((HashSet<string>)typeof(ModTabs).GetField("broken", Statics).GetValue(null)).Clear();
+            WelvotraMenus.Message = "";
+            ((System.Collections.IDictionary)typeof(Terminal).GetField("commands", Statics).GetValue(null)).Clear();
             var gameRules = (Dictionary<string, string>)typeof(WorldRules).GetField("localGame", Statics).GetValue(null);
             foreach (var key in gameRules.Keys.ToList()) gameRules[key] = "";
         }

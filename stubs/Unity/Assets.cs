@@ -32,8 +32,8 @@ namespace UnityEngine
         public void SetPixels(Color[] colors) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
 
-        /// Reads the active render texture: blank here.
-        public void ReadPixels(Rect source, int destX, int destY) { }
+        /// Reads the active render texture: blank here, named as it is.
+        public void ReadPixels(Rect source, int destX, int destY) => name = RenderTexture.active ? RenderTexture.active.name : name;
     }
 
     public class RenderTexture : Texture

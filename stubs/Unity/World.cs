@@ -4,6 +4,7 @@
 // nothing and a renderer's bounds are what its content sets.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace UnityEngine
 {
@@ -58,8 +59,12 @@ namespace UnityEngine
         public bool allowMSAA = true;
         public RenderTexture targetTexture;
 
-        /// Draws nothing: the picture stays blank.
-        public void Render() { }
+        /// Draws nothing: the picture stays blank; the target is only named after what stood in view.
+        public void Render()
+        {
+            if (targetTexture) targetTexture.name = string.Join(", ", Object.FindObjectsByType<Renderer>(FindObjectsSortMode.None)
+                .Where(r => r.enabled && (cullingMask & (1 << r.gameObject.layer)) != 0).Select(r => r.gameObject.name.Replace("(Clone)", "")));
+        }
     }
 
     public sealed class Light : Behaviour

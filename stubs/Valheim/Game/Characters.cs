@@ -10,6 +10,7 @@ using Stubs;
 using UnityEngine;
 
 [assembly: InternalsVisibleTo("example")]
+[assembly: InternalsVisibleTo("Mods")]
 
 public class Character : MonoBehaviour
 {
@@ -40,6 +41,7 @@ public class Character : MonoBehaviour
         Health = MaxHealth;
         m_maxAirAltitude = transform.position.y;
         s_characters.Add(this);
+        if (!(this is Player)) Host.Game($"{DisplayName} appears at ({Mathf.RoundToInt(transform.position.x)}, {Mathf.RoundToInt(transform.position.z)})");
     }
 
     protected virtual void OnDestroy() => s_characters.Remove(this);
@@ -62,6 +64,7 @@ public class Character : MonoBehaviour
     {
         Level = Math.Max(1, level);
         Health = MaxHealth;
+        Host.Game($"{DisplayName} is level {Level}");
     }
 
     internal virtual float MaxHealth => m_health * Level;
@@ -270,6 +273,14 @@ public class Player : Humanoid
         return PlacePiece(SelectedPiece, pos, transform.rotation, true) ? $"{PlayerName} built {what}" : $"{PlayerName}'s hammer left {what} to another builder";
     }
 
+    /// The hammer's demolish click at what the view is on (`game demolish`); says what happened.
+    internal string TryRemove() => RemovePiece() ? $"{PlayerName}'s hammer took it down" : $"{PlayerName}'s hammer took nothing down";
+
+    /// The station the player crafts at (null: by hand).
+    internal CraftingStation CraftingAt;
+
+    public CraftingStation GetCurrentCraftingStation() => CraftingAt;
+
     internal void RefreshRecipes() => UpdateKnownRecipesList();
 
     /// The known recipes: every enabled recipe with an item.
@@ -333,6 +344,8 @@ public class Player : Humanoid
             box.GetInventory().AddItem(item);
         }
         m_inventory.RemoveAll();
+        // The character keeps what it has left (its skills), so it comes back without the items.
+        if (this == m_localPlayer && Game.instance) Game.instance.GetPlayerProfile().SavePlayerData(this);
         Host.Game($"{PlayerName} dies; a tombstone holds their items");
         ZNetScene.Remove(gameObject);
     }

@@ -1,5 +1,5 @@
 // Stand-in for Valheim's creatures: the AI (which does nothing of its own here but can be stopped),
-// taming, the loot a creature drops when it dies, and ragdolls.
+// taming, the loot a creature drops when it dies, ragdolls, breeding and growing up.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Stubs;
@@ -80,4 +80,47 @@ public class CharacterDrop : MonoBehaviour
 
 public class Ragdoll : MonoBehaviour
 {
+}
+
+/// A tamed creature's offspring: born m_pregnancyDuration seconds after it became pregnant.
+public class Procreation : MonoBehaviour
+{
+    public float m_pregnancyDuration = 60f;
+    internal GameObject Offspring;
+
+    private double m_pregnantSince = -1;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Awake() => m_pregnantSince = -1;
+
+    internal void MakePregnant() => m_pregnantSince = Clock.Now;
+
+    private void Update()
+    {
+        if (m_pregnantSince < 0 || Clock.Now - m_pregnantSince < m_pregnancyDuration) return;
+        m_pregnantSince = -1;
+        Instantiate(Offspring, transform.position + new Vector3(1f, 0f, 0f), Quaternion.identity);
+        Host.Game($"{Clock.Where(this)} gave birth to {Offspring.name}");
+    }
+}
+
+/// Young: grows into GrownPrefab m_growTime seconds after birth.
+public class Growup : MonoBehaviour
+{
+    public float m_growTime = 3000f;
+    internal GameObject GrownPrefab;
+
+    private double m_born;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Awake() => m_born = Clock.Now;
+
+    private void Update()
+    {
+        if (Clock.Now - m_born < m_growTime) return;
+        Host.Game($"{Clock.Where(this)} grew up into {GrownPrefab.name}");
+        Instantiate(GrownPrefab, transform.position, transform.rotation);
+        ZNetScene.Remove(gameObject);
+        enabled = false;
+    }
 }

@@ -17,6 +17,20 @@ public class InventoryGui : MonoBehaviour
 
     public static bool IsVisible() => instance && Shown;
 
+    /// How long one craft takes; a craft in the works counts up to it (-1: none).
+    public float m_craftDuration = 1.5f;
+    internal float CraftTimer = -1f;
+    internal System.Action Crafted;
+
+    private void Update()
+    {
+        if (CraftTimer < 0f) return;
+        CraftTimer += Time.deltaTime;
+        if (CraftTimer < m_craftDuration) return;
+        CraftTimer = -1f;
+        Crafted?.Invoke();
+    }
+
     /// Rebuilds the recipe list of the open crafting tab.
     private void UpdateCraftingPanel(bool focusView = false)
     {
@@ -53,4 +67,9 @@ public class Hud : MonoBehaviour
 public class MessageHud : MonoBehaviour
 {
     public enum MessageType { TopLeft, Center }
+
+    /// The server (or anyone) shows a message on this screen through the routed "ShowMessage".
+    private void Awake() => ZRoutedRpc.instance?.Register<int, string>("ShowMessage", RPC_ShowMessage);
+
+    private void RPC_ShowMessage(long sender, int type, string text) => Stubs.Host.Game($"message ({(MessageType)type}): {text}");
 }

@@ -56,9 +56,11 @@ namespace Stubs
             Verb("use-power", a => WithPlayer(UsePower));
             Verb("wear-gear", a => WithPlayer(p => WearGear(p, a)));
             Verb("build", a => WithPlayer(p => Build(p, a)));
+            Verb("demolish", a => WithPlayer(p => p.TryRemove()));
             Verb("open-chest", a => WithPlayer(OpenChest));
             Verb("ward", a => WithPlayer(p => Ward(p, a)));
             Verb("language", Language);
+            PieceGameplay.Register();
         }
 
         private static void Command(string name, bool cheat, Func<string[], string> run) => ValheimCommands.Add(name, cheat, false, false, run);

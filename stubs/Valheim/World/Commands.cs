@@ -14,12 +14,13 @@ namespace Stubs
 
         public static void Register()
         {
-            Add("devcommands", false, false, false, a =>
+            // A client's switch goes to the server too, as every host command does.
+            Add("devcommands", false, false, true, a =>
             {
                 Terminal.m_cheat = !Terminal.m_cheat;
                 return "Dev commands: " + Terminal.m_cheat;
             });
-            Add("confirmcheats", true, false, false, a =>
+            Add("confirmcheats", true, false, true, a =>
             {
                 if (!Game.instance) return "No character";
                 Game.instance.GetPlayerProfile().m_usedCheats = true;
@@ -204,7 +205,8 @@ namespace Stubs
         }
 
         /// What the world does by itself: time passes, the weather turns, a raid comes, the ESC
-        /// menu opens, the player logs out.
+        /// menu opens (or its Save is clicked), a line is typed into the console (F5), the player
+        /// logs out.
         public static void RegisterVerbs()
         {
             Host.GameVerbs["time-passes"] = a =>
@@ -229,8 +231,18 @@ namespace Stubs
             Host.GameVerbs["menu"] = a =>
             {
                 if (!Menu.instance) return "no in-game menu";
+                if (a.Length > 0 && a[0] == "save")
+                {
+                    Menu.instance.ClickSave();
+                    return "the menu's Save is clicked";
+                }
                 Menu.instance.SetOpen(a.Length == 0 || a[0] != "close");
                 return "the menu is " + (Menu.IsVisible() ? "open" : "closed");
+            };
+            Host.GameVerbs["console"] = a =>
+            {
+                if (!Console.instance || a.Length == 0) return "usage: console LINE";
+                return Console.instance.TryRunCommand(string.Join(" ", a)) ? "console line done" : "console line not run";
             };
             Host.GameVerbs["logout"] = a =>
             {

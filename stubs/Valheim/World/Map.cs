@@ -3,6 +3,8 @@
 // Vector2i, Utils, and the string hash the game keys its data on.
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -74,11 +76,11 @@ public class Minimap : MonoBehaviour
 
     public class PinData
     {
-        internal string m_name = "";
-        internal PinType m_type;
+        public string m_name = "";
+        public PinType m_type;
         public Vector3 m_pos;
-        internal bool m_save;
-        internal bool m_checked;
+        public bool m_save;
+        public bool m_checked;
     }
 
     public static Minimap instance;
@@ -89,6 +91,8 @@ public class Minimap : MonoBehaviour
     private const float ExploreRadius = 100f;
 
     private readonly bool[] m_explored = new bool[Size * Size];
+    /// Cells others explored (shared at a map table).
+    private readonly bool[] m_exploredOthers = new bool[Size * Size];
     private readonly List<PinData> m_pins = new List<PinData>();
     private bool m_largeMap = false;
 
@@ -115,10 +119,14 @@ public class Minimap : MonoBehaviour
     {
         var pin = new PinData { m_pos = pos, m_type = type, m_name = name ?? "", m_save = save, m_checked = isChecked };
         m_pins.Add(pin);
+        Stubs.Host.Game($"map pin \"{pin.m_name}\" at ({Mathf.RoundToInt(pos.x)}, {Mathf.RoundToInt(pos.z)})");
         return pin;
     }
 
-    public void RemovePin(PinData pin) => m_pins.Remove(pin);
+    public void RemovePin(PinData pin)
+    {
+        if (m_pins.Remove(pin)) Stubs.Host.Game($"map pin \"{pin.m_name}\" at ({Mathf.RoundToInt(pin.m_pos.x)}, {Mathf.RoundToInt(pin.m_pos.z)}) removed");
+    }
 
     internal int ExploredCount => m_explored.Count(e => e);
     internal int CellCount => m_explored.Length;
@@ -143,37 +151,69 @@ public class Minimap : MonoBehaviour
         Array.Clear(m_explored, 0, m_explored.Length);
     }
 
-    /// Reads this world's explored cells and saved pins from the character.
+    /// Reads this world's map from the character: format 8, then a gzip block with the size, one
+    /// byte per cell explored by the player and by others, the saved pins and the public flag.
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void LoadMapData()
     {
-        byte[] data = Game.instance && ZNet.World != null ? Game.instance.GetPlayerProfile().MapData(ZNet.World.m_uid) : null;
+        long world = ZNet.instance ? ZNet.instance.GetWorldUID() : 0L;
+        byte[] data = Game.instance && world != 0L ? Game.instance.GetPlayerProfile().MapData(world) : null;
         if (data == null) return;
-        var pkg = new ZPackage(data);
-        byte[] cells = pkg.ReadByteArray();
-        for (int i = 0; i < Math.Min(cells.Length, m_explored.Length); i++) m_explored[i] = cells[i] != 0;
+        var outer = new BinaryReader(new MemoryStream(data));
+        if (outer.ReadInt32() != 8) return;
+        var raw = new MemoryStream();
+        using (var zip = new GZipStream(new MemoryStream(outer.ReadBytes(outer.ReadInt32())), CompressionMode.Decompress)) zip.CopyTo(raw);
+        raw.Position = 0;
+        var r = new BinaryReader(raw);
+        int size = r.ReadInt32(), cells = size * size;
+        byte[] own = r.ReadBytes(cells), others = r.ReadBytes(cells);
+        for (int i = 0; i < Math.Min(cells, m_explored.Length); i++)
+        {
+            m_explored[i] = own[i] != 0;
+            m_exploredOthers[i] = others[i] != 0;
+        }
         m_pins.RemoveAll(p => p.m_save);
-        for (int n = pkg.ReadInt(); n > 0; n--)
-            m_pins.Add(new PinData { m_name = pkg.ReadString(), m_pos = pkg.ReadVector3(), m_type = (PinType)pkg.ReadInt(), m_checked = pkg.ReadBool(), m_save = true });
+        for (int n = r.ReadInt32(); n > 0; n--)
+        {
+            m_pins.Add(new PinData { m_name = r.ReadString(), m_pos = new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle()), m_type = (PinType)r.ReadInt32(), m_checked = r.ReadBoolean(), m_save = true });
+            r.ReadInt64();                  // owner
+            r.ReadString();                 // author
+        }
     }
 
-    /// Writes this world's explored cells and saved pins into the character.
+    /// Writes this world's map into the character, as LoadMapData reads it.
     [MethodImpl(MethodImplOptions.NoInlining)]
     internal void SaveMapData()
     {
-        if (!Game.instance || ZNet.World == null) return;
-        var pkg = new ZPackage();
-        pkg.Write(m_explored.Select(e => e ? (byte)1 : (byte)0).ToArray());
+        long world = ZNet.instance ? ZNet.instance.GetWorldUID() : 0L;
+        if (!Game.instance || world == 0L) return;
+        var raw = new MemoryStream();
+        var w = new BinaryWriter(raw);
+        w.Write(Size);
+        w.Write(m_explored.Select(e => e ? (byte)1 : (byte)0).ToArray());
+        w.Write(m_exploredOthers.Select(e => e ? (byte)1 : (byte)0).ToArray());
         var saved = m_pins.Where(p => p.m_save).ToList();
-        pkg.Write(saved.Count);
+        w.Write(saved.Count);
         foreach (var pin in saved)
         {
-            pkg.Write(pin.m_name);
-            pkg.Write(pin.m_pos);
-            pkg.Write((int)pin.m_type);
-            pkg.Write(pin.m_checked);
+            w.Write(pin.m_name);
+            w.Write(pin.m_pos.x);
+            w.Write(pin.m_pos.y);
+            w.Write(pin.m_pos.z);
+            w.Write((int)pin.m_type);
+            w.Write(pin.m_checked);
+            w.Write(0L);                    // owner
+            w.Write("");                    // author
         }
-        Game.instance.GetPlayerProfile().MapData(ZNet.World.m_uid, pkg.GetArray());
+        w.Write(false);                     // public position
+        var packed = new MemoryStream();
+        using (var zip = new GZipStream(packed, CompressionLevel.Fastest, true)) zip.Write(raw.ToArray(), 0, (int)raw.Length);
+        var data = new MemoryStream();
+        var outer = new BinaryWriter(data);
+        outer.Write(8);
+        outer.Write((int)packed.Length);
+        outer.Write(packed.ToArray());
+        Game.instance.GetPlayerProfile().MapData(world, data.ToArray());
     }
 }
 
@@ -319,10 +359,11 @@ public static class SoftReferenceableAssets
             if (m_entry != null && m_entry.m_loads > 0) m_entry.m_loads--;
         }
 
+        /// An asset that is gone (destroyed with its bundle) fails to load.
         public void LoadAsync(Action<AssetID, LoadResult> onLoaded)
         {
             Load();
-            onLoaded(m_assetID, IsLoaded ? LoadResult.Succeeded : LoadResult.Failed);
+            onLoaded(m_assetID, IsLoaded && m_entry.m_asset ? LoadResult.Succeeded : LoadResult.Failed);
         }
     }
 }

@@ -85,6 +85,16 @@ public class ZDOMan
 
     public ZDO GetZDO(ZDOID id) => !id.IsNone() && m_objectsByID.TryGetValue(id, out var zdo) ? zdo : null;
 
+    /// Another session's object as this one last heard of it (a peer's character).
+    internal void Mirror(ZDOID id, Vector3 position, Quaternion rotation)
+    {
+        if (id.IsNone()) return;
+        if (!m_objectsByID.TryGetValue(id, out var zdo)) m_objectsByID[id] = zdo = new ZDO { m_uid = id };
+        zdo.SetOwner(id.UserID);
+        zdo.SetPosition(position);
+        zdo.SetRotation(rotation);
+    }
+
     internal void DestroyZDO(ZDO zdo)
     {
         if (zdo != null) m_objectsByID.Remove(zdo.m_uid);

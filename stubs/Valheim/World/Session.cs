@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -17,8 +18,12 @@ namespace Stubs
         public static string PlatformId = "Steam_1001";
         /// This machine's session id (ZNet.GetUID()).
         public static long SessionId = 1001;
-        /// The world a server runs.
+        /// The world a server runs (none on a client).
         public static World World;
+        /// The port a server opens on 127.0.0.1 for clients (`--serve`), or 0.
+        public static int ServePort;
+        /// The port of the server a client joins on 127.0.0.1 (`--join`), or 0 for a server.
+        public static int JoinPort;
         /// Seconds on a new world's clock (a saved world keeps its own).
         public static double StartTime;
         /// Folder for world files, the admin and ban lists and characters.
@@ -180,8 +185,8 @@ public class PlayerProfile
 
     internal void MapData(long worldUID, byte[] data) => GetWorldData(worldUID).m_mapData = data;
 
-    /// Copies the player into the profile's player data (look and counters; the inventory is
-    /// kept by the player itself here).
+    /// Copies the player into the profile's player data: counters, the inventory, the look and
+    /// the skills.
     public void SavePlayerData(Player player)
     {
         var p = new ZPackage();
@@ -193,7 +198,18 @@ public class PlayerProfile
         p.Write("");                        // modifier hash
         p.Write(player.Stamina);
         p.Write((int)Version.Item.ObjectId);
-        p.Write((ushort)0);                 // items
+        var items = player.GetInventory().GetAllItems();
+        p.Write((ushort)items.Count);
+        foreach (var item in items)
+        {
+            p.Write(item.PrefabName);
+            p.Write(item.m_stack);
+            p.Write(item.m_durability);
+            p.Write(item.m_gridPos);
+            p.Write(item.m_equipped);
+            p.Write(item.m_quality);
+            p.Write(item.m_variant);
+        }
         p.Write(0);                         // known recipes
         p.Write(0);                         // known stations
         p.Write(0);                         // known materials
@@ -207,15 +223,40 @@ public class PlayerProfile
         p.Write(player.SkinColor);
         p.Write(player.HairColor);
         p.Write(player.Model);
+        var skills = Skills.Types.Where(t => player.GetSkills().GetSkillLevel(t) > 0f).ToList();
+        p.Write(skills.Count);
+        foreach (var skill in skills)
+        {
+            p.Write((int)skill);
+            p.Write(player.GetSkills().GetSkillLevel(skill));
+        }
         m_playerData = p.GetArray();
     }
 
-    /// Puts the profile's look onto a freshly spawned player.
+    /// Puts the profile onto a freshly spawned player: its name, and what SavePlayerData kept
+    /// (inventory, look, skills) when there is any.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void LoadPlayerData(Player player)
     {
         player.PlayerName = m_playerName;
         player.PlayerID = m_playerID;
+        if (m_playerData == null) return;
+        var p = new ZPackage(m_playerData);
+        p.ReadInt();
+        for (int n = 0; n < 4; n++) p.ReadSingle();
+        p.ReadString();
+        p.ReadSingle();
+        var version = (Version.Item)p.ReadInt();
+        player.GetInventory().RemoveAll();
+        for (int n = p.ReadUShort(); n > 0; n--) player.GetInventory().AddItem(ItemDrop.ItemData.Load(p, version));
+        for (int n = 0; n < 8; n++) p.ReadInt();
+        player.SetBeard(p.ReadString());
+        player.SetHair(p.ReadString());
+        player.SetSkinColor(p.ReadVector3());
+        player.SetHairColor(p.ReadVector3());
+        player.SetPlayerModel(p.ReadInt());
+        player.GetSkills().Clear();
+        for (int n = p.ReadInt(); n > 0; n--) player.GetSkills().Set((Skills.SkillType)p.ReadInt(), p.ReadSingle());
     }
 
     private string FilePath => Path.Combine(Stubs.ValheimSession.SaveFolder, "characters", m_filename + ".fch");
@@ -318,6 +359,9 @@ public class Menu : MonoBehaviour
 
     internal void SetOpen(bool open) => m_open = open;
 
+    /// The menu's Save button (once a minute).
+    internal void ClickSave() => OnManualSave();
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnManualSave()
     {
@@ -368,7 +412,7 @@ public class Game : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateRespawn(float dt)
     {
-        if (Player.m_localPlayer || (!m_firstSpawn && Time.time < m_respawnAt)) return;
+        if (Player.m_localPlayer || (!m_firstSpawn && Time.time < m_respawnAt) || ZNet.instance && !ZNet.instance.InWorld()) return;
         m_respawnAt = Time.time + 5f;
         SpawnPlayer(Vector3.zero);
     }

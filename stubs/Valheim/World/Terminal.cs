@@ -75,25 +75,40 @@ public class Terminal : MonoBehaviour
         Stubs.Host.Game((this is Chat ? "chat: " : "console: ") + text);
     }
 
-    /// Runs a typed line: the first word names the command, the rest are its words.
+    /// Runs a typed line: the first word names the command, the rest are its words. On a client a
+    /// host command (RemoteCommand) also goes to the server, which judges and runs it; one that
+    /// only a server runs goes there alone.
     public bool TryRunCommand(string text, bool silentFail = false, bool skipAllowedCheck = false)
     {
         Stubs.Host.Game("console> " + text);
         string[] words = text.Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+        if (words.Length > 0 && commands.TryGetValue(words[0].ToLowerInvariant(), out var command)
+            && command.RemoteCommand && ZNet.instance && !ZNet.instance.IsServer())
+        {
+            ZNet.instance.RemoteCommand(text.Trim());
+            if (command.OnlyServer) return true;
+        }
+        return Run(text, silentFail, skipAllowedCheck, AddString);
+    }
+
+    /// Runs a line here; what it says goes to print.
+    internal bool Run(string text, bool silentFail, bool skipAllowedCheck, Action<string> print)
+    {
+        string[] words = text.Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
         if (words.Length == 0) return false;
         if (!commands.TryGetValue(words[0].ToLowerInvariant(), out var command))
         {
-            if (!silentFail) AddString("Unknown command: " + words[0]);
+            if (!silentFail) print("Unknown command: " + words[0]);
             return false;
         }
         if (!command.IsValid(this, skipAllowedCheck))
         {
-            if (!silentFail) AddString("'" + words[0] + "' is not allowed now");
+            if (!silentFail) print("'" + words[0] + "' is not allowed now");
             return false;
         }
         string said = command.Action?.Invoke(words.Skip(1).ToArray());
         if (!string.IsNullOrEmpty(said))
-            foreach (string line in said.Split('\n')) AddString(line);
+            foreach (string line in said.Split('\n')) print(line);
         return true;
     }
 }
