@@ -264,6 +264,20 @@ namespace Tests
         }
 
         [Fact]
+        public void WorldSettingsReachAJoinedClient()
+        {
+            int port = Peer.FreePort();
+            using var server = Peer.Server(port);
+            var bob = Join(server, port);
+            server.OpenPanel();
+            server.Do("click Cheat mode", "click Confirm cheats", "click Rules", "click World");
+            server.Slide("slider 1-9", 6);
+            server.Do("click Apply to all");
+            server.WaitFor("global key set: adminmenu_rows 6");
+            Frames(bob, () => Player.m_localPlayer.GetInventory().GetHeight() == 6);
+        }
+
+        [Fact]
         public void AdminIdsMatchWithOrWithoutTheirPlatform()
         {
             Assert.Equal("123", AdminRights.Plain(" Steam_123 "));

@@ -253,6 +253,7 @@ public class ZoneSystem : MonoBehaviour
         instance = this;
         ZRoutedRpc.instance?.Register<string>("SetGlobalKey", RPC_SetGlobalKey);
         ZRoutedRpc.instance?.Register<string>("RemoveGlobalKey", RPC_RemoveGlobalKey);
+        ZRoutedRpc.instance?.Register<ZPackage>("GlobalKeys", RPC_GlobalKeys);
     }
 
     private void OnDestroy()
@@ -292,12 +293,38 @@ public class ZoneSystem : MonoBehaviour
         string key = space < 0 ? text : text.Substring(0, space);
         GlobalKeys[key] = space < 0 ? "" : text.Substring(space + 1);
         Stubs.Host.Game("global key set: " + text);
+        SendGlobalKeys(ZRoutedRpc.Everybody);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void RPC_RemoveGlobalKey(long sender, string name)
     {
-        if (GlobalKeys.Remove(name.ToLowerInvariant())) Stubs.Host.Game("global key removed: " + name.ToLowerInvariant());
+        if (!GlobalKeys.Remove(name.ToLowerInvariant())) return;
+        Stubs.Host.Game("global key removed: " + name.ToLowerInvariant());
+        SendGlobalKeys(ZRoutedRpc.Everybody);
+    }
+
+    /// A server sends all its keys to a client (on join) or to every client (on a change).
+    internal void SendGlobalKeys(long target)
+    {
+        if (ZNet.World == null || !ZNet.instance || ZNet.instance.GetPeers().Count == 0) return;
+        var pkg = new ZPackage();
+        pkg.Write(GlobalKeys.Count);
+        foreach (var key in GlobalKeys)
+        {
+            pkg.Write(key.Key);
+            pkg.Write(key.Value);
+        }
+        ZRoutedRpc.instance?.InvokeRoutedRPC(target, "GlobalKeys", pkg);
+    }
+
+    /// A client replaces its keys with the server's.
+    private void RPC_GlobalKeys(long sender, ZPackage pkg)
+    {
+        if (ZNet.World != null) return;
+        m_clientKeys.Clear();
+        for (int n = pkg.ReadInt(); n > 0; n--) m_clientKeys[pkg.ReadString()] = pkg.ReadString();
+        Stubs.Host.Game($"global keys received ({m_clientKeys.Count})");
     }
 
     /// Places a location's prefab; null when the prefab is not loaded.

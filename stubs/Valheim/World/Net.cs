@@ -839,6 +839,7 @@ public class ZNet : MonoBehaviour
         Stubs.Host.Game($"{peer.m_playerName} joined ({id}, {version})");
         SendPeerInfo(rpc);
         SendAdminList();
+        if (ZoneSystem.instance) ZoneSystem.instance.SendGlobalKeys(uid);
         m_nextSync = 0f;
     }
 }
