@@ -82,7 +82,7 @@ internal sealed class AdminMenuPanel
     {
         IsOpen = true;
         Root.style.display = DisplayStyle.Flex;
-        if (_active >= 0) _tabs[_active].Refresh?.Invoke();
+        if (_active >= 0) _tabs[_active].Refresh();
     }
 
     public void Close()
@@ -108,13 +108,13 @@ internal sealed class AdminMenuPanel
 
     public void SetStatus(string text)
     {
-        _status.text = text ?? string.Empty;
+        _status.text = text;
     }
 
     private void Select(int index)
     {
         Show(index);
-        if (IsOpen) _tabs[index].Refresh?.Invoke();
+        if (IsOpen) _tabs[index].Refresh();
     }
 
     private void Show(int index)

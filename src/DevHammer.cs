@@ -128,7 +128,6 @@ namespace AdminMenu
                 if (!CreatureIcons.Tried(item.Real)) break;
                 iconQueue.RemoveAt(0);
             }
-            if (iconQueue.Count > 0 && !Panel.Open) CreatureIcons.Update();
         }
 
         static void Build()

@@ -283,7 +283,7 @@ internal static partial class GameActions
         return body;
     }
 
-    public static bool TryGetCart(out ShoppingCartController cart)
+    private static bool TryGetCart(out ShoppingCartController cart)
     {
         cart = Object.FindObjectsByType<ShoppingCartController>(FindObjectsSortMode.None).FirstOrDefault(c => c != null);
         return cart != null;

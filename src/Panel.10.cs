@@ -568,6 +568,8 @@ namespace AdminMenu
                 { "rules.", "7" }, { "lock.", "7" },
                 { "settings.", "9" },
                 { "mods.", "8" }, { "wacky.", "8" },
+                { "sets.keep", "0" }, { "players.settings", "7" }, { "players.rows", "7" },
+                { "players.apply_all", "7" }, { "players.as_before", "7" },
             };
             searchText = "";
             searchShown = "";

@@ -224,7 +224,7 @@ internal static class WelvotraMenus
     }
     catch (Exception e)
     {
-      // The panel was hidden before the call, so a failed open has to bring it back.
+      // The panel was hidden before the call, so a failed open puts it back as it was.
       Panel.SetOpen(wasOpen);
       Message = (e.InnerException ?? e).Message;
       Plugin.Warning("Welvotra settings open: " + Message);

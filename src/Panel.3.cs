@@ -69,6 +69,8 @@ internal static partial class Panel
 			float metres = SliderToRadius(dragged);
 			LocationFinder.SetRadius(metres);
 			radiusText = Int(metres);
+			// Dropping focus lets a focused field show the new radius instead of its own text.
+			GUIUtility.keyboardControl = 0;
 		}
 		string field = GUILayout.TextField(radiusText, 7, Skin.Field, GUILayout.Width(Skin.Px(72f)));
 		if (field != radiusText)

@@ -311,7 +311,6 @@ namespace AdminMenu
             // Catalogs are refreshed only while something is showing them.
             if (Open || WindowOpen)
             {
-                CreatureIcons.Update();
                 LocationFinder.Update();
                 Spawner.Refresh();
                 Effects.Refresh();

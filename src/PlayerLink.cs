@@ -129,7 +129,7 @@ namespace AdminMenu
                 Op op = (Op)pkg.ReadInt();
                 Player me = Player.m_localPlayer;
 
-                // ── The answers to this client's own asks, only from the player it asked ────
+                // ── The answers to this client's own asks, from the players it asked ────────
                 if (op == Op.Inventory || op == Op.Taken)
                 {
                     // A list is heard only from the player last asked, so a late answer from an

@@ -123,7 +123,8 @@ namespace AdminMenu
         internal static void Error(string text) => Log.LogError(text);
 
         // The Valheim panel's per-frame work. Mod tabs and other mods' menus are listed before the
-        // panel reads them; the free-fly hand-back runs whatever else is up.
+        // panel reads them; the creature icons' queue and the free-fly hand-back run whatever else
+        // is up.
         private void Update()
         {
             ModTabs.Update();
@@ -132,6 +133,7 @@ namespace AdminMenu
             HostLink.Update();
             WorldRules.Update();
             DevHammer.Update();
+            CreatureIcons.Update();
             FreeFlyLoader.Tick();
             FreeFlyLoader.Hold();
         }

@@ -229,6 +229,7 @@ namespace AdminMenu
       ServerCharacters.BeforeMapSave(__instance);
     }
   }
+
   /// <summary>
   /// Characters kept on the server. The world rule (global key adminmenu_characters) turns it on;
   /// the server then keeps each joining player's character in a file of its own, and the client

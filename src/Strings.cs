@@ -822,7 +822,7 @@ namespace AdminMenu
 			{ "wacky.list_in_world", "Этот список появится в мире: в главном меню игра его не загружает.", "This list appears in a world: the game does not load it in the main menu." },
 			{ "wacky.narrow", "Показаны первые 80 — уточните поиск.", "Showing the first 80: narrow the search." },
 			{ "lock.title", "Защита сборки", "Modpack protection" },
-			{ "lock.note", "Для автора сборки: настройте правила «для всей игры», затем заблокируйте панель. У всех, кому вы отправите сборку, панели и стрелки не будет; правила продолжат работать. Вернуть панель можно только в конфиге: PanelLocked = false или свой ID в UnlockedFor (BepInEx/config/welvotra.adminmenu.cfg).", "For the modpack author: set the rules for the whole game, then lock the panel. Everyone you send the pack to gets no panel or arrow; the rules keep working. Only the config brings the panel back: PanelLocked = false, or your ID in UnlockedFor (BepInEx/config/welvotra.adminmenu.cfg)." },
+			{ "lock.note", "Для автора сборки: настройте правила «для всей игры», затем заблокируйте панель. У всех, кому вы отправите сборку, панели и стрелки не будет; правила продолжат работать. Вернуть панель можно только в конфиге: PanelLocked = false или свой ID в UnlockedFor (BepInEx/config/com.pelvitor.trashday.adminmenu.cfg).", "For the modpack author: set the rules for the whole game, then lock the panel. Everyone you send the pack to gets no panel or arrow; the rules keep working. Only the config brings the panel back: PanelLocked = false, or your ID in UnlockedFor (BepInEx/config/com.pelvitor.trashday.adminmenu.cfg)." },
 			{ "lock.keep_mine", "Оставить доступ мне", "Keep access for me" },
 			{ "lock.keep_mine_hint", "Добавить ваш ID в UnlockedFor: у вас панель останется, у остальных — нет. Перед отправкой сборки уберите его из конфига или отправляйте конфиг без него.", "Adds your ID to UnlockedFor: you keep the panel, others do not. Before sending the pack, remove it from the config or send the config without it." },
 			{ "lock.button", "Заблокировать панель", "Lock the panel" },
@@ -920,6 +920,7 @@ namespace AdminMenu
 			{ "prop.duration", "Длительность", "Duration" }
 		};
 	}
+
 	/// <summary>
 	/// The panel's language: Auto follows the game.
 	/// </summary>

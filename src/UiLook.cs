@@ -129,10 +129,9 @@ namespace AdminMenu
         {
             try
             {
-                // A new ObjectDB (a world entered) is read at once, so the last world's rules never
-                // linger; otherwise global keys are polled at most once a second.
-                if (Time.unscaledTime >= nextRead || appliedTo != ObjectDB.instance)
+                if (Time.unscaledTime >= nextRead)
                 {
+                    // Global keys are polled at most once a second.
                     nextRead = Time.unscaledTime + 1f;
                     Read();
                 }
@@ -730,6 +729,7 @@ namespace AdminMenu
             }
         }
     }
+
     /// <summary>
     /// Where a rule edit goes: the world (its global keys) or the whole game (the rules file).
     /// </summary>
@@ -861,7 +861,7 @@ namespace AdminMenu
         /// The speed at a station's level, else the station's, else the general crafting speed;
         /// without a station (null) the hand speed, else the general one; else 1.
         /// </summary>
-        internal static float For(string station, int level)
+        private static float For(string station, int level)
         {
             if (string.IsNullOrEmpty(station)) return WorldRules.Speed(WorldRules.Hand) ?? WorldRules.Speed(WorldRules.Craft) ?? 1f;
             return WorldRules.Speed(station + "@" + level) ?? WorldRules.Speed(station) ?? WorldRules.Speed(WorldRules.Craft) ?? 1f;
@@ -913,7 +913,7 @@ namespace AdminMenu
         private static T[] All<T>() where T : UnityEngine.Object { return UnityEngine.Object.FindObjectsByType<T>(FindObjectsSortMode.None); }
 
         /// <summary>A station's own speed wins over the general production speed.</summary>
-        internal static float For(string prefab, string general)
+        private static float For(string prefab, string general)
         {
             return WorldRules.Speed(prefab) ?? WorldRules.Speed(general) ?? 1f;
         }

@@ -295,12 +295,13 @@ namespace AdminMenu
                 // spawned creatures follows the same rule.
                 item.m_cheated = !PlayerProfile.s_bypassCheatChecks;
                 // The log counts kept and dropped separately, because one call can end up partly
-                // in each.
+                // in each: what didn't fit is left in the item's stack.
                 if (!toGround && inventory.AddItem(item)) kept += stack;
                 else
                 {
-                    ItemDrop.DropItem(item, stack, spot, Quaternion.identity);
-                    dropped += stack;
+                    kept += stack - item.m_stack;
+                    ItemDrop.DropItem(item, item.m_stack, spot, Quaternion.identity);
+                    dropped += item.m_stack;
                 }
             }
             Commands.AddLog("<color=#8a857c>» " + L.F("log.given", entry.Name) + (kept > 0 ? L.F("log.given_inventory", kept) : "")

@@ -85,8 +85,8 @@ namespace Tests
             Assert.Contains("SwordBronze (Ближний бой, icon SwordBronze)", said);
             Assert.Contains("SeafarerHarpoon (Ближний бой, icon SeafarerHarpoon)", said);
             Assert.Contains("mod menus: Welvotra Sample 1.2.0", said);
-            // Creature icons are made while the panel shows.
-            Assert.Contains("creatures: Boar (icon yes)", host.Run("key F2", "frames 30", "key F6", "key F2"));
+            // A creature icon comes a few frames after it is first asked for, with the panel closed.
+            Assert.Contains("creatures: Boar (icon yes)", host.Run("frames 30", "key F6"));
 
             // A menu opened from outside while the panel is closed leaves it closed.
             Assert.Contains("opened the settings of Welvotra Sample", host.Run("key F7"));

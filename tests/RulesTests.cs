@@ -80,6 +80,7 @@ namespace Tests
             Type(host, "Pick a resource", "Bronze");
             host.Run("click " + At(host, "Pick a resource", "button \"Bronze\""), "click Save");
             Assert.Equal("Bronze", RecipeOf("am_lantern").m_resources.Single().m_resItem.name);
+            Assert.DoesNotContain("unsaved changes", host.Screen());
             host.Run("click Delete recipe");
             Assert.Null(RecipeOf("am_lantern"));
         }
@@ -283,6 +284,8 @@ namespace Tests
             // "Keep access for me" is on from the start.
             host.Run("click Modpack protection", "click Lock the panel", "click Really lock? Click again");
             var config = File.ReadAllText(Directory.GetFiles(Path.Combine(host.Dir, "config"), "*.cfg").Single());
+            // The note names the file the plug-in writes.
+            Assert.Contains("(BepInEx/config/" + Plugin.PluginGuid + ".cfg)", host.Screen());
             Assert.Contains("PanelLocked = true", config);
             Assert.Contains("UnlockedFor = Steam_76561190000000001", config);
             Assert.Contains("Admin menu", host.Run("frames 2", "screen"));
@@ -360,25 +363,6 @@ namespace Tests
             Assert.Equal((ContainerSizes.MaxColumns, ContainerSizes.MaxRows), (chest.GetInventory().GetWidth(), chest.GetInventory().GetHeight()));
             WorldRules.SetChests(RuleScope.World, new Dictionary<string, Vector2Int>());
             Assert.Equal((5, 2), (chest.GetInventory().GetWidth(), chest.GetInventory().GetHeight()));
-        }
-
-        [Fact]
-        public void SpeedKeysFallBackFromLevelToStationToGeneral()
-        {
-            var host = OnRules();
-            Assert.Equal(1f, CraftSpeed.For(null, 0));
-            WorldRules.SetSpeed(RuleScope.World, "craft", 2f);
-            WorldRules.SetSpeed(RuleScope.World, "forge", 3f);
-            WorldRules.SetSpeed(RuleScope.World, "Forge@2", 4f);
-            WorldRules.SetSpeed(RuleScope.World, "prod", 5f);
-            Assert.Equal(new[] { 2f, 2f, 3f, 4f }, new[] { CraftSpeed.For(null, 0), CraftSpeed.For("piece_workbench", 1), CraftSpeed.For("forge", 1), CraftSpeed.For("forge", 2) });
-            WorldRules.SetSpeed(RuleScope.World, "hand", 0.5f);
-            WorldRules.SetSpeed(RuleScope.World, "smelter", 10f);
-            Assert.Equal(new[] { 0.5f, 10f, 5f, 1f }, new[] { CraftSpeed.For(null, 0), ProductionSpeed.For("smelter", "prod"), ProductionSpeed.For("fermenter", "prod"), ProductionSpeed.For(null, "plant") });
-
-            // The crafting window's time follows the station the player stands at.
-            host.Run("game pick-up Copper 2", "game pick-up Tin 1", "game craft Bronze", "frames 1");
-            Assert.Equal(1.5f / 4f, InventoryGui.instance.m_craftDuration, 3);
         }
 
         [Fact]

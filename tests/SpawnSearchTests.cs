@@ -75,7 +75,8 @@ namespace Tests
             host.Run("click SwordBronze");
             host.Run($"slide {At(host, "label \"Quality\"", "] slider").Substring(1)} 3", "click Give");
             Assert.Equal(3, Carried("SwordBronze").Last().m_quality);
-            host.Run("click Close the setup", "click ArrowWood");
+            // One arrow carried first: the give tops its stack up before it takes a slot.
+            host.Run("click Close the setup", "rclick ArrowWood", "click ArrowWood");
             foreach (var (amount, unit, problem) in new[] { ("1.5", "pcs", "a whole number above zero"), ("1001", "stacks", "No more than 1000 stacks") })
             {
                 Type(host, "label \"Amount\"", amount);
@@ -88,8 +89,9 @@ namespace Tests
             Assert.Contains("label \"= 30 stacks of 100\"", host.Screen());
             int free = 32 - Player.m_localPlayer.GetInventory().GetAllItems().Count;
             var given = host.Run("click Give");
-            Assert.Equal(30 - free, Count(given, "100 ArrowWood dropped"));
-            Assert.Contains($"given: Wood arrow — {free * 100} to the inventory — {3000 - free * 100} on the ground", Commands.Log.Last());
+            Assert.Equal(29 - free, Count(given, "100 ArrowWood dropped"));
+            Assert.Equal(free * 100 + 100, Carried("ArrowWood").Sum(i => i.m_stack));
+            Assert.Contains($"given: Wood arrow — {free * 100 + 99} to the inventory — {2901 - free * 100} on the ground", Commands.Log.Last());
 
             Assert.Contains("100 ArrowWood dropped", host.Run("click 1 stack", "click Ground", "click Give"));
         }
@@ -146,6 +148,7 @@ namespace Tests
                 ("=damage>30", "label \"Damage 80\""), ("?meadows and beyond", "Wood arrow"), ("@valheim", " · Valheim\""),
                 ("~Кабан", "label \"Кабан\""), ("/weather", "button \"Natural weather\""), ("zzzz", "Nothing found."),
                 ("=zzz>1", "No such property or number: zzz"), ("=", "button \"Food health\""),
+                ("keep my", "label \"Player\""), ("apply to all", "label \"Rules\""),
             })
                 Assert.Contains(found, Search(query));
             Assert.DoesNotContain("Crude bow", Search("=damage>30"));
@@ -349,6 +352,9 @@ namespace Tests
                 Type(host, "label \"Radius\"", typed);
                 Assert.Equal(radius, LocationFinder.Radius, 0.5f);
             }
+            // The slider still moves the radius after one was typed.
+            host.Run($"slide {At(host, "label \"Radius\"", "] slider").Substring(1)} 1");
+            Assert.Contains("field \"20000\"", host.Screen());
         }
 
         [Fact]

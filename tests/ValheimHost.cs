@@ -63,6 +63,8 @@ namespace Tests
             ((System.Collections.IDictionary)typeof(Terminal).GetField("commands", Statics).GetValue(null)).Clear();
             var gameRules = (Dictionary<string, string>)typeof(WorldRules).GetField("localGame", Statics).GetValue(null);
             foreach (var key in gameRules.Keys.ToList()) gameRules[key] = "";
+            // The world's rules are read at the first frame, not when the last host's clock says.
+            typeof(WorldRules).GetField("nextRead", Statics).SetValue(null, 0f);
         }
 
         public string Run(params string[] commands) => string.Join("\n", commands.Select(Host.Run));
