@@ -31,8 +31,10 @@ namespace Example
             Player(1, notHost && localName != "Host" ? localName : "alice", new Vector3(4, 0, 0), dead: false);
             Player(2, "Bob", new Vector3(-4, 0, 2), dead: true);
             PlayerSpawner.TryGetPlayerOwnedBy(network.LocalClientId, out var local);
+            // The camera rides at the local player's eyes, so it follows them as the game's does.
             var camera = new GameObject("Camera");
-            camera.transform.position = local.transform.position + Vector3.up * 1.6f;
+            camera.transform.SetParent(local.transform, false);
+            camera.transform.localPosition = Vector3.up * 1.6f;
             camera.AddComponent<LocalCamera>();
 
             var cart = new GameObject("Cart");

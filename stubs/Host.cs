@@ -235,9 +235,10 @@ namespace Stubs
             return string.Join("\n", _listed.Select((c, i) => $"[{i}] {c.Kind}\"{c.Text}\"{Where(c.Control)}"));
         }
 
-        /// Where an IMGUI control stands on the screen, for `drag`.
+        /// Where an IMGUI control stands on the screen, for `drag`; then its font and background
+        /// where they are not the default skin's.
         private static string Where(object control) => control is Drawn d
-            ? FormattableString.Invariant($" at {d.Screen.x:0},{d.Screen.y:0} {d.Screen.width:0}x{d.Screen.height:0}") : "";
+            ? FormattableString.Invariant($" at {d.Screen.x:0},{d.Screen.y:0} {d.Screen.width:0}x{d.Screen.height:0}") + d.Look : "";
 
         /// Text and pictures only show; they are clicked when nothing else has the text.
         private static bool Passive(object control) => control is Label || control is Drawn d && (d.Kind == "label" || d.Kind == "image");

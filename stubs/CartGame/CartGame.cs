@@ -1,5 +1,6 @@
 // Stand-in for the cart game (namespaces Trash and Ox1): plain players, health, the cart with its
-// panels and wheels, checkpoints, teleport points, items, team money, the pause menu and toasts.
+// panels and wheels, checkpoints, teleport points, items, team money, the pause menu (which also
+// prints each change of the game input and the cursor) and toasts.
 // What the game does by itself is driven by the host's `game` verbs (CartVerbs).
 using System.Collections.Generic;
 using System.Linq;
@@ -133,16 +134,31 @@ namespace Trash
         public T Value { get; set; }
     }
 
-    /// The pause menu: Escape opens and closes it unless menus are suppressed.
+    /// The pause menu: Escape opens and closes it unless menus are suppressed. At the end of each
+    /// frame it prints what changed of the game input and the cursor (whoever changed them).
     public class MenuSceneManager : MonoBehaviour
     {
         public static bool IsMenuOpen { get; private set; }
         public static bool MenusSuppressed { get; set; }
         public static readonly Observable<bool> AnyMenuVisible = new Observable<bool>();
+        private string _input, _cursor;
 
         private void Awake()
         {
             IsMenuOpen = MenusSuppressed = AnyMenuVisible.Value = false;
+            (_input, _cursor) = (GameInput(), CursorState());
+        }
+
+        private static string GameInput() => InputSystem.actions != null && InputSystem.actions.enabled ? "on" : "off";
+
+        // A locked cursor is hidden whatever Cursor.visible says, as in Unity.
+        private static string CursorState() => (Cursor.lockState == CursorLockMode.None ? "free" : Cursor.lockState.ToString().ToLowerInvariant())
+            + (Cursor.visible && Cursor.lockState != CursorLockMode.Locked ? ", shown" : ", hidden");
+
+        private void LateUpdate()
+        {
+            if (GameInput() != _input) Host.Game("game input " + (_input = GameInput()));
+            if (CursorState() != _cursor) Host.Game("cursor " + (_cursor = CursorState()));
         }
 
         private void Update()
@@ -322,7 +338,7 @@ namespace Trash
             Host.GameVerbs["hurt-cart"] = args =>
             {
                 float amount = float.Parse(args[0], System.Globalization.CultureInfo.InvariantCulture);
-                var cart = Object.FindObjectsByType<ShoppingCartController>(FindObjectsSortMode.None).First();
+                var cart = Cart();
                 float before = cart.AccumDamage;
                 cart.TakeDamage(amount);
                 var wheels = cart.GetComponentsInChildren<ShoppingCartWheel>();
@@ -334,6 +350,14 @@ namespace Trash
                 }
                 return $"cart damage {before:P0} -> {cart.AccumDamage:P0}, wheels {wheelsBefore:0} -> {wheels.Sum(w => w.Health):0}";
             };
+            Host.GameVerbs["tip-cart"] = args =>
+            {
+                // Rolled onto its side where it stands; the heading stays.
+                var cart = Cart();
+                float yaw = cart.transform.eulerAngles.y;
+                cart.transform.rotation = Quaternion.Euler(0f, yaw, 90f);
+                return $"cart on its side at {cart.transform.position}, heading {yaw:0}{(cart.IsTippedOver() ? ", tipped over" : ", upright")}";
+            };
             Host.GameVerbs["console"] = args =>
             {
                 var console = QFSW.QC.QuantumConsole.Instance;
@@ -342,5 +366,7 @@ namespace Trash
                 return console.IsActive ? "console opened" : "console closed";
             };
         }
+
+        private static ShoppingCartController Cart() => Object.FindObjectsByType<ShoppingCartController>(FindObjectsSortMode.None).First();
     }
 }

@@ -23,6 +23,8 @@ namespace UnityEngine
         public int Occurrence;
         /// A button drawn without text, whose face is what is drawn over it.
         public bool Faceless;
+        /// Its font and background where they differ from the default skin's (`{font F, bg T}`).
+        public string Look = "";
 
         public Vector2 Centre => Visible.center;
     }
@@ -594,14 +596,14 @@ namespace UnityEngine
 
         // ---- controls
 
-        private static void Record(string kind, string text, Rect local, Action<Drawn> more = null)
+        private static void Record(string kind, string text, Rect local, Action<Drawn> more = null, GUIStyle style = null)
         {
             if (_passType != EventType.Repaint) return;
             var screen = new Rect(local.position + _clip.Offset, local.size);
             var drawn = new Drawn
             {
                 Kind = kind, Text = (text ?? "").Replace("\r", "").Replace("\n", "\\n"), Screen = screen, Visible = Intersect(screen, _clip.Visible),
-                Enabled = GUI.enabled, Scrolls = ScrollChain.Reverse().ToArray(),
+                Enabled = GUI.enabled, Scrolls = ScrollChain.Reverse().ToArray(), Look = Look(kind, style, local),
             };
             more?.Invoke(drawn);
             // Text and pictures drawn over a button just after it are the button's face.
@@ -618,11 +620,25 @@ namespace UnityEngine
             _drawing.Add(drawn);
         }
 
+        /// The font and the background (of the hover state under the mouse) that the style draws
+        /// with, where they differ from the default skin's style for that kind; textures without a
+        /// name (painted ones) are not named.
+        private static string Look(string kind, GUIStyle style, Rect local)
+        {
+            if (style == null) return "";
+            var skin = kind == "button" ? GUI.skin.button : kind == "field" ? GUI.skin.textField : GUI.skin.label;
+            var background = (GUI.enabled && Hit(local) ? style.hover : style.normal).background;
+            var parts = new List<string>();
+            if (style.font && style.font != skin.font) parts.Add("font " + style.font.name);
+            if (background && background != skin.normal.background && !string.IsNullOrEmpty(background.name)) parts.Add("bg " + background.name);
+            return parts.Count > 0 ? " {" + string.Join(", ", parts) + "}" : "";
+        }
+
         internal static string StripTags(string text) => Regex.Replace(text, @"</?(color|b|i|size|material)(=[^>]*)?>", "");
 
         internal static void Text(Rect position, string text, GUIStyle style)
         {
-            if (!string.IsNullOrEmpty(text)) Record("label", style?.Shown(text) ?? text, position);
+            if (!string.IsNullOrEmpty(text)) Record("label", style?.Shown(text) ?? text, position, null, style);
         }
 
         internal static void Image(Rect position, Texture image)
@@ -655,7 +671,7 @@ namespace UnityEngine
                     }
                     break;
                 case EventType.Repaint:
-                    Record("button", style?.Shown(text) ?? text ?? "", position);
+                    Record("button", style?.Shown(text) ?? text ?? "", position, null, style);
                     break;
             }
             return false;
@@ -690,7 +706,7 @@ namespace UnityEngine
                     break;
             }
             if (GUIUtility.keyboardControl == id) text = _editorText;
-            Record("field", text, position);
+            Record("field", text, position, null, style);
             return text;
         }
 

@@ -357,8 +357,14 @@ public class PlayerController : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private static bool InInventoryEtc() => InventoryGui.IsVisible() || StoreGui.IsVisible();
 
+    /// May the player be steered: not in free fly, nor while the chat, the menu, the console or a
+    /// text dialog takes the keys (the game's keyboard-and-mouse form).
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private bool TakeInput() => !InInventoryEtc();
+    private bool TakeInput() => !GameCamera.InFreeFly() && (!Chat.instance || !Chat.instance.HasFocus()) && !Menu.IsVisible()
+        && !Console.IsVisible() && !TextInput.IsVisible() && !Minimap.InTextInput();
+
+    /// What the game asks the controller each frame, asked the same way (for `game input`).
+    internal string Asked() => $"TakeInput {TakeInput()}, InInventoryEtc {InInventoryEtc()}";
 }
 
 public class HitData

@@ -51,6 +51,7 @@ namespace Stubs
             Verb("use-stamina", a => WithPlayer(p => Use(p, a, "stamina")));
             Verb("use-eitr", a => WithPlayer(p => Use(p, a, "eitr")));
             Verb("pick-up", a => WithPlayer(p => PickUp(p, a)));
+            Verb("inventory", a => WithPlayer(Inventory));
             Verb("look-at", a => WithPlayer(p => LookAt(p, a)));
             Verb("creature-arrives", a => WithPlayer(p => CreatureArrives(p, a)));
             Verb("use-power", a => WithPlayer(UsePower));
@@ -306,13 +307,28 @@ namespace Stubs
                    + $"{Text(p.GetInventory().TotalWeight)} of {Text(p.MaxCarryWeight)}, {(p.IsEncumbered() ? "encumbered" : "not encumbered")}";
         }
 
-        /// `look-at PREFAB` (or `none`): the creature the player's crosshair rests on.
+        /// `inventory`: the local player's stacks, row by row (name, amount, quality, grid place),
+        /// and the carried weight.
+        private static string Inventory(Player p)
+        {
+            var inventory = p.GetInventory();
+            var stacks = inventory.GetAllItems().OrderBy(i => i.m_gridPos.y).ThenBy(i => i.m_gridPos.x).Select(i =>
+                $"\n  {Localization.instance?.Localize(i.m_shared.m_name) ?? i.m_shared.m_name} ({i.PrefabName}) x{i.m_stack}, quality {i.m_quality}, at {i.m_gridPos.x},{i.m_gridPos.y}"
+                + (i.m_equipped ? ", equipped" : ""));
+            return $"{p.GetPlayerName()}'s inventory ({inventory.GetWidth()} x {inventory.GetHeight()}, {inventory.GetAllItems().Count} stacks), "
+                   + $"carrying {Text(inventory.TotalWeight)} of {Text(p.MaxCarryWeight)}:" + string.Concat(stacks);
+        }
+
+        /// `look-at PREFAB` (or `none`): the creature the player's crosshair rests on, and whether
+        /// its AI's last step moved it.
         private static string LookAt(Player p, string[] a)
         {
             string name = a.Length > 0 ? a[0] : "none";
             p.Hovering = Creatures.Where(c => Utils.GetPrefabName(c.gameObject) == name)
                 .OrderBy(c => Vector3.Distance(c.transform.position, p.transform.position)).FirstOrDefault();
-            return p.Hovering ? $"{p.GetPlayerName()} looks at {p.Hovering.DisplayName}" : $"{p.GetPlayerName()} looks at nothing";
+            var ai = p.Hovering ? p.Hovering.GetComponent<BaseAI>() : null;
+            return p.Hovering ? $"{p.GetPlayerName()} looks at {p.Hovering.DisplayName}" + (ai ? ai.Moving ? ", which moves" : ", which stands still" : "")
+                : $"{p.GetPlayerName()} looks at nothing";
         }
 
         /// `creature-arrives PREFAB [DISTANCE]`: a creature walks up to the player.

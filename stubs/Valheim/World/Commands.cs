@@ -1,10 +1,12 @@
 // Stand-in for Valheim's world-side console commands (cheats, time, weather, wind, events, map,
-// moving about, saving, difficulty, the session's players) and for what the world does by itself
-// (the host's `game` verbs).
+// moving about, saving, difficulty, the session's players, global keys) and for what the world does
+// by itself (the host's `game` verbs, and `input`: what the game's input sees).
 using System;
 using System.Globalization;
 using System.Linq;
 using UnityEngine;
+using UnityEngine.UI;
+using Object = UnityEngine.Object;
 
 namespace Stubs
 {
@@ -202,11 +204,25 @@ namespace Stubs
                 Host.Game("creature spawning " + (SpawnSystem.m_nospawn ? "off" : "on"));
                 return null;
             });
+            // A global key ("name" or "name value"), kept by the server, as the rules are.
+            Add("setkey", true, false, false, a =>
+            {
+                if (!ZoneSystem.instance || a.Length == 0) return "Syntax: setkey [key] [value]";
+                ZoneSystem.instance.SetGlobalKey(string.Join(" ", a));
+                return "Setting global key " + string.Join(" ", a);
+            });
+            Add("removekey", true, false, false, a =>
+            {
+                if (!ZoneSystem.instance || a.Length == 0) return "Syntax: removekey [key]";
+                ZoneSystem.instance.RemoveGlobalKey(a[0]);
+                return "Removing global key " + a[0];
+            });
         }
 
         /// What the world does by itself: time passes, the weather turns, a raid comes, the ESC
         /// menu opens (or its Save is clicked), a line is typed into the console (F5), the player
-        /// logs out.
+        /// logs out; and `input`, what the game's input sees now (cursor, player controller,
+        /// console, reference point, the canvases' click blockers).
         public static void RegisterVerbs()
         {
             Host.GameVerbs["time-passes"] = a =>
@@ -244,12 +260,37 @@ namespace Stubs
                 if (!Console.instance || a.Length == 0) return "usage: console LINE";
                 return Console.instance.TryRunCommand(string.Join(" ", a)) ? "console line done" : "console line not run";
             };
+            Host.GameVerbs["input"] = a =>
+            {
+                var controller = Player.m_localPlayer ? Player.m_localPlayer.GetComponent<PlayerController>() : null;
+                string player = Player.m_localPlayer ? At(Player.m_localPlayer.transform.position) : "none";
+                return $"cursor {Cursor.lockState}, {(Cursor.visible ? "shown" : "hidden")}; controller: {(controller ? controller.Asked() : "none")}; " +
+                    $"Console.IsVisible {Console.IsVisible()}; reference {(ZNet.instance ? At(ZNet.instance.GetReferencePosition()) : "none")}, player {player}; " +
+                    "click blockers: " + Blockers();
+            };
             Host.GameVerbs["logout"] = a =>
             {
                 if (!Game.instance) return "not in a world";
                 Game.instance.Logout(true, true);
                 return "back at the main menu";
             };
+        }
+
+        private static string At(Vector3 p) => string.Format(Inv, "{0:0.#},{1:0.#},{2:0.#}", p.x, p.y, p.z);
+
+        /// The images that take clicks: those of the active canvases with a raycaster, as the
+        /// screen listing places controls (from the top left).
+        private static string Blockers()
+        {
+            var areas = Object.FindObjectsByType<Canvas>(FindObjectsSortMode.None).Where(c => c.enabled && c.GetComponent<GraphicRaycaster>())
+                .SelectMany(c => c.GetComponentsInChildren<Image>()).Select(i => i.transform as RectTransform).Where(r => r && r.sizeDelta.x > 0 && r.sizeDelta.y > 0)
+                .Select(r =>
+                {
+                    float left = r.anchorMin.x * Screen.width + r.anchoredPosition.x - r.pivot.x * r.sizeDelta.x;
+                    float bottom = r.anchorMin.y * Screen.height + r.anchoredPosition.y - r.pivot.y * r.sizeDelta.y;
+                    return string.Format(Inv, "{0} at {1:0},{2:0} {3:0}x{4:0}", r.gameObject.name, left, Screen.height - bottom - r.sizeDelta.y, r.sizeDelta.x, r.sizeDelta.y);
+                }).ToList();
+            return areas.Count > 0 ? string.Join(", ", areas) : "none";
         }
 
         private static void Add(string name, bool cheat, bool onlyServer, bool remote, Func<string[], string> run) =>
