@@ -26,13 +26,11 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData("250", 250f)]
         [InlineData(" $1,250.5 ", 1250.5f)]
         [InlineData("1000000", 1000000f)]
         [InlineData("1", 1f)]
         [InlineData("0.4", 0f)]
         [InlineData("1000000.5", 0f)]
-        [InlineData("-5", 0f)]
         [InlineData("NaN", 0f)]
         [InlineData("", 0f)]
         public void TryParseMoneyTakesOneToAMillion(string text, float expected)

@@ -9,21 +9,11 @@ using Xunit;
 
 namespace Tests
 {
-    /// Issue 8: other mods' tabs, the Mods page, the public APIs and the bridges, with the stand-in
+    /// Other mods' tabs, the Mods page, the public APIs and the bridges, with the stand-in
     /// mods the host loads with `--mods`; then the rules they rest on.
     public class ModsTests
     {
         private static ValheimHost WithMods(params string[] options) => new ValheimHost(null, new[] { "--mods" }.Concat(options).ToArray());
-
-        /// `#N` of the first control on screen whose line holds `what`, after the line holding `after`.
-        private static string At(ValheimHost host, string after, string what)
-        {
-            var lines = host.Screen().Split('\n');
-            int from = Array.FindIndex(lines, l => l.Contains(after));
-            return "#" + Enumerable.Range(from + 1, lines.Length - from - 1).First(i => lines[i].Contains(what));
-        }
-
-        private static string Type(ValheimHost host, string after, string text) => host.Run($"type {At(host, after, "] field").Substring(1)} {text}");
 
         private static int Coins() => Player.m_localPlayer.GetInventory().GetAllItems().Where(i => i.m_shared.m_name == "$item_coins").Sum(i => i.m_stack);
 
@@ -48,7 +38,7 @@ namespace Tests
             host.Run("click Give 10 coins", "click Write to the log");
             Assert.Equal(coins + 10, Coins());
             Assert.Contains("Welvotra Sample: hello from its tab", Commands.Log.Last());
-            host.Run("click " + At(host, "A tab of the Welvotra Sample mod", "\"Player\""));
+            host.Run("click " + host.At("A tab of the Welvotra Sample mod", "\"Player\""));
             Assert.DoesNotContain("Give 10 coins", host.Screen());
             Assert.Contains("failed and is switched off: System.InvalidOperationException: Broken tab: its page data is missing", host.Run("click Broken"));
             screen = host.Screen();
@@ -116,13 +106,13 @@ namespace Tests
             var host = WithMods();
             host.Run("key F2", "click Mods", "click WackysDatabase");
             Assert.Contains("console> wackydb_reload", host.Run("click Reload YAML"));
-            Type(host, "label \"Search\"", "sword");
+            host.Type("label \"Search\"", "sword");
             host.Run("click Bronze sword");
             Assert.Contains("console> wackydb_save_item SwordBronze", host.Run("click Export to YAML"));
             string items = Path.Combine(host.Dir, "config", "wackysDatabase", "Items");
             Assert.True(File.Exists(Path.Combine(items, "item_SwordBronze.yml")));
             Assert.Contains("button disabled \"Clone\"", host.Screen());
-            Type(host, "Clone name", "SwordCopper");
+            host.Type("Clone name", "SwordCopper");
             Assert.Contains("console> wackydb_clone item SwordBronze SwordCopper", host.Run("click Clone"));
             Assert.Contains("clonePrefabName: SwordBronze", File.ReadAllText(Path.Combine(items, "item_SwordCopper.yml")));
             Assert.Contains("console: Exported 7 se to", host.Run("click Status effects"));
@@ -146,11 +136,11 @@ namespace Tests
         {
             var host = WithMods();
             host.Run("key F2");
-            Type(host, "Everything", "@Seafarer");
+            host.Type("Everything", "@Seafarer");
             host.Run("frames 10");
             Assert.Contains("SeafarerHarpoon · Seafarer", host.Screen());
             Assert.Contains("SeafarerCrab · Seafarer", host.Screen());
-            Type(host, "Mod ▾", "@hearth");
+            host.Type("Mod ▾", "@hearth");
             Assert.Contains("HearthStew · hearth (asset bundle)", host.Screen());
         }
 

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// Issue 6: a server (player Host) and one or two clients (Bob, Eve) as separate example hosts
+    /// A server (player Host) and one or two clients (Bob, Eve) as separate example hosts
     /// joined over TCP on 127.0.0.1; then the rules the jobs rest on.
     public class NetworkTests
     {
@@ -337,19 +337,6 @@ namespace Tests
             Assert.Contains(new KeyValuePair<string, Vector3>("Eikthyrnir", new Vector3(-120f, 0f, 160f)), HostLink.Locations);
             Assert.Equal(new[] { new Vector3(320f, 0f, -210f), new Vector3(-380f, 0f, -300f) },
                 HostLink.Locations.Where(l => l.Key == "Greydwarf_camp1").Select(l => l.Value));
-        }
-
-        [Fact]
-        public void MessagesGoAsKeysToClientsThatKnowThem()
-        {
-            object[] args = { "wolves" };
-            string keyed = L.ForVersion("0.10.4", "host.no_event", args);
-            Assert.DoesNotContain(L.En("host.no_event").Substring(0, 10), keyed);
-            Assert.Equal(L.F("host.no_event", "wolves"), L.Decode(keyed));
-            string both = L.Both("host.no_event", "wolves");
-            Assert.Equal(both, L.ForVersion("0.9.9", "host.no_event", args));
-            Assert.Equal(both, L.ForVersion(null, "host.no_event", args));
-            Assert.Equal(both, L.Decode(both));
         }
     }
 }

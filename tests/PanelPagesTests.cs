@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// Issue 3, jobs 5-7: the panel's Player, World and Time pages through the example host; then
+    /// The panel's Player, World and Time pages through the example host; then
     /// the rules they rest on.
     public class PanelPagesTests : IDisposable
     {
@@ -16,21 +16,11 @@ namespace Tests
 
         public void Dispose() => InfiniteStamina.Enabled = InfiniteEitr.Enabled = NoCarryLimit.Enabled = BuildAnywhere.Enabled = IgnoreWards.Enabled = false;
 
-        /// `#N` of the first control on screen whose line holds `what`, at or after the line holding `after`.
-        private static string At(ValheimHost host, string after, string what)
-        {
-            var lines = host.Screen().Split('\n');
-            int from = Array.FindIndex(lines, l => l.Contains(after));
-            return "#" + Enumerable.Range(from, lines.Length - from).First(i => lines[i].Contains(what));
-        }
-
-        private static string Type(ValheimHost host, string after, string text) => host.Run($"type {At(host, after, "] field").Substring(1)} {text}");
-
         /// A world with cheats on, the panel open on the Player (0) or World (1) page.
         private static ValheimHost OnPage(int page)
         {
             var host = new ValheimHost().WithCheats();
-            host.Run("click " + At(host, "button \"Player\"", "button \"" + (page == 0 ? "Player" : "World") + "\""));
+            host.Run("click " + host.At("button \"Player\"", "button \"" + (page == 0 ? "Player" : "World") + "\""));
             return host;
         }
 
@@ -78,7 +68,7 @@ namespace Tests
                 Assert.Contains(text, acts);
 
             host.Run("click Free camera | freefly", "screen");
-            host.Run($"slide {At(host, "Smoothness", "] slider").Substring(1)} 0.8", "click Load the world around the camera", "frames 2");
+            host.Run($"slide {host.At("Smoothness", "] slider").Substring(1)} 0.8", "click Load the world around the camera", "frames 2");
             Assert.True(GameCamera.InFreeFly());
             Assert.Equal(0.8f, GameCamera.instance.GetFreeFlySmoothness(), 3);
             var reference = typeof(ZNet).GetField("m_referencePosition", BindingFlags.NonPublic | BindingFlags.Instance);
@@ -88,7 +78,7 @@ namespace Tests
             host.Run("click Free camera | freefly", "frames 40");
             Assert.Equal(Me, (Vector3)reference.GetValue(ZNet.instance));
 
-            Type(host, "label \"Levels\"", "7");
+            host.Type("label \"Levels\"", "7");
             Assert.Contains("raiseskill Swords 7", host.Run("click Swords  15", "click Raise"));
             Assert.Equal(22f, me.GetSkills().GetSkillLevel(Skills.SkillType.Swords));
             host.Run("click Reset");
@@ -118,12 +108,12 @@ namespace Tests
                 Assert.Contains(text, creatures);
             Assert.True(SpawnSystem.m_nospawn);
 
-            host.Run($"slide {At(host, "label \"Radius\"", "] slider").Substring(1)} 15");
-            Type(host, "Only names with", "beech");
+            host.Run($"slide {host.At("label \"Radius\"", "] slider").Substring(1)} 15");
+            host.Type("Only names with", "beech");
             Assert.Contains("Deleted 2 objects within 15 m named *beech*", host.Run("click Delete everything in radius", "click Really delete"));
 
-            Type(host, "label \"X\"", "100");
-            Type(host, "label \"Z\"", "-50");
+            host.Type("label \"X\"", "100");
+            host.Type("label \"Z\"", "-50");
             Assert.Contains("console> goto 100 -50", host.Run("click Teleport"));
             Assert.Equal(new Vector3(100, 0, -50), Me);
             Assert.Contains("label \"X 100    Y 0    Z -50\"", host.Screen());
@@ -137,15 +127,15 @@ namespace Tests
             Assert.Matches("console> randomevent\ngame: event \\w+ started", events);
             Assert.Null(RandEventSystem.instance.GetCurrentRandomEvent());
 
-            host.Run($"slide {At(host, "label \"Direction\"", "] slider").Substring(1)} 270");
-            host.Run($"slide {At(host, "label \"Force\"", "] slider").Substring(1)} 0.9");
+            host.Run($"slide {host.At("label \"Direction\"", "] slider").Substring(1)} 270");
+            host.Run($"slide {host.At("label \"Force\"", "] slider").Substring(1)} 0.9");
             var wind = host.Run("click Set wind", "click Natural wind");
             Assert.Contains("wind set: 270 degrees, 0.90", wind);
             Assert.Contains("wind back to the world's", wind);
 
-            host.Run($"slide {At(host, "label \"Players\"", "] slider").Substring(1)} 4", "click Apply");
+            host.Run($"slide {host.At("label \"Players\"", "] slider").Substring(1)} 4", "click Apply");
             Assert.Contains("label \"Now: as for 4 players (set by hand).\"", host.Screen());
-            host.Run($"slide {At(host, "label \"Players\"", "] slider").Substring(1)} 0", "click Apply");
+            host.Run($"slide {host.At("label \"Players\"", "] slider").Substring(1)} 0", "click Apply");
             Assert.Contains("label \"Now: as for 1 players (by the number of players nearby).\"", host.Screen());
 
             var save = host.Run("click Save the world");
@@ -200,19 +190,19 @@ namespace Tests
             var host = OnPage(1);
             foreach (var (x, z) in new[] { ("12x", "40"), ("12", "") })
             {
-                Type(host, "label \"X\"", x);
-                Type(host, "label \"Z\"", z);
+                host.Type("label \"X\"", x);
+                host.Type("label \"Z\"", z);
                 Assert.DoesNotContain("goto", host.Run("click Teleport"));
                 Assert.Contains("Enter whole numbers for X and Z to teleport.", Commands.Log.Last());
             }
-            Type(host, "label \"Z\"", " -40 ");
+            host.Type("label \"Z\"", " -40 ");
             Assert.Contains("console> goto 12 -40", host.Run("click Teleport"));
 
             host.Run("click Player");
-            Type(host, "label \"Levels\"", "ten");
+            host.Type("label \"Levels\"", "ten");
             Assert.DoesNotContain("raiseskill", host.Run("click Swords  15", "click Raise"));
             Assert.Contains("Enter a number of levels", Commands.Log.Last());
-            Type(host, "label \"Levels\"", "-5");
+            host.Type("label \"Levels\"", "-5");
             Assert.Contains("console> raiseskill Swords -5", host.Run("click Raise"));
             Assert.Equal(10f, Player.m_localPlayer.GetSkills().GetSkillLevel(Skills.SkillType.Swords));
         }

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// Issue 3: the Valheim panel's start and shell (tab, hotkey, settings, header, command log,
+    /// The Valheim panel's start and shell (tab, hotkey, settings, header, command log,
     /// input), through the example host; then the rules they rest on.
     public class PanelShellTests
     {
@@ -143,7 +143,8 @@ namespace Tests
             host.Run("click Player");
             Assert.DoesNotContain("God mode", host.Screen());
 
-            // GAPS §7.2: after Unfold all (or Forget) sections not seen since fold no more.
+            // After Unfold all (or Forget), a section not drawn since Fold all (the World page's) no longer
+            // folds when it is first drawn.
             host.Run("click Settings", "click Sections", "click Unfold all", "screen", $"click #{Index(host, "button \"Player\"") + 1}");
             Assert.Contains("Reveal the whole map", host.Screen());
             host.Run("click Player");
@@ -351,7 +352,7 @@ namespace Tests
             Assert.Contains("RulesForGame = false", saved);
 
             // In a world: page 2 shows the world page; an empty value keeps the default folds; a
-            // creature category falls back to All (GAPS §7.3).
+            // creature category, which the item list has no tab for, falls back to All.
             var world = WithState("Page = 2|Folded = |SpawnCategory = cat.tameable").WithCheats();
             Assert.Contains("Reveal the whole map", world.Screen());
             world.Run("click Player");

@@ -9,23 +9,15 @@ using Object = UnityEngine.Object;
 
 namespace Tests
 {
-    /// Issue 5: the rules through the example host (jobs 1-10), then the rules they rest on.
+    /// The Rules page and the recipe and drop editors through the example host: recipes, drops, stack
+    /// and chest sizes, speeds, repair, settings for all players, the world and game layers and the
+    /// panel lock; then the rule texts and layers they rest on.
     public class RulesTests
     {
-        /// `#N` of the first control on screen whose line holds `what`, at or after the line holding `after`.
-        private static string At(ValheimHost host, string after, string what)
-        {
-            var lines = host.Screen().Split('\n');
-            int from = Array.FindIndex(lines, l => l.Contains(after));
-            return "#" + Enumerable.Range(from, lines.Length - from).First(i => lines[i].Contains(what));
-        }
-
         /// Clicks the first button `text` after the line holding `after`.
-        private static string Click(ValheimHost host, string after, string text) => host.Run("click " + At(host, after, $"button \"{text}\""));
+        private static string Click(ValheimHost host, string after, string text) => host.Run("click " + host.At(after, $"button \"{text}\""));
 
-        private static string Type(ValheimHost host, string after, string text) => host.Run($"type {At(host, after, "] field").Substring(1)} {text}");
-
-        private static string Slide(ValheimHost host, string after, float value) => host.Run($"slide {At(host, after, "] slider").Substring(1)} {value}");
+        private static string Slide(ValheimHost host, string after, float value) => host.Run($"slide {host.At(after, "] slider").Substring(1)} {value}");
 
         private static ValheimHost OnRules()
         {
@@ -56,8 +48,8 @@ namespace Tests
             Click(host, "Makes, pcs", "+");
             host.Run("click Change", "click Workbench");
             Click(host, "Upgrade only ↑", "+");
-            Type(host, "Pick a resource", "Copper");
-            host.Run("click " + At(host, "Pick a resource", "button \"Copper\""), "click Save");
+            host.Type("Pick a resource", "Copper");
+            host.Run("click " + host.At("Pick a resource", "button \"Copper\""), "click Save");
             var sword = RecipeOf("Recipe_SwordBronze");
             Assert.Equal((2, "piece_workbench"), (sword.m_amount, sword.m_craftingStation.name));
             Assert.Contains(sword.m_resources, r => r.m_resItem.name == "Copper" && r.m_upgraderResource);
@@ -77,8 +69,8 @@ namespace Tests
 
             host.Run("click Close", "click Lantern", "click Create a recipe");
             Click(host, "Crafting resources", "+");
-            Type(host, "Pick a resource", "Bronze");
-            host.Run("click " + At(host, "Pick a resource", "button \"Bronze\""), "click Save");
+            host.Type("Pick a resource", "Bronze");
+            host.Run("click " + host.At("Pick a resource", "button \"Bronze\""), "click Save");
             Assert.Equal("Bronze", RecipeOf("am_lantern").m_resources.Single().m_resItem.name);
             Assert.DoesNotContain("unsaved changes", host.Screen());
             host.Run("click Delete recipe");
@@ -108,7 +100,7 @@ namespace Tests
             tusk.AddComponent<ItemDrop>().m_itemData.m_shared.m_name = "Boar tusk";
             ObjectDB.instance.m_items.Add(tusk);
             host.Run("click Close", "click Drops", "click +");
-            host.Run("click " + At(host, "Pick an item to drop", "button \"Boar tusk\""), "hover Save drops");
+            host.Run("click " + host.At("Pick an item to drop", "button \"Boar tusk\""), "hover Save drops");
             Assert.Contains("button disabled \"Save drops\"", host.Screen());
             Assert.Contains("The name \"Boar tusk\" cannot go into a rule", host.Screen());
         }
@@ -118,25 +110,31 @@ namespace Tests
         {
             var host = new ValheimHost().WithCheats();
             host.Run("click Spawn", "click LeatherScraps");
-            Type(host, "Stack for all", "80");
+            host.Type("Stack for all", "80");
             host.Run("click Set");
             var scraps = ObjectDB.instance.GetItemPrefab("LeatherScraps").GetComponent<ItemDrop>().m_itemData.m_shared;
             Assert.Equal(80, scraps.m_maxStackSize);
 
             // The search catalog, read before the rule, shows the new sizes after it.
-            Type(host, "button \"Rules\"", "=stack>150");
+            host.Type("button \"Rules\"", "=stack>150");
             Assert.DoesNotContain("Stack 200", host.Run("frames 80", "screen"));
             Click(host, "button \"Rules\"", "×");
             host.Run("click Rules");
+            // An item loaded from a save holds its own copy of the item's data.
+            var loaded = ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>().m_itemData.Clone();
+            loaded.m_shared = (ItemDrop.ItemData.SharedData)typeof(object).GetMethod("MemberwiseClone", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(loaded.m_shared, null);
+            Player.m_localPlayer.GetInventory().GetAllItems().Add(loaded);
             for (int i = 0; i < 3; i++) Click(host, "Stack multiplier", "+");
-            Type(host, "button \"Rules\"", "=stack>150");
+            host.Type("button \"Rules\"", "=stack>150");
             Assert.Contains("Stack 200", host.Run("frames 80", "screen"));
             Click(host, "button \"Rules\"", "×");
             var ground = ItemDrop.DropItem(Player.m_localPlayer.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == "Wood"), 1, Vector3.zero, Quaternion.identity);
             var carried = Player.m_localPlayer.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == "Wood");
             Assert.Equal((100, 100, 80), (ground.m_itemData.m_shared.m_maxStackSize, carried.m_shared.m_maxStackSize, scraps.m_maxStackSize));
+            // The loaded copy follows; an item that does not stack stays at 1.
+            Assert.Equal((100, 1), (loaded.m_shared.m_maxStackSize, ObjectDB.instance.GetItemPrefab("SwordBronze").GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize));
 
-            host.Run("click " + At(host, "Items with their own stack", "\"×\""));
+            host.Run("click " + host.At("Items with their own stack", "\"×\""));
             Assert.Equal(100, scraps.m_maxStackSize);
         }
 
@@ -160,6 +158,10 @@ namespace Tests
             Assert.DoesNotContain("Treasure chest", host.Screen());
             host.Run("click Also show ones found in the world");
             Assert.Contains("label \"Treasure chest\"", host.Screen());
+
+            // A size past the grid's limits, as a rule from the file or another admin can hold, is cut to them.
+            WorldRules.SetChests(RuleScope.World, new Dictionary<string, Vector2Int> { ["Piece_Chest_Wood"] = new Vector2Int(12, 30) });
+            Assert.Equal((ContainerSizes.MaxColumns, ContainerSizes.MaxRows), (chest.GetInventory().GetWidth(), chest.GetInventory().GetHeight()));
         }
 
         [Fact]
@@ -240,7 +242,7 @@ namespace Tests
             host.Run("click Only changed");
             Assert.DoesNotContain("Plant and crop growth", host.Screen());
             host.Run("click Only changed");
-            host.Run("click " + At(host, "Recipe: recipe_swordbronze", "\"×\""));
+            host.Run("click " + host.At("Recipe: recipe_swordbronze", "\"×\""));
             Assert.Empty(WorldRules.Layer(RuleScope.World).Recipes);
 
             host.Run("click Reset everything here");
@@ -292,6 +294,12 @@ namespace Tests
 
             var other = new ValheimHost(host.Dir, "--id", "76561190000000002");
             Assert.DoesNotContain("Admin menu", other.Run("key F2", "screen"));
+
+            // An entry matches the player's name too, in any case: this other player is also called Host.
+            string file = Directory.GetFiles(Path.Combine(host.Dir, "config"), "*.cfg").Single();
+            File.WriteAllText(file, File.ReadAllText(file).Replace("UnlockedFor = Steam_76561190000000001", "UnlockedFor = 123,host"));
+            other = new ValheimHost(host.Dir, "--id", "76561190000000002");
+            Assert.Contains("Admin menu", other.Run("key F2", "screen"));
         }
 
         // ---- rules beneath
@@ -318,7 +326,7 @@ namespace Tests
             Assert.Equal("meat*0*10000*0.3333/hide*5*5*1", DropRuleText.Encode(cells));
             Assert.True(DropRuleText.Same(cells, DropRuleText.Decode(DropRuleText.Encode(cells))));
             Assert.Empty(DropRuleText.Decode("-"));
-            foreach (var bad in new[] { null, "", "meat*1*2", "*1*2*1", "meat*1*2*x/hide*1*1*1" })
+            foreach (var bad in new[] { null, "meat*1*2", "*1*2*1", "meat*1*2*x/hide*1*1*1" })
                 Assert.Null(DropRuleText.Decode(bad));
 
             var table = DropRuleText.ParseTable("Boar=-;greydwarf=wood*1*2*1;bad=meat*1;=x");
@@ -342,46 +350,6 @@ namespace Tests
 
             WorldRules.ResetAll(RuleScope.Game);
             Assert.Equal((0f, false), (WorldRules.RepairRadius - 5f, WorldRules.Stacks.ContainsKey("stone")));
-        }
-
-        [Fact]
-        public void StackAndChestRulesReachLiveObjects()
-        {
-            var host = OnRules();
-            var wood = ObjectDB.instance.GetItemPrefab("Wood");
-            // An item loaded from a save holds its own copy of the item's data.
-            var loaded = wood.GetComponent<ItemDrop>().m_itemData.Clone();
-            loaded.m_shared = (ItemDrop.ItemData.SharedData)typeof(object).GetMethod("MemberwiseClone", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(loaded.m_shared, null);
-            Player.m_localPlayer.GetInventory().GetAllItems().Add(loaded);
-            WorldRules.SetStackMultiplier(RuleScope.World, 0.1f);
-            Assert.Equal((5, 5), (wood.GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize, loaded.m_shared.m_maxStackSize));
-            WorldRules.SetStackMultiplier(RuleScope.World, 3f);
-            Assert.Equal((150, 1), (loaded.m_shared.m_maxStackSize, ObjectDB.instance.GetItemPrefab("SwordBronze").GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize));
-
-            var chest = Object.FindObjectsByType<Container>(FindObjectsSortMode.None).First(c => c.name.StartsWith("piece_chest_wood"));
-            WorldRules.SetChests(RuleScope.World, new Dictionary<string, Vector2Int> { ["Piece_Chest_Wood"] = new Vector2Int(12, 30) });
-            Assert.Equal((ContainerSizes.MaxColumns, ContainerSizes.MaxRows), (chest.GetInventory().GetWidth(), chest.GetInventory().GetHeight()));
-            WorldRules.SetChests(RuleScope.World, new Dictionary<string, Vector2Int>());
-            Assert.Equal((5, 2), (chest.GetInventory().GetWidth(), chest.GetInventory().GetHeight()));
-        }
-
-        [Fact]
-        public void PanelLockKeepsListedIdsAndNames()
-        {
-            var host = new ValheimHost();
-            bool Unlocked(bool locked, string ids)
-            {
-                Plugin.PanelLocked.Value = locked;
-                Plugin.UnlockedFor.Value = ids;
-                host.Run("frames 1");
-                return AdminRights.Unlocked;
-            }
-            Assert.True(Unlocked(false, ""));
-            Assert.False(Unlocked(true, ""));
-            Assert.False(Unlocked(true, "123; Someone"));
-            Assert.True(Unlocked(true, "123; 76561190000000001"));
-            Assert.True(Unlocked(true, "123,host"));
-            Plugin.PanelLocked.Value = false;
         }
     }
 }

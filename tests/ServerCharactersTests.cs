@@ -8,7 +8,7 @@ using Xunit.Sdk;
 
 namespace Tests
 {
-    /// Issue 7: characters stored on the server, with a server (Host) and clients (Bob, Eve, Olaf)
+    /// Characters stored on the server, with a server (Host) and clients (Bob, Eve, Olaf)
     /// as separate example hosts; then the rules beneath.
     public class ServerCharactersTests
     {

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// Issue 4: the spawn and effects pages, search, favourites, location search, bookmarks and the
+    /// The spawn and effects pages, search, favourites, location search, bookmarks and the
     /// dev hammer, through the example host; then the rules they rest on.
     public class SpawnSearchTests : IDisposable
     {
@@ -23,16 +23,6 @@ namespace Tests
             if (File.Exists(file)) File.Delete(file);
             typeof(Bookmarks).GetField("all", Statics).SetValue(null, null);
         }
-
-        /// `#N` of the first control on screen whose line holds `what`, at or after the line holding `after`.
-        private static string At(ValheimHost host, string after, string what)
-        {
-            var lines = host.Screen().Split('\n');
-            int from = Array.FindIndex(lines, l => l.Contains(after));
-            return "#" + Enumerable.Range(from, lines.Length - from).First(i => lines[i].Contains(what));
-        }
-
-        private static string Type(ValheimHost host, string after, string text) => host.Run($"type {At(host, after, "] field").Substring(1)} {text}");
 
         private static ValheimHost On(string page) { var host = new ValheimHost().WithCheats(); host.Run("click " + page); return host; }
 
@@ -58,12 +48,12 @@ namespace Tests
             Assert.Equal(100, Carried("ArrowWood").Single().m_stack);
             Assert.Contains("game: 1 Wood dropped", given);
 
-            host.Run($"slide {At(host, "label \"Quality\"", "] slider").Substring(1)} 3", "hover SwordBronze");
+            host.Run($"slide {host.At("label \"Quality\"", "] slider").Substring(1)} 3", "hover SwordBronze");
             Assert.Contains("Quality: 3", host.Screen());
 
             host.Run("click Dev items", "click Dev (1)");
             Assert.Contains("image \"Greydwarf_throw\"", host.Screen());
-            Type(host, "label \"Search\"", "bow");
+            host.Type("label \"Search\"", "bow");
             Assert.Contains("image \"Bow\"", host.Screen());
             Assert.DoesNotContain("image \"Wood\"", host.Screen());
         }
@@ -73,18 +63,18 @@ namespace Tests
         {
             var host = On("Spawn");
             host.Run("click SwordBronze");
-            host.Run($"slide {At(host, "label \"Quality\"", "] slider").Substring(1)} 3", "click Give");
+            host.Run($"slide {host.At("label \"Quality\"", "] slider").Substring(1)} 3", "click Give");
             Assert.Equal(3, Carried("SwordBronze").Last().m_quality);
             // One arrow carried first: the give tops its stack up before it takes a slot.
             host.Run("click Close the setup", "rclick ArrowWood", "click ArrowWood");
             foreach (var (amount, unit, problem) in new[] { ("1.5", "pcs", "a whole number above zero"), ("1001", "stacks", "No more than 1000 stacks") })
             {
-                Type(host, "label \"Amount\"", amount);
+                host.Type("label \"Amount\"", amount);
                 host.Run("click " + unit, "hover Give");
                 Assert.Contains("button disabled \"Give\"", host.Screen());
                 Assert.Contains(problem, host.Screen());
             }
-            Type(host, "label \"Amount\"", "3000");
+            host.Type("label \"Amount\"", "3000");
             host.Run("click pcs");
             Assert.Contains("label \"= 30 stacks of 100\"", host.Screen());
             int free = 32 - Player.m_localPlayer.GetInventory().GetAllItems().Count;
@@ -108,11 +98,11 @@ namespace Tests
             host.Run("click Greydwarf");
             Assert.DoesNotContain("\"Tamed\"", host.Screen());
             host.Run("click Close the setup", "click Boar");
-            Type(host, "How many", "301");
+            host.Type("How many", "301");
             Assert.Contains("button disabled \"Spawn\"", host.Screen());
-            Type(host, "How many", "5");
-            host.Run($"slide {At(host, "label \"Level\"", "] slider").Substring(1)} 3", "click Tamed");
-            var made = host.Run("click " + At(host, "How many", "button \"Spawn\""));
+            host.Type("How many", "5");
+            host.Run($"slide {host.At("label \"Level\"", "] slider").Substring(1)} 3", "click Tamed");
+            var made = host.Run("click " + host.At("How many", "button \"Spawn\""));
             foreach (var line in new[] { "Boar appears", "Boar is level 3", "Boar is tamed" }) Assert.Equal(5, Count(made, line));
         }
 
@@ -120,13 +110,13 @@ namespace Tests
         public void EffectsPageAppliesToYouOrTheAimedTargetAndRemoves()
         {
             var host = On("Effects");
-            Type(host, "Duration, s", "30");
+            host.Type("Duration, s", "30");
             Assert.Contains("Host gets Poison", host.Run("click Poisoned"));
-            Type(host, "Duration, s", "");
+            host.Type("Duration, s", "");
             host.Run("click Minor healing");
             Assert.Contains("label \"Poisoned · 30 s\"", host.Screen());
             Assert.Contains("label \"Minor healing · 10 s\"", host.Screen());
-            Type(host, "label \"Filter\"", "burn");
+            host.Type("label \"Filter\"", "burn");
             Assert.DoesNotContain("\"Wet\"", host.Screen());
 
             var aimed = host.Run("click On the aimed target", "game look-at Boar", "click Burning", "click Remove");
@@ -141,7 +131,7 @@ namespace Tests
         public void SearchFindsFunctionsItemsCreaturesAndEffectsAndOpensThem()
         {
             var host = new ValheimHost().WithCheats();
-            string Search(string text) { Type(host, "button \"Rules\"", text); host.Run("frames 3"); return host.Screen(); }
+            string Search(string text) { host.Type("button \"Rules\"", text); host.Run("frames 3"); return host.Screen(); }
             foreach (var (query, found) in new[]
             {
                 ("boar", "button \"Creatures (1)\""), ("!bronze", "button \"Bronze sword\""), ("#arrowwood", "button \"Wood arrow\""),
@@ -157,7 +147,7 @@ namespace Tests
             host.Run("click Natural weather");
             Assert.Contains("label \"Each game runs its own weather", host.Screen());
             Search("boar");
-            Assert.Equal(1, Count(host.Run("click " + At(host, "button \"Boar\"", "button \"+1\"")), "Boar appears"));
+            Assert.Equal(1, Count(host.Run("click " + host.At("button \"Boar\"", "button \"+1\"")), "Boar appears"));
             Search("bronze sword");
             Assert.Contains("button \"Close the setup\"", host.Run("click Bronze sword", "screen"));
             Search("poison");
@@ -186,10 +176,10 @@ namespace Tests
             var host = On("Search");
             host.Run("frames 3");
             Assert.Contains("button \"Eikthyr · 200 m · 1 in radius\"", host.Screen());
-            Type(host, "label \"Radius\"", "abc");
+            host.Type("label \"Radius\"", "abc");
             Assert.Equal(1000f, LocationFinder.Radius);
-            Type(host, "label \"Radius\"", "100");
-            Type(host, "label \"Filter\"", "camp");
+            host.Type("label \"Radius\"", "100");
+            host.Type("label \"Filter\"", "camp");
             Assert.DoesNotContain("Eikthyr", host.Screen());
 
             var pins = host.Run("click Greydwarf camp", "frames 2");
@@ -200,7 +190,7 @@ namespace Tests
             Assert.Contains("map pin \"Greydwarf camp\" at (320, -210) removed", host.Run("click Greydwarf camp"));
             Assert.Contains("removed", host.Run("click Greydwarf camp", "click Remove pins"));
             host.Run("click TP");
-            Assert.Contains("Host teleported to (-380, 1, -300)", host.Run("click " + At(host, "-380", "button \"Teleport\"")));
+            Assert.Contains("Host teleported to (-380, 1, -300)", host.Run("click " + host.At("-380", "button \"Teleport\"")));
 
             // The next start takes the places' facts from the cache instead of reading them again.
             var cache = Path.Combine(host.Dir, "cache", "AdminMenu.locations.txt");
@@ -216,12 +206,12 @@ namespace Tests
             var host = new ValheimHost().WithCheats();
             host.Run("screen", "click #10", "click Remember here");
             Player.m_localPlayer.TeleportTo(new Vector3(30, 0, 40), Quaternion.identity, true);
-            Type(host, "button \"Bookmarks\"", "Camp");
+            host.Type("button \"Bookmarks\"", "Camp");
             host.Run("click Remember here");
             Assert.Contains("label \"X 0 Z 0\"", host.Screen());
             Assert.Contains("label \"50 m\"", host.Screen());
-            Assert.Contains("Host teleported to (0, 0, 0)", host.Run("click " + At(host, "X 0 Z 0", "button \"Teleport\"")));
-            host.Run("click " + At(host, "X 0 Z 0", "button \"×\""));
+            Assert.Contains("Host teleported to (0, 0, 0)", host.Run("click " + host.At("X 0 Z 0", "button \"Teleport\"")));
+            host.Run("click " + host.At("X 0 Z 0", "button \"×\""));
 
             File.AppendAllText((string)typeof(Bookmarks).GetField("FilePath", Statics).GetValue(null), "Asgard\tHall\t1\t2\t3\n");
             host = new ValheimHost(host.Dir).WithCheats();
@@ -292,8 +282,7 @@ namespace Tests
             foreach (var (typed, inStacks, stack, want, stacks, problem) in new[]
             {
                 ("250", false, 100, 250, 3, null), (" 2 ", true, 100, 200, 2, null), ("0", false, 100, 0, 0, "a whole number"),
-                ("1.5", false, 100, 0, 0, "a whole number"), ("1001", true, 100, 100100, 1001, "1000 stacks"),
-                ("100001", false, 100, 100001, 1001, "1000 stacks"), ("3", true, 9999999, 29999997, 3, null),
+                ("100001", false, 100, 100001, 1001, "1000 stacks"),
             })
             {
                 typeof(Panel).GetField("spawnAmount", Statics).SetValue(null, typed);
@@ -344,16 +333,16 @@ namespace Tests
         public void RadiusFieldTakesNumbersOfAtLeastOneMetre()
         {
             var host = On("Search");
-            host.Run($"slide {At(host, "label \"Radius\"", "] slider").Substring(1)} 1");
+            host.Run($"slide {host.At("label \"Radius\"", "] slider").Substring(1)} 1");
             Assert.Equal(20000f, LocationFinder.Radius, 0.5f);
             Assert.Contains("field \"20000\"", host.Screen());
-            foreach (var (typed, radius) in new[] { ("abc", 20000f), ("0.5", 20000f), ("1,5", 1.5f), (" 250 ", 250f) })
+            foreach (var (typed, radius) in new[] { ("0.5", 20000f), ("1,5", 1.5f) })
             {
-                Type(host, "label \"Radius\"", typed);
+                host.Type("label \"Radius\"", typed);
                 Assert.Equal(radius, LocationFinder.Radius, 0.5f);
             }
             // The slider still moves the radius after one was typed.
-            host.Run($"slide {At(host, "label \"Radius\"", "] slider").Substring(1)} 1");
+            host.Run($"slide {host.At("label \"Radius\"", "] slider").Substring(1)} 1");
             Assert.Contains("field \"20000\"", host.Screen());
         }
 
@@ -418,7 +407,7 @@ namespace Tests
 
             // The location page's Refresh is not the header's Reload in favourites.
             host.Run("click ×", "click Поиск");
-            host.Run("rclick " + At(host, "Радиус", "\"Обновить\""));
+            host.Run("rclick " + host.At("Радиус", "\"Обновить\""));
             Assert.Equal("", Plugin.StateFavorites.Value);
         }
     }

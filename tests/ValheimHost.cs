@@ -71,6 +71,17 @@ namespace Tests
 
         public string Screen() => Host.Screen();
 
+        /// `#N` of the first control on screen whose line holds `what`, at or after the line holding `after`.
+        public string At(string after, string what)
+        {
+            var lines = Screen().Split('\n');
+            int from = Array.FindIndex(lines, l => l.Contains(after));
+            return "#" + Enumerable.Range(from, lines.Length - from).First(i => lines[i].Contains(what));
+        }
+
+        /// Types TEXT into the first field at or after the line holding `after`.
+        public string Type(string after, string text) => Run($"type {At(after, "] field").Substring(1)} {text}");
+
         /// Opens the panel with its hotkey, turns cheats on and confirms them.
         public ValheimHost WithCheats()
         {
