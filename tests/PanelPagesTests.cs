@@ -68,7 +68,8 @@ namespace Tests
                 Assert.Contains(text, acts);
 
             host.Run("click Free camera | freefly", "screen");
-            host.Run($"slide {host.At("Smoothness", "] slider").Substring(1)} 0.8", "click Load the world around the camera", "frames 2");
+            host.Slide("Smoothness", 0.8f);
+            host.Run("click Load the world around the camera", "frames 2");
             Assert.True(GameCamera.InFreeFly());
             Assert.Equal(0.8f, GameCamera.instance.GetFreeFlySmoothness(), 3);
             var reference = typeof(ZNet).GetField("m_referencePosition", BindingFlags.NonPublic | BindingFlags.Instance);
@@ -108,7 +109,7 @@ namespace Tests
                 Assert.Contains(text, creatures);
             Assert.True(SpawnSystem.m_nospawn);
 
-            host.Run($"slide {host.At("label \"Radius\"", "] slider").Substring(1)} 15");
+            host.Slide("label \"Radius\"", 15);
             host.Type("Only names with", "beech");
             Assert.Contains("Deleted 2 objects within 15 m named *beech*", host.Run("click Delete everything in radius", "click Really delete"));
 
@@ -127,15 +128,17 @@ namespace Tests
             Assert.Matches("console> randomevent\ngame: event \\w+ started", events);
             Assert.Null(RandEventSystem.instance.GetCurrentRandomEvent());
 
-            host.Run($"slide {host.At("label \"Direction\"", "] slider").Substring(1)} 270");
-            host.Run($"slide {host.At("label \"Force\"", "] slider").Substring(1)} 0.9");
+            host.Slide("label \"Direction\"", 270);
+            host.Slide("label \"Force\"", 0.9f);
             var wind = host.Run("click Set wind", "click Natural wind");
             Assert.Contains("wind set: 270 degrees, 0.90", wind);
             Assert.Contains("wind back to the world's", wind);
 
-            host.Run($"slide {host.At("label \"Players\"", "] slider").Substring(1)} 4", "click Apply");
+            host.Slide("label \"Players\"", 4);
+            host.Run("click Apply");
             Assert.Contains("label \"Now: as for 4 players (set by hand).\"", host.Screen());
-            host.Run($"slide {host.At("label \"Players\"", "] slider").Substring(1)} 0", "click Apply");
+            host.Slide("label \"Players\"", 0);
+            host.Run("click Apply");
             Assert.Contains("label \"Now: as for 1 players (by the number of players nearby).\"", host.Screen());
 
             var save = host.Run("click Save the world");

@@ -17,8 +17,6 @@ namespace Tests
         /// Clicks the first button `text` after the line holding `after`.
         private static string Click(ValheimHost host, string after, string text) => host.Run("click " + host.At(after, $"button \"{text}\""));
 
-        private static string Slide(ValheimHost host, string after, float value) => host.Run($"slide {host.At(after, "] slider").Substring(1)} {value}");
-
         private static ValheimHost OnRules()
         {
             var host = new ValheimHost().WithCheats();
@@ -196,7 +194,7 @@ namespace Tests
         public void RepairNowAndTheRepairRadius()
         {
             var host = OnRules();
-            Slide(host, "Radius for all", 2);
+            host.Slide("Radius for all", 2);
             Click(host, "Radius for all", "Apply");
             Assert.Contains("5 pieces within 4 m damaged", host.Run("game damage-pieces 4"));
             Assert.Contains("message to Host: Pieces repaired around: 2", host.Run("game hammer-repair"));
@@ -214,7 +212,7 @@ namespace Tests
             var host = OnRules();
             var inventory = Player.m_localPlayer.GetInventory();
             host.Run("game pick-up Copper 30");
-            Slide(host, "label \"Rows\"", 1);
+            host.Slide("label \"Rows\"", 1);
             Assert.Contains("30 Copper dropped", host.Run("click Apply to all"));
             Assert.Equal(1, inventory.GetHeight());
             host.Run("click As before");

@@ -48,7 +48,8 @@ namespace Tests
             Assert.Equal(100, Carried("ArrowWood").Single().m_stack);
             Assert.Contains("game: 1 Wood dropped", given);
 
-            host.Run($"slide {host.At("label \"Quality\"", "] slider").Substring(1)} 3", "hover SwordBronze");
+            host.Slide("label \"Quality\"", 3);
+            host.Run("hover SwordBronze");
             Assert.Contains("Quality: 3", host.Screen());
 
             host.Run("click Dev items", "click Dev (1)");
@@ -63,7 +64,8 @@ namespace Tests
         {
             var host = On("Spawn");
             host.Run("click SwordBronze");
-            host.Run($"slide {host.At("label \"Quality\"", "] slider").Substring(1)} 3", "click Give");
+            host.Slide("label \"Quality\"", 3);
+            host.Run("click Give");
             Assert.Equal(3, Carried("SwordBronze").Last().m_quality);
             // One arrow carried first: the give tops its stack up before it takes a slot.
             host.Run("click Close the setup", "rclick ArrowWood", "click ArrowWood");
@@ -101,7 +103,8 @@ namespace Tests
             host.Type("How many", "301");
             Assert.Contains("button disabled \"Spawn\"", host.Screen());
             host.Type("How many", "5");
-            host.Run($"slide {host.At("label \"Level\"", "] slider").Substring(1)} 3", "click Tamed");
+            host.Slide("label \"Level\"", 3);
+            host.Run("click Tamed");
             var made = host.Run("click " + host.At("How many", "button \"Spawn\""));
             foreach (var line in new[] { "Boar appears", "Boar is level 3", "Boar is tamed" }) Assert.Equal(5, Count(made, line));
         }
@@ -333,7 +336,7 @@ namespace Tests
         public void RadiusFieldTakesNumbersOfAtLeastOneMetre()
         {
             var host = On("Search");
-            host.Run($"slide {host.At("label \"Radius\"", "] slider").Substring(1)} 1");
+            host.Slide("label \"Radius\"", 1);
             Assert.Equal(20000f, LocationFinder.Radius, 0.5f);
             Assert.Contains("field \"20000\"", host.Screen());
             foreach (var (typed, radius) in new[] { ("0.5", 20000f), ("1,5", 1.5f) })
@@ -342,7 +345,7 @@ namespace Tests
                 Assert.Equal(radius, LocationFinder.Radius, 0.5f);
             }
             // The slider still moves the radius after one was typed.
-            host.Run($"slide {host.At("label \"Radius\"", "] slider").Substring(1)} 1");
+            host.Slide("label \"Radius\"", 1);
             Assert.Contains("field \"20000\"", host.Screen());
         }
 

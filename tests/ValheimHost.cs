@@ -82,6 +82,9 @@ namespace Tests
         /// Types TEXT into the first field at or after the line holding `after`.
         public string Type(string after, string text) => Run($"type {At(after, "] field").Substring(1)} {text}");
 
+        /// Moves the first slider at or after the line holding `after` to VALUE.
+        public string Slide(string after, float value) => Run(FormattableString.Invariant($"slide {At(after, "] slider").Substring(1)} {value}"));
+
         /// Opens the panel with its hotkey, turns cheats on and confirms them.
         public ValheimHost WithCheats()
         {
