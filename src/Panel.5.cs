@@ -504,9 +504,10 @@ namespace AdminMenu
                     RecipeRules.Set(recipe, rule, scope);
                     Commands.AddLog("<color=#8a857c>» " + L.F("recipe.log_saved", recipeItem != null ? recipeItem.Name : recipe.name) + "</color>");
                     // A saved draft is filed as a recipe object of its own: the window goes on with that one.
+                    if (recipe != recipeDraft) return;
                     List<Recipe> filed = RecipeRules.For(recipe.m_item.gameObject.name);
                     Recipe saved = filed.Find(r => r.name == recipe.name);
-                    if (recipe == recipeDraft && saved) OpenRecipe(recipeItem, filed, saved);
+                    if (saved) OpenRecipe(recipeItem, filed, saved);
                 });
             }
             // For a new recipe, removing its rule deletes it. Otherwise the rule is reverted. Held
