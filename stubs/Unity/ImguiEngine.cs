@@ -23,10 +23,28 @@ namespace UnityEngine
         public int Occurrence;
         /// A button drawn without text, whose face is what is drawn over it.
         public bool Faceless;
-        /// Its font and background where they differ from the default skin's (`{font F, bg T}`).
-        public string Look = "";
+        /// The style it was drawn with, and whether the mouse was over it (enabled).
+        public GUIStyle Style;
+        public bool Hovered;
 
         public Vector2 Centre => Visible.center;
+
+        /// Its font and the background (of the hover state under the mouse) where they differ
+        /// from the default skin's style for that kind (`{font F, bg T}`); textures without a name
+        /// (painted ones) are not named. Worked out only when the screen is listed.
+        public string Look
+        {
+            get
+            {
+                if (Style == null) return "";
+                var skin = Kind == "button" ? GUI.skin.button : Kind == "field" ? GUI.skin.textField : GUI.skin.label;
+                var background = (Hovered ? Style.hover : Style.normal).background;
+                var parts = new List<string>();
+                if (Style.font && Style.font != skin.font) parts.Add("font " + Style.font.name);
+                if (background && background != skin.normal.background && !string.IsNullOrEmpty(background.name)) parts.Add("bg " + background.name);
+                return parts.Count > 0 ? " {" + string.Join(", ", parts) + "}" : "";
+            }
+        }
     }
 
     /// A scroll view the last Repaint pass drew.
@@ -603,7 +621,7 @@ namespace UnityEngine
             var drawn = new Drawn
             {
                 Kind = kind, Text = (text ?? "").Replace("\r", "").Replace("\n", "\\n"), Screen = screen, Visible = Intersect(screen, _clip.Visible),
-                Enabled = GUI.enabled, Scrolls = ScrollChain.Reverse().ToArray(), Look = Look(kind, style, local),
+                Enabled = GUI.enabled, Scrolls = ScrollChain.Reverse().ToArray(), Style = style, Hovered = GUI.enabled && Hit(local),
             };
             more?.Invoke(drawn);
             // Text and pictures drawn over a button just after it are the button's face.
@@ -618,20 +636,6 @@ namespace UnityEngine
             _lastButton = kind == "button" ? drawn : null;
             if (drawn.Text.Length == 0 && kind != "button" && kind != "field") return;
             _drawing.Add(drawn);
-        }
-
-        /// The font and the background (of the hover state under the mouse) that the style draws
-        /// with, where they differ from the default skin's style for that kind; textures without a
-        /// name (painted ones) are not named.
-        private static string Look(string kind, GUIStyle style, Rect local)
-        {
-            if (style == null) return "";
-            var skin = kind == "button" ? GUI.skin.button : kind == "field" ? GUI.skin.textField : GUI.skin.label;
-            var background = (GUI.enabled && Hit(local) ? style.hover : style.normal).background;
-            var parts = new List<string>();
-            if (style.font && style.font != skin.font) parts.Add("font " + style.font.name);
-            if (background && background != skin.normal.background && !string.IsNullOrEmpty(background.name)) parts.Add("bg " + background.name);
-            return parts.Count > 0 ? " {" + string.Join(", ", parts) + "}" : "";
         }
 
         internal static string StripTags(string text) => Regex.Replace(text, @"</?(color|b|i|size|material)(=[^>]*)?>", "");
