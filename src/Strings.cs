@@ -396,7 +396,7 @@ namespace AdminMenu
 			{ "spawn.tip_boss", "\n<color=orange>Босс</color>", "\n<color=orange>Boss</color>" },
 			{ "spawn.tip_no_stars", "</color> (без звёзд)", "</color> (no stars)" },
 			{ "spawn.tip_health", "\nЗдоровье: <color=orange>", "\nHealth: <color=orange>" },
-			{ "spawn.tip_faction", "\nСторона: ", "\nFaction:" },
+			{ "spawn.tip_faction", "\nСторона: ", "\nFaction: " },
 			{ "spawn.tip_tameable", "\n<color=#9fd27f>Приручается</color>", "\n<color=#9fd27f>Tameable</color>" },
 			{ "spawn.tip_flying", "\nЛетает", "\nFlies" },
 			{ "spawn.amount", "Количество", "Amount" },
