@@ -81,8 +81,8 @@ namespace AdminMenu
                 if (values.Length > 0) text.Append('\n').Append(values);
             }
             if (!string.IsNullOrEmpty(thing.Description))
-                text.Append("\n\n").Append(thing.Description.Length > MaxCreatures
-                    ? thing.Description.Substring(0, MaxCreatures) + "…" : thing.Description);
+                text.Append("\n\n").Append(thing.Description.Length > MaxDescription
+                    ? thing.Description.Substring(0, MaxDescription) + "…" : thing.Description);
             return text.ToString();
         }
 

@@ -207,6 +207,7 @@ namespace AdminMenu
         const string RussianName = "Русский";
         const int MaxStacks = 1000;
         const int MaxCreatures = 300;
+        const int MaxDescription = 300;
         const int ShownInGrid = 600;
         const int ShownPerSection = 150;
         const string AllCategories = "cat.all";
