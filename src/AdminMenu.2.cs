@@ -171,7 +171,7 @@ internal static class ItemSearch
     {
         // A null or blank query matches every non-null item.
         string term = (query ?? string.Empty).Trim();
-        return (items ?? System.Linq.Enumerable.Empty<ItemEntry>())
+        return (items ?? Enumerable.Empty<ItemEntry>())
             .Where(i => i != null && (term.Length == 0 || Contains(i.Name, term)))
             .OrderBy(i => i.Name ?? string.Empty, System.StringComparer.OrdinalIgnoreCase)
             .ThenBy(i => i.PrefabName ?? string.Empty, System.StringComparer.Ordinal)

@@ -83,7 +83,7 @@ internal sealed class AdminMenuController : MonoBehaviour
             // writing cursor state, and the return keeps the toggle key from reopening it in the
             // same frame.
             if (_panel!.Root.panel == null || MenuGate.ShouldAutoClose(
-                    GameActions.IsServer, (bool)GameActions.LocalPlayer()))
+                    GameActions.IsServer, GameActions.LocalPlayer()))
             {
                 Close(CloseReason.Lost);
                 return;
@@ -112,7 +112,7 @@ internal sealed class AdminMenuController : MonoBehaviour
         var decision = MenuGate.Decide(
             _open,
             GameActions.IsServer,
-            (bool)GameActions.LocalPlayer(),
+            GameActions.LocalPlayer(),
             MenuSceneManager.IsMenuOpen,
             ConsoleOpen());
 
@@ -403,7 +403,7 @@ internal static class CartTab
         root.Add(Ui.Muted(
             "Repair puts every broken panel back at tier 1 and clears cart damage. It doesn't tighten wheel bolts."));
 
-        refresh = new Action(Refresh);
+        refresh = Refresh;
         return root;
 
         void RefreshSummary() => summary.text = GameActions.CartSummary();

@@ -43,7 +43,7 @@ namespace AdminMenu
                 // Unparseable or out-of-range input throws with the accepted range in the message,
                 // and nothing is added.
                 if (!Amounts.TryParseMoney(custom.value, out var amount))
-                    throw new System.InvalidOperationException($"enter an amount between 1 and {1000000f:N0}");
+                    throw new System.InvalidOperationException($"enter an amount between 1 and {Amounts.MaxMoney:N0}");
                 return GameActions.AddMoney(amount);
             }, RefreshMoney));
             root.Add(moneyRow);

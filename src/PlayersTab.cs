@@ -14,8 +14,7 @@ namespace AdminMenu
         {
             var root = new VisualElement();
 
-            Toggle invincible = null;
-            invincible = Ui.InvincibleToggle(
+            Toggle invincible = Ui.InvincibleToggle(
                 panel, "Invincible (everyone)", Plugin.InvinciblePlayers,
                 "Players are invincible", "Players take damage again");
             root.Add(invincible);

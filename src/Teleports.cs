@@ -18,10 +18,10 @@ internal static class Teleports
     }
 
     // Та же точка входа, что у консольной команды игры: RPC_TeleportPlayer.
-    internal static void Other(long player, string name, Vector3 place, Quaternion rotation)
+    internal static void Other(long session, string name, Vector3 place, Quaternion rotation)
     {
         if (ZRoutedRpc.instance == null) return;
-        ZRoutedRpc.instance.InvokeRoutedRPC(player, "RPC_TeleportPlayer", place, rotation, true);
+        ZRoutedRpc.instance.InvokeRoutedRPC(session, "RPC_TeleportPlayer", place, rotation, true);
         Commands.AddLog("<color=#8a857c>» " + L.F("log.moved", name, Mathf.RoundToInt(place.x), Mathf.RoundToInt(place.z)) + "</color>");
     }
 
