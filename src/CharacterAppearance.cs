@@ -68,7 +68,7 @@ namespace AdminMenu
         {
             if (data == null) return null;
             // At least the 4-byte version is required, and at most 16 MiB is accepted.
-            if (data.Length < 4 || data.Length > 16777216) throw new InvalidDataException("Invalid player data");
+            if (data.Length < 4 || data.Length > CharacterStorage.MaxBytes) throw new InvalidDataException("Invalid player data");
             var p = new ZPackage(data);
             Version.PlayerData version = (Version.PlayerData)p.ReadInt();
             if (version < Version.PlayerData.First || version > Version.PlayerData.MapData)

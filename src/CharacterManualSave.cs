@@ -12,12 +12,12 @@ using UnityEngine;
 namespace AdminMenu
 {
     /// <summary>
-    /// Decides whether a status cooldown should be pushed, given the cooldown and request counter
+    /// Decides whether a manual save should be pushed, given the save cooldown and request counter
     /// before and after.
     /// </summary>
     internal static class CharacterManualSavePolicy
     {
-        /// <summary>Only an explicit request opened the new status cooldown.</summary>
+        /// <summary>Only an explicit request opened the new save cooldown.</summary>
         internal static bool ShouldPush(int cooldownBefore, int cooldownAfter, long requestedBefore, long requestedAfter)
         {
             // True only when the cooldown grew while the request counter stayed the same. For
@@ -72,7 +72,7 @@ namespace AdminMenu
             // shared pixel, then the pin bytes. Size 2048 gives 4 + 2 × 4,194,304 = 8,388,612
             // bytes plus pins, under the 16 MiB cap.
             int rawSize = checked(4 + length * 2 + tail.Length);
-            if (rawSize > 16777216) throw new InvalidDataException("Map is too large");
+            if (rawSize > CharacterStorage.MaxBytes) throw new InvalidDataException("Map is too large");
             if (raw == null || raw.Length != rawSize) raw = new byte[rawSize];
             Buffer.BlockCopy(BitConverter.GetBytes(texture), 0, raw, 0, 4);
             Expand(own, raw, 4, length); Expand(others, raw, 4 + length, length);
@@ -121,7 +121,7 @@ namespace AdminMenu
             // A null map returns the captured array itself, not a copy.
             if (map == null) return bytes;
             int total = checked(bytes.Length + 4 + map.Length);
-            if (total > 16777216) throw new InvalidDataException("Character is too large");
+            if (total > CharacterStorage.MaxBytes) throw new InvalidDataException("Character is too large");
             using (var stream = new MemoryStream(total))
             using (var p = new BinaryWriter(stream))
             {

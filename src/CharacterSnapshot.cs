@@ -49,9 +49,9 @@ namespace AdminMenu
         /// </summary>
         internal static CharacterAppearance Appearance(PlayerProfile profile)
         {
-            CharacterAppearance decoded;
-            return pendingAppearance.TryGetValue(profile, out decoded)
-                ? decoded
+            CharacterAppearance pending;
+            return pendingAppearance.TryGetValue(profile, out pending)
+                ? pending
                 : CharacterAppearance.FromPlayerData((byte[])PlayerData.GetValue(profile));
         }
 
@@ -140,10 +140,10 @@ namespace AdminMenu
             byte[] data = (byte[])PlayerData.GetValue(profile);
             p.Write(data != null);
             if (data != null) p.Write(data);
-            object world0 = WorldData.Invoke(profile, new object[] { world });
+            object worldData = WorldData.Invoke(profile, new object[] { world });
             foreach (string name in WorldFields)
             {
-                object value = WorldDataType.GetField(name).GetValue(world0);
+                object value = WorldDataType.GetField(name).GetValue(worldData);
                 if (name == "m_mapData")
                 {
                     // Recorded before the flag is written, so it points at the flag byte itself.
@@ -156,8 +156,7 @@ namespace AdminMenu
                 }
                 else if (value is bool)
                 {
-                    bool yes = (bool)value;
-                    p.Write(yes);
+                    p.Write((bool)value);
                 }
                 else p.Write((UnityEngine.Vector3)value);
             }
@@ -182,11 +181,11 @@ namespace AdminMenu
                 WriteTable(p, stats.m_foodEatenStats);
                 WriteTable(p, stats.m_piecesPlacedStats);
             }
-            CharacterAppearance decoded;
+            CharacterAppearance pending;
             // Written even when no appearance is pending, so the block is always present in format
             // 2.
             CharacterAppearance.Write(p,
-                pendingAppearance.TryGetValue(profile, out decoded) ? decoded : null);
+                pendingAppearance.TryGetValue(profile, out pending) ? pending : null);
 
             byte[] result = p.GetArray();
             // The size is checked after building, so an oversized character costs the full encode
@@ -226,7 +225,7 @@ namespace AdminMenu
             Seed.SetValue(profile, p.ReadString());
             if (p.ReadBool())
                 PlayerData.SetValue(profile, ReadBlob(p));
-            object world0 = WorldData.Invoke(profile, new object[] { world });
+            object worldData = WorldData.Invoke(profile, new object[] { world });
             foreach (string name in WorldFields)
             {
                 FieldInfo field = WorldDataType.GetField(name);
@@ -235,7 +234,7 @@ namespace AdminMenu
                 object value = name == "m_mapData"
                     ? (p.ReadBool() ? ReadBlob(p) : null)
                     : field.FieldType == typeof(bool) ? (object)p.ReadBool() : p.ReadVector3();
-                field.SetValue(world0, value);
+                field.SetValue(worldData, value);
             }
             // The stats count must equal what a new profile allocates. Otherwise the slots would
             // not line up.
@@ -295,9 +294,9 @@ namespace AdminMenu
                             loadedWorlds[entry.Key] = entry.Value;
             }
             for (int i = 0; i < Math.Min(local.m_playerStats.Length, loaded.m_playerStats.Length); i++)
-                foreach (KeyValuePair<string, float> world0 in local.m_playerStats[i].m_knownWorlds)
-                    if (!loaded.m_playerStats[i].m_knownWorlds.ContainsKey(world0.Key))
-                        loaded.m_playerStats[i].m_knownWorlds[world0.Key] = world0.Value;
+                foreach (KeyValuePair<string, float> known in local.m_playerStats[i].m_knownWorlds)
+                    if (!loaded.m_playerStats[i].m_knownWorlds.ContainsKey(known.Key))
+                        loaded.m_playerStats[i].m_knownWorlds[known.Key] = known.Value;
         }
 
         /// <summary>

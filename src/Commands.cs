@@ -16,10 +16,10 @@ namespace AdminMenu
         /// <summary>
         /// Taken from the game's static command table on first use and cached after that.
         /// </summary>
-        static System.Collections.Generic.Dictionary<string, Terminal.ConsoleCommand> table;
-        static System.Collections.Generic.Dictionary<string, Terminal.ConsoleCommand> Table
+        static Dictionary<string, Terminal.ConsoleCommand> table;
+        static Dictionary<string, Terminal.ConsoleCommand> Table
         {
-            get { return table ?? (table = (System.Collections.Generic.Dictionary<string, Terminal.ConsoleCommand>)
+            get { return table ?? (table = (Dictionary<string, Terminal.ConsoleCommand>)
                 AccessTools.Field(typeof(Terminal), "commands").GetValue(null)); }
         }
 
