@@ -32,8 +32,8 @@ namespace AdminMenu {
 
     private static readonly AccessTools.FieldRef<ZNet, SyncedList> AdminList =
         AccessTools.FieldRefAccess<ZNet, SyncedList>("m_adminList");
-    private static readonly System.Func<ZNet, SyncedList, string, bool> ListContainsId =
-        AccessTools.MethodDelegate<System.Func<ZNet, SyncedList, string, bool>>(
+    private static readonly Func<ZNet, SyncedList, string, bool> ListContainsId =
+        AccessTools.MethodDelegate<Func<ZNet, SyncedList, string, bool>>(
             AccessTools.Method(typeof(ZNet), "ListContainsId"));
 
     internal static bool Client => ZNet.instance && !ZNet.instance.IsServer();
@@ -56,8 +56,8 @@ namespace AdminMenu {
     private static readonly Dictionary<long, float> firstSeen = new Dictionary<long, float>();
     private static readonly Dictionary<long, float> kickAt = new Dictionary<long, float>();
 
-    private static readonly System.Action<ZNet, ZNetPeer> InternalKick =
-        AccessTools.MethodDelegate<System.Action<ZNet, ZNetPeer>>(
+    private static readonly Action<ZNet, ZNetPeer> InternalKick =
+        AccessTools.MethodDelegate<Action<ZNet, ZNetPeer>>(
             AccessTools.Method(typeof(ZNet), "InternalKick", new Type[] { typeof(ZNetPeer) }));
 
     private const float Grace = 40f; // seconds a client gets before the mod is demanded
@@ -91,7 +91,7 @@ namespace AdminMenu {
         hellos++;
         nextHello = Time.unscaledTime + 10f;
         // A host without the mod answers nothing, and after a few tries we stay quiet.
-        Send(Op.Hello, p => p.Write("0.10.4"));
+        Send(Op.Hello, p => p.Write(ServerCharacters.ModVersion));
       }
       // The wait for the server's rules ends a while after the handshake, or after the last unanswered hello.
       if (WorldRules.HostRulesPending && Client && ((hellos >= 3 && Time.unscaledTime > nextHello) || (HostHasMenu && Time.unscaledTime > helloAnsweredAt + 5f))) WorldRules.ResetHostRules(false);
@@ -147,13 +147,13 @@ namespace AdminMenu {
         // s, a peer seen at 30 s is late after 140 s, and one seen at 120 s is late after 160 s.
         bool slow = Time.unscaledTime - Mathf.Max(firstSeen[p.m_uid], requiredSince) > Grace;
         // Exact string match: any other version, newer or older, is treated as wrong.
-        if (v == "0.10.4") continue;
+        if (v == ServerCharacters.ModVersion) continue;
         // A wrong version is acted on at once, while a silent client gets the full grace.
         if (v != null || slow) {
           // A client that answered but runs another version is told so, not treated
           // like someone with no mod at all.
-          string why = v == null ? L.Both("host.need_mod", "0.10.4")
-                                 : L.Both("host.wrong_version", "0.10.4", v);
+          string why = v == null ? L.Both("host.need_mod", ServerCharacters.ModVersion)
+                                 : L.Both("host.wrong_version", ServerCharacters.ModVersion, v);
           ZRoutedRpc.instance.InvokeRoutedRPC(p.m_uid, "ShowMessage", new object[] { (int)MessageHud.MessageType.Center, why });
           kickAt[p.m_uid] = Time.unscaledTime + KickDelay;
         }

@@ -79,7 +79,7 @@ internal static partial class Panel
 			// Commas are accepted as decimal points. Text that doesn't parse, or is below 1 m,
 			// stays in the field but leaves the radius unchanged.
 			if (float.TryParse(field.Replace(',', '.'),
-				System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture, out float parsed) && parsed >= 1f)
+				NumberStyles.Float, CultureInfo.InvariantCulture, out float parsed) && parsed >= 1f)
 				LocationFinder.SetRadius(parsed);
 		}
 		GUILayout.Label(L.T("unit.m"), Skin.RowLabel, GUILayout.Width(Skin.Px(18f)));
@@ -320,9 +320,9 @@ internal static partial class Panel
 
 		// The player picked to be moved — named at the top of the list.
 		string movedName = null;
-		foreach (ZNet.PlayerInfo moved in net.GetPlayerList())
-			if (movedPlayer != 0 && !moved.m_characterID.Equals(self) && moved.m_characterID.UserID == movedPlayer)
-				movedName = moved.m_name;
+		foreach (ZNet.PlayerInfo player in net.GetPlayerList())
+			if (movedPlayer != 0 && !player.m_characterID.Equals(self) && player.m_characterID.UserID == movedPlayer)
+				movedName = player.m_name;
 		// The picked player has left or is the local player, so the pick is dropped.
 		if (movedPlayer != 0 && movedName == null) later.Add(() => movedPlayer = 0);
 
@@ -330,7 +330,7 @@ internal static partial class Panel
 		bool viaHost = HostLink.Relayed;
 		ZNetPeer hostPeer = HostLink.Client ? net.GetServerPeer() : null;
 		long hostUid = hostPeer != null ? hostPeer.m_uid : 0;
-		string panelBlocker = viaHost ? HostLink.Blocker() : Commands.Blocker("goto");
+		string teleportBlocker = viaHost ? HostLink.Blocker() : Commands.Blocker("goto");
 		string recallBlocker = viaHost ? HostLink.Blocker() : Commands.Blocker("recall");
 
 		// A player is picked to be moved: offer to bring them here.
@@ -371,7 +371,7 @@ internal static partial class Panel
 			if (net.IsServer())
 			{
 				string version = HostLink.ClientVersion(player.m_characterID.UserID);
-				heading += version == null ? L.T("server.no_mod") : version == "0.10.4" ? "" : "   · AdminMenu " + version;
+				heading += version == null ? L.T("server.no_mod") : version == ServerCharacters.ModVersion ? "" : "   · AdminMenu " + version;
 			}
 
 			long session = player.m_characterID.UserID;
@@ -417,7 +417,7 @@ internal static partial class Panel
 						else later.Add(() => Teleports.Other(movedSession, moved, place, rotation));
 					}
 				}
-				else if (Press(L.T("server.teleport_to"), Skin.Button, panelBlocker ?? unknown, L.F("server.teleport_hint", player.m_name), GUILayout.Width(Skin.Px(170f))))
+				else if (Press(L.T("server.teleport_to"), Skin.Button, teleportBlocker ?? unknown, L.F("server.teleport_hint", player.m_name), GUILayout.Width(Skin.Px(170f))))
 				{
 					// Moves the local player (its own UID) to that character, through the host.
 					if (viaHost) later.Add(() => HostLink.Teleport(ZNet.GetUID(), character));

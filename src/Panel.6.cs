@@ -116,9 +116,9 @@ internal static partial class Panel
         // An item already in the list selects its slot instead of being added a second time.
         if (existing >= 0) { recipeSlot = existing; return; }
         // A recipe holds at most 10 resources.
-        if (edit.Resources.Count >= 10)
+        if (edit.Resources.Count >= RecipeRuleText.MaxResources)
         {
-            Commands.AddLog("<color=#e0a040>" + L.F("recipe.full", 10) + "</color>");
+            Commands.AddLog("<color=#e0a040>" + L.F("recipe.full", RecipeRuleText.MaxResources) + "</color>");
             return;
         }
         // Items with quality levels also cost one piece per level.
@@ -192,7 +192,7 @@ internal static partial class Panel
     {
         ZNetScene scene = ZNetScene.instance;
         // With no station or no scene, the cap of 10 is returned.
-        if (!station || !scene) return 10;
+        if (!station || !scene) return RecipeRuleText.MaxLevel;
         // Counts are rebuilt only when the scene instance changes, so prefabs added to the same
         // scene later are not counted.
         if (!ReferenceEquals(scene, stationLevelsFrom))
@@ -208,7 +208,7 @@ internal static partial class Panel
         }
         // One level plus one per extension, kept within 1..10. For example, 4 extensions give 5
         // levels and 12 give 10.
-        return Mathf.Clamp(1 + (stationLevels.TryGetValue(station.m_name, out int count) ? count : 0), 1, 10);
+        return Mathf.Clamp(1 + (stationLevels.TryGetValue(station.m_name, out int count) ? count : 0), 1, RecipeRuleText.MaxLevel);
     }
 
     private static string StationName(CraftingStation station)
@@ -242,7 +242,7 @@ internal static partial class Panel
         RulesSummary(blocker);
         if (Section(L.T("lock.title"), "lock")) LockSection();
         if (blocker != null) GUILayout.Label(blocker, Warn);
-        GUILayout.Label(WorldRules.NeedModEverywhere ? L.F("rules.on_note", "0.10.4") : L.T("rules.off_note"),
+        GUILayout.Label(WorldRules.NeedModEverywhere ? L.F("rules.on_note", ServerCharacters.ModVersion) : L.T("rules.off_note"),
             WorldRules.NeedModEverywhere ? Warn : Dim);
         if (ruleScope == RuleScope.World && InWorld) WorldSettingsSection();
         if (ruleScope == RuleScope.World && InWorld && Section(L.T("rules.server_characters"), null))
@@ -274,8 +274,8 @@ internal static partial class Panel
     private static void ReadRuleLists()
     {
         ZNetScene scene = ZNetScene.instance;
-        ObjectDB items = ObjectDB.instance;
-        int itemCount = items ? items.m_items.Count : 0;
+        ObjectDB db = ObjectDB.instance;
+        int itemCount = db ? db.m_items.Count : 0;
         // The lists are rebuilt on a new scene, when the prefab or item count changes, or when
         // they were never built. Without an ObjectDB the item count is 0.
         if (!scene || (ReferenceEquals(scene, rulesReadFrom) && scene.m_prefabs.Count == rulesReadCount
@@ -288,8 +288,8 @@ internal static partial class Panel
 
         // Pieces that some item can build; other chests are listed only on request.
         HashSet<string> buildable = [];
-        if (items)
-            foreach (GameObject item in items.m_items)
+        if (db)
+            foreach (GameObject item in db.m_items)
             {
                 PieceTable table = item ? item.GetComponent<ItemDrop>()?.m_itemData?.m_shared?.m_buildPieces : null;
                 if (table && table.m_pieces != null)
@@ -421,7 +421,7 @@ internal static partial class Panel
     private static void ChestsSection(string blocker)
     {
         // The 8 shown here is the same column limit enforced by the plus button.
-        GUILayout.Label(L.F("rules.chests_note", 8), Dim);
+        GUILayout.Label(L.F("rules.chests_note", ContainerSizes.MaxColumns), Dim);
         if (CheckRow(L.T("rules.show_world_chests"), showWorldChests, null, L.T("rules.show_world_chests_hint"), true))
             later.Add(() => showWorldChests = !showWorldChests);
         GUILayout.BeginHorizontal();
@@ -456,12 +456,12 @@ internal static partial class Panel
             // The buttons keep sizes within 1..8 columns and 1..20 rows.
             if (Press("−", Skin.Button, blocker ?? (width <= 1 ? "" : null), L.T("rules.fewer_columns"), GUILayout.Width(Px(28f))))
                 later.Add(() => SetChest(c, width - 1, height));
-            if (Press("+", Skin.Button, blocker ?? (width >= 8 ? L.T("rules.too_wide") : null), L.T("rules.more_columns"), GUILayout.Width(Px(28f))))
+            if (Press("+", Skin.Button, blocker ?? (width >= ContainerSizes.MaxColumns ? L.T("rules.too_wide") : null), L.T("rules.more_columns"), GUILayout.Width(Px(28f))))
                 later.Add(() => SetChest(c, width + 1, height));
             GUILayout.Label(L.T("rules.columns_short"), RowDim, GUILayout.Width(Px(30f)));
             if (Press("−", Skin.Button, blocker ?? (height <= 1 ? "" : null), L.T("rules.fewer_rows"), GUILayout.Width(Px(28f))))
                 later.Add(() => SetChest(c, width, height - 1));
-            if (Press("+", Skin.Button, blocker ?? (height >= 20 ? L.F("rules.max_rows", 20) : null), L.T("rules.more_rows"), GUILayout.Width(Px(28f))))
+            if (Press("+", Skin.Button, blocker ?? (height >= ContainerSizes.MaxRows ? L.F("rules.max_rows", ContainerSizes.MaxRows) : null), L.T("rules.more_rows"), GUILayout.Width(Px(28f))))
                 later.Add(() => SetChest(c, width, height + 1));
             GUILayout.Label(L.T("rules.rows_short"), RowDim, GUILayout.Width(Px(30f)));
             if (Press("×", Skin.Button, blocker ?? (changed ? null : L.T("rules.size_default")), L.T("rules.size_reset"), GUILayout.Width(Px(28f))))

@@ -241,7 +241,7 @@ namespace AdminMenu
   {
     private const string Rpc = "AdminMenu_Character";
     private const string RuleKey = "adminmenu_characters";
-    private const string ModVersion = "0.10.4";
+    internal const string ModVersion = "0.10.4";
     /// <summary>Seconds between two pushes of a server character.</summary>
     private const int Interval = 60;
     /// <summary>Seconds to wait for the other side's answer.</summary>
