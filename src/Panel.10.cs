@@ -19,7 +19,7 @@ namespace AdminMenu
         private static void DayBar(float hours, string blocker)
         {
             Rect r = GUILayoutUtility.GetRect(10f, Skin.Px(56f), GUILayout.ExpandWidth(true));
-            float width = r.width / 24f;
+            float hourWidth = r.width / 24f;
             int id = GUIUtility.GetControlID(FocusType.Passive);
             Event e = Event.current;
             switch (e.GetTypeForControl(id))
@@ -41,7 +41,7 @@ namespace AdminMenu
                         // The drag is kept in hours and clamped to one day either way. On a bar
                         // 480 px wide one hour is 20 px, so a 50 px drag to the right previews
                         // +2.5 hours.
-                        dragHours = Mathf.Clamp((e.mousePosition.x - dragStart) / width, -24f, 24f);
+                        dragHours = Mathf.Clamp((e.mousePosition.x - dragStart) / hourWidth, -24f, 24f);
                         e.Use();
                     }
                     break;
@@ -75,7 +75,7 @@ namespace AdminMenu
                     {
                         // ticks sit on the grid of WHOLE hours, as the real clock does —
                         // a half-hour tick at a fractional position would move as one drags.
-                        float x = r.center.x + (h - shown) * width;
+                        float x = r.center.x + (h - shown) * hourWidth;
                         if (x < r.x || x > r.xMax)
                             continue;
                         // Every third hour gets a full-height tick and the rest get a 35% one.

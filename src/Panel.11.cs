@@ -667,7 +667,7 @@ internal static class HostCannotBeBanned
 
 internal static class HostProtection
 {
-  internal static bool Allow(ZNet net, ZRpc rpc, string user, string action)
+  internal static bool Allow(ZNet net, ZRpc rpc, string user, string messageKey)
   {
     try
     {
@@ -675,7 +675,7 @@ internal static class HostProtection
       {
         return true;
       }
-      net.RemotePrint(rpc, L.Both(action));
+      net.RemotePrint(rpc, L.Both(messageKey));
       return false;
     }
     catch (Exception e)

@@ -185,7 +185,7 @@ internal static partial class Panel
         if (Event.current.type != EventType.Repaint || !rect.Contains(Event.current.mousePosition)) return;
         if (inWindow)
         {
-            recipeHover = text;
+            windowHover = text;
             return;
         }
         hover = text;
@@ -314,14 +314,14 @@ internal static partial class Panel
         else DropMain(creature, own);
 
         GUILayout.FlexibleSpace();
-        GUILayout.Label(recipeHoverShown ?? L.T("drop.footer"), Skin.Hint, GUILayout.Height(Skin.Px(36f)));
+        GUILayout.Label(windowHoverShown ?? L.T("drop.footer"), Skin.Hint, GUILayout.Height(Skin.Px(36f)));
         if (Event.current.type == EventType.Repaint)
         {
             // The footer shows the tip gathered on the previous repaint. Layout and repaint then
             // see the same text. Clearing it each repaint brings the default footer back once the
             // pointer leaves a control.
-            recipeHoverShown = recipeHover;
-            recipeHover = null;
+            windowHoverShown = windowHover;
+            windowHover = null;
         }
     }
 
@@ -388,7 +388,7 @@ internal static partial class Panel
         // floor(626 / 70) = 8 per row, and never fewer than 1.
         int perRow = Mathf.Max(1, Mathf.FloorToInt((width + gap) / (size + gap)));
         // At most 128 cells. The add cell disappears once the limit is reached.
-        int count = dropCells.Count + (dropCells.Count < 128 ? 1 : 0);
+        int count = dropCells.Count + (dropCells.Count < DropRuleText.MaxCells ? 1 : 0);
         for (int start = 0; start < count; start += perRow)
         {
             Rect row = GUILayoutUtility.GetRect(width, size + gap, GUILayout.ExpandWidth(false));
@@ -449,9 +449,9 @@ internal static partial class Panel
         GUILayout.Label(entry != null ? entry.Name + "  (" + entry.Prefab + ")" : cell.Item, Skin.Value);
         // Min and Max stay ordered. Raising Min above Max pulls Max up, and lowering Max below Min
         // pulls Min down.
-        Stepper(L.T("drop.min"), L.T("drop.min_hint"), cell.Min, 0, 10000,
+        Stepper(L.T("drop.min"), L.T("drop.min_hint"), cell.Min, 0, DropRuleText.MaxAmount,
             value => { cell.Min = value; cell.Max = Mathf.Max(cell.Max, value); });
-        Stepper(L.T("drop.max"), L.T("drop.max_hint"), cell.Max, 0, 10000,
+        Stepper(L.T("drop.max"), L.T("drop.max_hint"), cell.Max, 0, DropRuleText.MaxAmount,
             value => { cell.Max = value; cell.Min = Mathf.Min(cell.Min, value); });
         GUILayout.BeginHorizontal();
         GUILayout.Label(L.T("drop.chance"), Skin.RowLabel, GUILayout.Width(Skin.Px(150f)));
@@ -494,7 +494,7 @@ internal static partial class Panel
         List<DropCellRule> own;
         List<DropCellRule> fallback;
         // The cells are copies, so edits leave the stored rules untouched until Save.
-        dropCells = ((WorldRules.Layer(dropScope).Drops.TryGetValue(key, out own) ? own : DropRules.Rules.TryGetValue(key, out fallback) ? fallback : DropRules.Original(asset))).Select(cell => new DropCell
+        dropCells = (WorldRules.Layer(dropScope).Drops.TryGetValue(key, out own) ? own : DropRules.Rules.TryGetValue(key, out fallback) ? fallback : DropRules.Original(asset)).Select(cell => new DropCell
         {
             Item = cell.Item,
             Min = cell.Min,
@@ -536,7 +536,7 @@ internal static partial class Panel
         // Picking an item already in the list selects that cell instead of adding a duplicate. At
         // the 128 limit a new item is ignored.
         int at = dropCells.FindIndex(cell => string.Equals(cell.Item, entry.Prefab, StringComparison.OrdinalIgnoreCase));
-        if (at < 0 && dropCells.Count < 128)
+        if (at < 0 && dropCells.Count < DropRuleText.MaxCells)
         {
             // A new cell starts at exactly one item with a 100% chance.
             dropCells.Add(new DropCell { Item = entry.Prefab, Min = 1, Max = 1, Chance = 1f });

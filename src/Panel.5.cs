@@ -119,10 +119,10 @@ namespace AdminMenu
             GUILayout.BeginHorizontal();
             // Copied so the click applies the value shown now, not whatever rowsWanted holds when
             // the deferred action runs.
-            int rows_ = rowsWanted;
+            int chosenRows = rowsWanted;
             if (Press(L.T("players.apply_all"), Skin.Button, blocker, L.T("players.apply_all_hint")))
             {
-                later.Add(() => WorldSettings.SetInventoryRows(rows_));
+                later.Add(() => WorldSettings.SetInventoryRows(chosenRows));
             }
             // When the world has no row count (rows ≤ 0), there is nothing to undo, so the button
             // is held back with that reason.
@@ -282,8 +282,7 @@ namespace AdminMenu
             // The reference is set but the Unity object was destroyed.
             if (!recipeOpen)
             {
-                Action close = CloseRecipe;
-                later.Add(close); // the recipe got destroyed - close on the next OnGUI
+                later.Add(CloseRecipe); // the recipe got destroyed - close on the next OnGUI
                 return;
             }
             // The window is kept 40 px inside the screen and centred. For example, a 600 px wide
@@ -344,14 +343,14 @@ namespace AdminMenu
                 RecipeMain(recipe);
             }
             GUILayout.FlexibleSpace();
-            GUILayout.Label(recipeHoverShown ?? L.T("recipe.footer"), Skin.Hint,
+            GUILayout.Label(windowHoverShown ?? L.T("recipe.footer"), Skin.Hint,
                 GUILayout.Height(Skin.Px(36)));
-            // Hover calls during this pass fill recipeHover. The footer shows the previous pass's
+            // Hover calls during this pass fill windowHover. The footer shows the previous pass's
             // text, swapped only on Repaint, so layout and repaint draw the same label.
             if (Event.current.type == EventType.Repaint)
             {
-                recipeHoverShown = recipeHover;
-                recipeHover = null;
+                windowHoverShown = windowHover;
+                windowHover = null;
             }
         }
 
@@ -447,7 +446,7 @@ namespace AdminMenu
                 Stepper(L.T("recipe.level"), L.F("recipe.level_hint", StationLevels(station)), edit.Level,
                     1, StationLevels(station), value => edit.Level = value);
             }
-            Stepper(L.T("recipe.amount"), L.T("recipe.amount_hint"), edit.Amount, 1, 9999,
+            Stepper(L.T("recipe.amount"), L.T("recipe.amount_hint"), edit.Amount, 1, RecipeRuleText.MaxAmount,
                 value => edit.Amount = value);
 
             GUILayout.Space(Skin.Px(8));
@@ -555,7 +554,7 @@ namespace AdminMenu
             }
             // The "+" cell is only added while the rule has fewer than 10 resources across both
             // sections.
-            int cells = shown.Count + (edit.Resources.Count < 10 ? 1 : 0);
+            int cells = shown.Count + (edit.Resources.Count < RecipeRuleText.MaxResources ? 1 : 0);
             // row is the index of the first cell on each line and advances a full line at a time.
             for (int row = 0; row < cells;)
             {
@@ -611,9 +610,9 @@ namespace AdminMenu
             Spawner.Entry item = EntryOf(resource.Item);
             GUILayout.Label(item != null ? item.Name + "  (" + item.Prefab + ")" : L.F("recipe.unknown_item", resource.Item), Skin.Value);
             Stepper(L.T("recipe.craft_amount"), L.T("recipe.slot_amount_hint"),
-                resource.Amount, 0, 9999, value => edit.Resources[slot] = new RecipeResource(resource.Item, value, edit.Resources[slot].PerLevel, edit.Resources[slot].Upgrade));
+                resource.Amount, 0, RecipeRuleText.MaxAmount, value => edit.Resources[slot] = new RecipeResource(resource.Item, value, edit.Resources[slot].PerLevel, edit.Resources[slot].Upgrade));
             Stepper(L.T("recipe.per_level"), L.T("recipe.per_level_hint"),
-                resource.PerLevel, 0, 9999, value => edit.Resources[slot] = new RecipeResource(resource.Item, edit.Resources[slot].Amount, value, edit.Resources[slot].Upgrade));
+                resource.PerLevel, 0, RecipeRuleText.MaxAmount, value => edit.Resources[slot] = new RecipeResource(resource.Item, edit.Resources[slot].Amount, value, edit.Resources[slot].Upgrade));
             // The upgrade flag is locked when GameUpgradeResource reports this item for the
             // recipe.
             bool fixedHere = resource.Upgrade && GameUpgradeResource(recipe, resource.Item);

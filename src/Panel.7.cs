@@ -18,7 +18,7 @@ namespace AdminMenu
       // A width of zero or less, or the chest's own size, drops the rule instead of storing a
       // no-op. Any other size is clamped to 1–8 wide and 1–20 high.
       if (w <= 0 || (w == chest.Width && h == chest.Height)) now.Remove(key);
-      else now[key] = new Vector2Int(Mathf.Clamp(w, 1, 8), Mathf.Clamp(h, 1, 20));
+      else now[key] = new Vector2Int(Mathf.Clamp(w, 1, ContainerSizes.MaxColumns), Mathf.Clamp(h, 1, ContainerSizes.MaxRows));
       WorldRules.SetChests(ruleScope, now);
     }
 
@@ -67,24 +67,23 @@ namespace AdminMenu
       RuleSet ruleset = WorldRules.Layer(ruleScope);
       // Captured now so the deferred click acts on the scope this row was drawn for, even if
       // ruleScope changes before later runs.
-      RuleScope action = ruleScope;
+      RuleScope scope = ruleScope;
       float? own = ruleset.Speed(key);
       if (rulesChangedOnly && own == null) return;
-      float? g = own;
       float shown;
       // Shown value: the row's own rule, else the fallback key's rule, else 1.
-      if (own == null) { float? general = fallback == null ? (float?)null : ruleset.Speed(fallback); shown = general ?? 1f; }
-      else shown = g.GetValueOrDefault();
+      if (own == null) { float? general = fallback == null ? null : ruleset.Speed(fallback); shown = general ?? 1f; }
+      else shown = own.GetValueOrDefault();
       GUILayout.BeginHorizontal();
       GUILayout.Label(label, Skin.RowLabel);
       // The suffix says where the value came from: nothing for an own rule, "general" when the
       // fallback has one, else "as in game".
       GUILayout.Label("×" + WorldRules.F(shown) + (own != null ? "" : fallback != null && ruleset.Speed(fallback) != null ? L.T("rules.general_paren") : L.T("rules.as_in_game_paren")), own == null ? Skin.RowDim : Skin.Value, GUILayout.Width(Skin.Px(150)));
       // Disabled at the lowest step; an outer blocker takes precedence over the edge check.
-      if (Press("−", Skin.Button, blocker ?? (shown <= SpeedSteps[0] ? "" : null), L.T("rules.slower"), GUILayout.Width(Skin.Px(28)))) later.Add(delegate { WorldRules.SetSpeed(action, key, Step(shown, -1)); });
-      if (Press("+", Skin.Button, blocker ?? (shown >= SpeedSteps[SpeedSteps.Length - 1] ? "" : null), L.T("rules.faster"), GUILayout.Width(Skin.Px(28)))) later.Add(delegate { WorldRules.SetSpeed(action, key, Step(shown, +1)); });
+      if (Press("−", Skin.Button, blocker ?? (shown <= SpeedSteps[0] ? "" : null), L.T("rules.slower"), GUILayout.Width(Skin.Px(28)))) later.Add(delegate { WorldRules.SetSpeed(scope, key, Step(shown, -1)); });
+      if (Press("+", Skin.Button, blocker ?? (shown >= SpeedSteps[SpeedSteps.Length - 1] ? "" : null), L.T("rules.faster"), GUILayout.Width(Skin.Px(28)))) later.Add(delegate { WorldRules.SetSpeed(scope, key, Step(shown, +1)); });
       // "×" removes the rule here
-      if (Press("×", Skin.Button, blocker ?? (own == null ? L.T("rules.no_own_speed") : null), L.T("rules.remove_own_speed"), GUILayout.Width(Skin.Px(28)))) later.Add(delegate { WorldRules.SetSpeed(action, key, 0); });
+      if (Press("×", Skin.Button, blocker ?? (own == null ? L.T("rules.no_own_speed") : null), L.T("rules.remove_own_speed"), GUILayout.Width(Skin.Px(28)))) later.Add(delegate { WorldRules.SetSpeed(scope, key, 0); });
       GUILayout.EndHorizontal();
       Hover(GUILayoutUtility.GetLastRect(), hint);
     }
@@ -107,7 +106,7 @@ namespace AdminMenu
     /// <summary>What the mod changes beyond the normal settings.</summary>
     static void RulesSummary(string blocker)
     {
-      RuleScope action = ruleScope;
+      RuleScope scope = ruleScope;
       RuleSet ruleset = WorldRules.Layer(ruleScope);
       GUILayout.Label(L.F("rules.summary", WorldRules.Layer(RuleScope.World).Count, WorldRules.Layer(RuleScope.Game).Count), Skin.Value);
       GUILayout.BeginHorizontal();
@@ -117,8 +116,8 @@ namespace AdminMenu
       // game doesn't stall the window. A second press in that time resets. armed is read at draw
       // time and captured in the click.
       bool armed = armedId == "rulesreset" && Time.unscaledTime < armedUntil;
-      if (Press(L.T(armed ? "rules.reset_armed" : "rules.reset_all"), armed ? Skin.Danger : Skin.Button, blocker ?? (ruleset.Count == 0 ? L.T("rules.nothing_here") : null), L.T(action == RuleScope.World ? "rules.reset_all_world_hint" : "rules.reset_all_game_hint")))
-        later.Add(delegate { if (!armed) { armedId = "rulesreset"; armedUntil = Time.unscaledTime + 4f; } else { armedId = null; WorldRules.ResetAll(action); Commands.AddLog("<color=#8a857c>» " + L.T("rules.reset_done") + "</color>"); } });
+      if (Press(L.T(armed ? "rules.reset_armed" : "rules.reset_all"), armed ? Skin.Danger : Skin.Button, blocker ?? (ruleset.Count == 0 ? L.T("rules.nothing_here") : null), L.T(scope == RuleScope.World ? "rules.reset_all_world_hint" : "rules.reset_all_game_hint")))
+        later.Add(delegate { if (!armed) { armedId = "rulesreset"; armedUntil = Time.unscaledTime + 4f; } else { armedId = null; WorldRules.ResetAll(scope); Commands.AddLog("<color=#8a857c>» " + L.T("rules.reset_done") + "</color>"); } });
       GUILayout.EndHorizontal();
       // Individual changed recipes and drops: the count alone says something is off somewhere, but the list says which row and how to undo it.
       if (ruleset.Recipes.Count + ruleset.Drops.Count == 0 || !Section(L.F("rules.changed_lists", ruleset.Recipes.Count, ruleset.Drops.Count), "rules:changed")) return;
@@ -132,10 +131,10 @@ namespace AdminMenu
           {
             // Re-read from the layer when the click runs, not from the ruleset drawn above, so
             // other edits queued in the same pass are kept.
-            Dictionary<string, RecipeRule> now = new Dictionary<string, RecipeRule>(WorldRules.Layer(action).Recipes);
+            Dictionary<string, RecipeRule> now = new Dictionary<string, RecipeRule>(WorldRules.Layer(scope).Recipes);
             now.Remove(prefab);
             // The whole remaining table is written back as text, not just the one removal.
-            WorldRules.SetRecipes(action, RecipeRuleText.FormatTable(now));
+            WorldRules.SetRecipes(scope, RecipeRuleText.FormatTable(now));
           });
         GUILayout.EndHorizontal();
       }
@@ -148,7 +147,7 @@ namespace AdminMenu
         GUILayout.BeginHorizontal();
         GUILayout.Label(L.F("rules.changed_drop", monster != null ? monster.Name : prefab), Skin.RowLabel);
         if (Press("×", Skin.Button, blocker, L.T("drop.reset_hint"), GUILayout.Width(Skin.Px(32))))
-          later.Add(delegate { DropRules.Set(prefab, null, action); });
+          later.Add(delegate { DropRules.Set(prefab, null, scope); });
         GUILayout.EndHorizontal();
       }
     }
@@ -199,8 +198,8 @@ namespace AdminMenu
     /// <summary>A page's title as shown in the menu.</summary>
     static string PageTitle(int index)
     {
-      if (index == 9) return L.T("head.settings");
-      if (index == 8) return L.T("head.mods");
+      if (index == SettingsPageIndex) return L.T("head.settings");
+      if (index == ModsPageIndex) return L.T("head.mods");
       if (index < 0 || index >= Pages.Length) return "";
       // Index 2 shows page 1's title.
       return L.T(Pages[index == 2 ? 1 : index]);
@@ -374,7 +373,7 @@ namespace AdminMenu
 
     static string KeyAndMod(SearchCatalog.Thing thing)
     {
-      return "" + thing.Prefab + " · " + thing.Mod;
+      return thing.Prefab + " · " + thing.Mod;
     }
 
     static string Snippet(string text, string low)
@@ -438,8 +437,8 @@ namespace AdminMenu
         GUILayout.FlexibleSpace();
         GUILayout.EndHorizontal();
       }
-      // The combined view shows FewPerGroup per group; a single group shows up to 150.
-      int limit = group == 0 && shown > 1 ? FewPerGroup : 150;
+      // The combined view shows FewPerGroup per group; a single group shows up to ManyPerGroup.
+      int limit = group == 0 && shown > 1 ? FewPerGroup : ManyPerGroup;
       if (group == 0 || group == 1) PanelHits(limit, shown > 1);
       // Thing kinds are numbered from 2 in group numbering.
       for (int kind = 0; kind < foundThings.Length; kind++) { if (group != 0 && group != kind + 2) continue; ThingHits(kind, limit, shown > 1); }

@@ -6,7 +6,7 @@ namespace AdminMenu
 {
     internal static partial class Panel
     {
-        private static void ThingRow(Panel.FoundThing found)
+        private static void ThingRow(FoundThing found)
         {
             var thing = found.Thing;
             GUILayout.BeginHorizontal();
@@ -432,9 +432,9 @@ namespace AdminMenu
         {
             GUILayout.BeginHorizontal();
             GUILayout.Label(label, Skin.RowLabel, GUILayout.Width(Skin.Px(150f)));
-            var changed = LiveSlider(id, value, min, max, set);
+            var current = LiveSlider(id, value, min, max, set);
             // The label shows the value LiveSlider returns, not the value passed in.
-            GUILayout.Label(shown(changed), Skin.Value, GUILayout.Width(Skin.Px(64f)));
+            GUILayout.Label(shown(current), Skin.Value, GUILayout.Width(Skin.Px(64f)));
             GUILayout.EndHorizontal();
         }
 

@@ -167,7 +167,7 @@ internal static partial class Panel
         try
         {
             tip = ItemDrop.ItemData.GetTooltip(item.m_itemData, quality, true,
-                (float)Game.m_worldLevel);
+                Game.m_worldLevel);
         }
         catch
         {
@@ -270,7 +270,7 @@ internal static partial class Panel
     private static void GiveTo(Spawner.Entry item, int pieces, int quality, bool ground)
     {
         // When the chosen player is not found, the item goes to your own inventory instead.
-        if (targetPlayer != 0 && TargetPlayer() != null)
+        if (targetPlayer != 0 && TargetPlayerName() != null)
         {
             PlayerLink.Give(targetPlayer, item.Prefab, pieces, quality, ground);
             Commands.AddLog("<color=#8a857c>» " + targetName + ": " + item.Name + " ×" + pieces + "</color>");
@@ -355,7 +355,7 @@ internal static partial class Panel
             problem = L.F("spawn.max_stacks", MaxStacks);
 
         // Caps the piece count at int's largest value, so the cast back cannot wrap.
-        return (int)Math.Min(wanted, (long)int.MaxValue);
+        return (int)Math.Min(wanted, int.MaxValue);
     }
 
     private static string Stacks(int count) => L.N("n.stacks", count);

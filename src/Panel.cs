@@ -48,7 +48,7 @@ namespace AdminMenu
         /// <summary>
         /// This binds the game's private field by name.
         /// </summary>
-        static readonly HarmonyLib.AccessTools.FieldRef<Game, int> ForcedPlayers;
+        static readonly AccessTools.FieldRef<Game, int> ForcedPlayers;
 
         static readonly string[] DefaultFolded;
         static readonly HashSet<string> folded;
@@ -118,7 +118,7 @@ namespace AdminMenu
         static bool favoritesLoaded;
         static Dictionary<string, QuickAction> byLabel;
         static int byLabelLanguage;
-        static readonly HarmonyLib.AccessTools.FieldRef<ZNet, SyncedList> BannedList;
+        static readonly AccessTools.FieldRef<ZNet, SyncedList> BannedList;
         static long targetPlayer;
         static string targetName;
         static int rowsWanted;
@@ -132,13 +132,13 @@ namespace AdminMenu
         static bool recipePickItem;
         static bool recipePickUpgrade;
         static bool recipePickStation;
-        static bool recipeEscape;
+        static bool windowEscape;
         static bool inWindow;
         static string recipeUpgradeStations;
         static string recipeSearch;
         static string recipeCategory;
-        static string recipeHover;
-        static string recipeHoverShown;
+        static string windowHover;
+        static string windowHoverShown;
         static Vector2 recipeScroll;
         static Rect windowRect;
         static Dictionary<string, Spawner.Entry> recipeEntries;
@@ -262,10 +262,10 @@ namespace AdminMenu
 
         /// <summary>
         /// Stays true from the ESC press until LateUpdate acts on it, through closeAtFrameEnd and
-        /// recipeEscape. It is also true while the mouse is over any part of the panel.
+        /// windowEscape. It is also true while the mouse is over any part of the panel.
         /// </summary>
         internal static bool HoldsKeys =>
-            GUIUtility.keyboardControl != 0 || resizing || closeAtFrameEnd || recipeEscape ||
+            GUIUtility.keyboardControl != 0 || resizing || closeAtFrameEnd || windowEscape ||
             EscClosesPanel() ||
             (panelRect.Contains(mouseGui) || tabRect.Contains(mouseGui) ||
              EdgeRect().Contains(mouseGui) || (WindowOpen && windowRect.Contains(mouseGui)));
@@ -278,7 +278,7 @@ namespace AdminMenu
         static bool EscClosesPanel() =>
             Open && !WindowOpen && ZInput.GetKeyDown(KeyCode.Escape, false) &&
             !InventoryGui.IsVisible() && !Minimap.IsOpen() && !StoreGui.IsVisible() &&
-            !TextViewer.IsShowingIntro() && (!(bool)TextViewer.instance || !TextViewer.instance.IsVisible());
+            !TextViewer.IsShowingIntro() && (!TextViewer.instance || !TextViewer.instance.IsVisible());
 
         /// <summary>Runs between two frames, so it may close dialogs safely.</summary>
         internal static void Update()
@@ -303,7 +303,7 @@ namespace AdminMenu
             // The else-if chain lets a single key press do at most one thing. The hotkey toggle
             // wins, then closing a window, then closing the panel.
             if (!WelvotraMenus.AnyOpen && !Menu.IsVisible() && !Typing() && HotkeyDown()) SetOpen(!Open);
-            else if (WindowOpen && ZInput.GetKeyDown(KeyCode.Escape, false)) recipeEscape = true;  // one ESC closes one window
+            else if (WindowOpen && ZInput.GetKeyDown(KeyCode.Escape, false)) windowEscape = true;  // one ESC closes one window
             else if (EscClosesPanel()) closeAtFrameEnd = true;                  // ESC closes the panel, once
             // A button released outside the panel sends no MouseUp to the GUI. Polling the button
             // here still ends slider drags and resizing.
@@ -342,9 +342,9 @@ namespace AdminMenu
                 return;
             }
             // ESC meant for a tab window closes the tab windows here.
-            if (recipeEscape)
+            if (windowEscape)
             {
-                recipeEscape = false;
+                windowEscape = false;
                 CloseWindows();
             }
             if (closeAtFrameEnd)
@@ -390,11 +390,11 @@ namespace AdminMenu
         /// <summary>No hotkey while chat, a text box or the console is open.</summary>
         static bool Typing()
         {
-            if ((bool)Chat.instance && Chat.instance.HasFocus()) return true;
+            if (Chat.instance && Chat.instance.HasFocus()) return true;
             if (TextInput.IsVisible() || Minimap.InTextInput()) return true;
             // An open console counts as typing.
-            return (bool)Console.instance && (bool)((Terminal)Console.instance).m_chatWindow &&
-                ((Terminal)Console.instance).m_chatWindow.gameObject.activeInHierarchy;
+            return Console.instance && Console.instance.m_chatWindow &&
+                Console.instance.m_chatWindow.gameObject.activeInHierarchy;
         }
 
         // ---------------------------------------------------------------- drawing
@@ -567,8 +567,8 @@ namespace AdminMenu
             else if (page == 5) SearchPage();
             else if (page == 6) ServerPage();
             else if (page == 7) RulesPage();
-            else if (page == 8) ModsPage();
-            else if (page == 9) SettingsPage();
+            else if (page == ModsPageIndex) ModsPage();
+            else if (page == SettingsPageIndex) SettingsPage();
             else if (page == ModTabPage) DrawModTab();
             HighlightTick();
             GUILayout.Space(Skin.Px(8f));
@@ -589,11 +589,11 @@ namespace AdminMenu
             GUILayout.BeginHorizontal();
             GUILayout.Label(L.T("head.title"), Skin.Title);
             GUILayout.FlexibleSpace();
-            HeaderButton(L.T("head.mods"), page == 8, L.T("head.mods_hint"),
-                () => { page = 8; wackyPage = false; scroll = Vector2.zero; });
+            HeaderButton(L.T("head.mods"), page == ModsPageIndex, L.T("head.mods_hint"),
+                () => { page = ModsPageIndex; wackyPage = false; scroll = Vector2.zero; });
             HeaderButton(L.T("head.reload"), false, L.T("reload.hint"), ReloadSystems);
-            HeaderButton(L.T("head.settings"), page == 9, L.T("head.settings_hint"),
-                () => { page = 9; scroll = Vector2.zero; });
+            HeaderButton(L.T("head.settings"), page == SettingsPageIndex, L.T("head.settings_hint"),
+                () => { page = SettingsPageIndex; scroll = Vector2.zero; });
             GUILayout.EndHorizontal();
             GUILayout.BeginHorizontal();
             bool cheatsOn = InGame && Terminal.m_cheat;
@@ -619,13 +619,13 @@ namespace AdminMenu
             if (!InGame) return;
             // Confirmation is offered only while cheats are on and the world is not yet marked as
             // cheated.
-            if (cheatsOn && ((Terminal)Console.instance).IsCheatsEnabled() && !Achievements.IsCheatedAtAll())
+            if (cheatsOn && Console.instance.IsCheatsEnabled() && !Achievements.IsCheatedAtAll())
             {
                 GUILayout.Label(L.T("head.confirm_note"), Skin.Warn);
                 if (Button(L.T("head.confirm"), "confirmcheats", L.T("head.confirm_hint")))
                     Commands.Run("confirmcheats");
             }
-            else if ((bool)ZNet.instance && !ZNet.instance.IsServer())
+            else if (ZNet.instance && !ZNet.instance.IsServer())
                 GUILayout.Label(AdminRights.IsClientAdmin
                     ? (HostLink.HostHasMenu ? L.T("head.client_admin") : L.T("head.client_admin_no_mod"))
                     : L.T("head.client_no_rights"), Skin.Warn);

@@ -22,19 +22,19 @@ internal static partial class Panel
         }
 
         Player self = Player.m_localPlayer;
-        bool self_target = WhomRow("fx.target_self");
-        if (!self_target && CheckRow(L.T("fx.on_target"), effectOnTarget,
+        bool toPickedPlayer = WhomRow("fx.target_self");
+        if (!toPickedPlayer && CheckRow(L.T("fx.on_target"), effectOnTarget,
                 null, L.T("fx.on_target_hint"), true))
             later.Add(delegate { effectOnTarget = !effectOnTarget; });
-        // When self_target is true, this is the picked player's character, or null if it is not
+        // When toPickedPlayer is true, this is the picked player's character, or null if it is not
         // loaded here. Otherwise it is the hovered creature (possibly null) or the local player.
-        Character target = self_target ? TargetCharacter()
-            : effectOnTarget ? self.GetHoverCreature() : (Character)self;
+        Character target = toPickedPlayer ? TargetCharacter()
+            : effectOnTarget ? self.GetHoverCreature() : self;
         // Picked players are reached through PlayerLink rather than a local character, so no
         // target blocker applies to them.
-        string blocker_target = self_target ? null : TargetBlocker(target);
+        string targetBlocker = toPickedPlayer ? null : TargetBlocker(target);
         bool owned = Effects.Owned(target);
-        if (!self_target)
+        if (!toPickedPlayer)
             GUILayout.Label(L.F("common.target", Effects.Name(target)), Skin.Value);
 
         GUILayout.BeginHorizontal();
@@ -44,7 +44,7 @@ internal static partial class Panel
         GUILayout.Label(effectDuration.Trim().Length == 0 ? L.T("fx.duration_empty") : "", Skin.RowDim);
         GUILayout.EndHorizontal();
         Hover(GUILayoutUtility.GetLastRect(), L.T("fx.duration_hint"));
-        if (target != null && !owned && !self_target)
+        if (target != null && !owned && !toPickedPlayer)
             GUILayout.Label(L.T("fx.remote_note"), Skin.Dim);
 
         // Accepts a comma as the decimal point, so "2,5" gives 2.5. Empty, unparsable, zero or
@@ -57,7 +57,7 @@ internal static partial class Panel
         {
             List<StatusEffect> active = target != null ? target.GetSEMan().GetStatusEffects() : null;
             // A player was picked but TargetCharacter found no character for them here.
-            if (self_target && target == null)
+            if (toPickedPlayer && target == null)
                 GUILayout.Label(L.T("fx.far"), Skin.Dim);
             else if (active == null || active.Count == 0)
                 GUILayout.Label(L.T("fx.none"), Skin.Dim);
@@ -114,8 +114,8 @@ internal static partial class Panel
                 continue;
             // With a picked player, the grid gets a null target and their session. Otherwise
             // remote is 0 and effects are applied locally.
-            EffectGrid(entries, self_target ? null : target, duration, blocker_target,
-                self_target ? targetPlayer : 0);
+            EffectGrid(entries, toPickedPlayer ? null : target, duration, targetBlocker,
+                toPickedPlayer ? targetPlayer : 0);
         }
     }
 
@@ -145,15 +145,15 @@ internal static partial class Panel
         // Two columns with three margins. For example, a contentWidth of 500 and a margin of 4
         // give floor(488 / 2) = 244.
         float width = Mathf.Floor((contentWidth - margin * 3f) / 2f);
-        // At most 150 buttons are drawn; the rest are only counted below.
-        int total = Mathf.Min(entries.Count, 150);
+        // At most ShownPerSection buttons are drawn; the rest are only counted below.
+        int total = Mathf.Min(entries.Count, ShownPerSection);
         // Two entries per row; an odd count leaves one on the last row.
         for (int i = 0; i < total; i += 2)
         {
             GUILayout.BeginHorizontal();
-            for (int column = i; column < Mathf.Min(i + 2, total); column++)
+            for (int j = i; j < Mathf.Min(i + 2, total); j++)
             {
-                Effects.Entry entry = entries[column];
+                Effects.Entry entry = entries[j];
                 string hint = entry.Name + " (" + entry.Asset + ")"
                     + (entry.Duration > 0f ? L.F("fx.usual_duration", Mathf.RoundToInt(entry.Duration))
                         : L.T("fx.no_duration")) + L.T("fx.click_to_apply");

@@ -149,7 +149,7 @@ internal static partial class Panel
         // Nothing is drawn with no favorites or outside a game.
         if (favorites.Count == 0 || !InGame)
             return;
-        float used = 0f, wide = contentWidth + 22f;
+        float used = 0f, limit = contentWidth + 22f;
         GUILayout.BeginHorizontal();
         foreach (string id in favorites)
         {
@@ -158,36 +158,36 @@ internal static partial class Panel
                 continue;
             string label = L.T(action.LabelKey);
             bool on = action.State != null && action.State();
-            float pad = Skin.Tab.CalcSize(new GUIContent(label)).x + Skin.Px(10f);
+            float width = Skin.Tab.CalcSize(new GUIContent(label)).x + Skin.Px(10f);
             // Starts a new row when this button would pass the width, but never on an empty row,
             // so an over-wide button still shows.
-            if (used > 0f && used + pad > wide)
+            if (used > 0f && used + width > limit)
             {
                 GUILayout.EndHorizontal();
                 GUILayout.BeginHorizontal();
                 used = 0f;
             }
             // Counts the button and its horizontal margins.
-            used += pad + Skin.Tab.margin.horizontal;
-            string taken = action.Blocker?.Invoke();
+            used += width + Skin.Tab.margin.horizontal;
+            string blocked = action.Blocker?.Invoke();
             bool was = GUI.enabled;
             // Disabled while blocked. The previous GUI.enabled is restored so later controls are
             // unaffected.
-            GUI.enabled = taken == null;
-            if (GUILayout.Button(label, on ? Skin.TabOn : Skin.Tab, GUILayout.Width(pad)))
-                    later.Add(action.Run);
+            GUI.enabled = blocked == null;
+            if (GUILayout.Button(label, on ? Skin.TabOn : Skin.Tab, GUILayout.Width(width)))
+                later.Add(action.Run);
             GUI.enabled = was;
             Rect last = GUILayoutUtility.GetLastRect();
-            Hover(last, taken ?? L.T("fav.bar_hint"));
+            Hover(last, blocked ?? L.T("fav.bar_hint"));
             // The right mouse button undoes what it did to make the button.
             if (Event.current.type == EventType.MouseDown && Event.current.button == 1
                 && last.Contains(Event.current.mousePosition))
-                {
-                    Event.current.Use();
-                        // A copy of id for the deferred toggle.
-                        string remove = id;
-                        later.Add(delegate { ToggleFavorite(remove); });
-                }
+            {
+                Event.current.Use();
+                // A copy of id for the deferred toggle.
+                string remove = id;
+                later.Add(delegate { ToggleFavorite(remove); });
+            }
         }
         GUILayout.EndHorizontal();
     }

@@ -33,7 +33,7 @@ internal static partial class Panel
     }
 
     // One of theirs, for the effects pages: the name while they are online.
-    private static string TargetPlayer()
+    private static string TargetPlayerName()
     {
         // Returns the picked player's name while they are listed, refreshing targetName as well.
         // If they have left, the choice is cleared next pass. Dereferences the local player, so
@@ -80,7 +80,7 @@ internal static partial class Panel
             return false;
         }
         // Checked before drawing, so a player who left turns the result back to self.
-        string picked = TargetPlayer();
+        string picked = TargetPlayerName();
         GUILayout.BeginHorizontal();
         GUILayout.Label(L.T("players.whom"), Skin.RowLabel, GUILayout.Width(Skin.Px(60f)));
         if (Press(L.T("players.to_self"), targetPlayer == 0 ? Skin.TabOn : Skin.Tab, null,
@@ -198,8 +198,8 @@ internal static partial class Panel
             GUILayout.Label(slot.Name + (slot.Stack > 1 ? " ×" + slot.Stack : "")
                 + (slot.Quality > 1 ? L.F("players.quality", slot.Quality) : ""), Skin.RowLabel);
             // Take is disabled for a slot with no prefab name; the spawn blocker takes precedence.
-            string no_prefab = slot.Prefab.Length == 0 ? L.T("players.no_prefab") : null;
-            if (Press(L.T("players.take"), Skin.Button, blocker ?? no_prefab,
+            string noPrefab = slot.Prefab.Length == 0 ? L.T("players.no_prefab") : null;
+            if (Press(L.T("players.take"), Skin.Button, blocker ?? noPrefab,
                 L.T("players.take_hint"), GUILayout.Width(Skin.Px(90f))))
                 later.Add(delegate { PlayerLink.Take(session, chosen); });
             // Identifies one slot of one player, so arming another slot disarms this one.
