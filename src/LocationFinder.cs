@@ -271,10 +271,10 @@ namespace AdminMenu
                 {
                     // The first ZoneLocation found for each prefab name is the one later scanned
                     // for facts.
-                    string cached = location.m_prefab.Name;
-                    if (!string.IsNullOrEmpty(cached) && !byPrefab.ContainsKey(cached))
+                    string name = location.m_prefab.Name;
+                    if (!string.IsNullOrEmpty(name) && !byPrefab.ContainsKey(name))
                     {
-                        byPrefab[cached] = location;
+                        byPrefab[name] = location;
                     }
                 }
 
@@ -324,29 +324,29 @@ namespace AdminMenu
             // named by a hint pin.
             foreach (string key in places.Keys)
             {
-                LocationScanner.Facts pair = LocationScanner.Get(key);
-                if (pair != null && pair.Boss != null)
+                LocationScanner.Facts facts = LocationScanner.Get(key);
+                if (facts != null && facts.Boss != null)
                 {
-                    bossNamed[key] = pair.Boss;
+                    bossNamed[key] = facts.Boss;
                 }
             }
             foreach (string key in places.Keys)
             {
-                LocationScanner.Facts pair = LocationScanner.Get(key);
-                if (pair == null)
+                LocationScanner.Facts facts = LocationScanner.Get(key);
+                if (facts == null)
                 {
                     continue;
                 }
                 // Boss pins are taken in a first pass over every hint so that a named hint pin in
                 // the second pass cannot claim a target that leads to a boss.
-                foreach (LocationScanner.Hint hint in AllHints(pair))
+                foreach (LocationScanner.Hint hint in AllHints(facts))
                 {
                     if (!bossNamed.ContainsKey(hint.Target) && LocationScanner.IsBoss(hint.Pin))
                     {
                         bossNamed[hint.Target] = hint.Pin;
                     }
                 }
-                foreach (LocationScanner.Hint hint in AllHints(pair))
+                foreach (LocationScanner.Hint hint in AllHints(facts))
                 {
                     // Only targets without a boss name are kept here, and a later named hint for
                     // the same target replaces an earlier one.
@@ -364,18 +364,18 @@ namespace AdminMenu
             {
                 string prefab = entry.Key;
                 List<Vector3> spots = entry.Value;
-                LocationScanner.Facts pair = LocationScanner.Get(prefab);
+                LocationScanner.Facts facts = LocationScanner.Get(prefab);
                 bool explained = false;
 
-                if (pair != null)
+                if (facts != null)
                 {
-                    if (pair.Boss != null)
+                    if (facts.Boss != null)
                     {
-                        Add(index, Bosses, pair.Boss, BossPin, prefab, spots);
+                        Add(index, Bosses, facts.Boss, BossPin, prefab, spots);
                         explained = true;
                     }
                     // One hint per distinct target the place leads to
-                    foreach (LocationScanner.Hint hint in Targets(pair))
+                    foreach (LocationScanner.Hint hint in Targets(facts))
                     {
                         Kind target;
                         // A hint leading to a boss goes under Hints with the boss name. Any other
@@ -398,17 +398,17 @@ namespace AdminMenu
                     }
                     // Dungeon may be an empty string. In that case the name comes from a hint that
                     // leads here, or else from the prefab.
-                    if (pair.Dungeon != null || (pair.Generated && pair.Boss == null && hintNamed.ContainsKey(prefab)))
+                    if (facts.Dungeon != null || (facts.Generated && facts.Boss == null && hintNamed.ContainsKey(prefab)))
                     {
-                        string name = !string.IsNullOrEmpty(pair.Dungeon)
-                            ? pair.Dungeon
+                        string name = !string.IsNullOrEmpty(facts.Dungeon)
+                            ? facts.Dungeon
                             : hintNamed.TryGetValue(prefab, out string known) ? known : prefab;
                         Add(index, Dungeons, name, PlacePin, prefab, spots);
                         explained = true;
                     }
                     // A camp or settlement, named from CampNames or else by its prefab
                     else if (CampNames.ContainsKey(prefab)
-                        || (pair.Generated && pair.Boss == null && pair.Trader == null))
+                        || (facts.Generated && facts.Boss == null && facts.Trader == null))
                     {
                         string name = CampNames.TryGetValue(prefab, out string known)
                             ? (known.StartsWith("$") ? known : L.T(known))
@@ -417,18 +417,18 @@ namespace AdminMenu
                         explained = true;
                     }
                     // Runes on this prefab — one row each, with the biome the location belongs to
-                    foreach (string text in pair.Runes)
+                    foreach (string text in facts.Runes)
                     {
                         string note = prefabs.TryGetValue(prefab, out ZoneSystem.ZoneLocation where) ? " · " + BiomeName(where.m_biome) : "";
                         // An empty rune text falls back to the lore stone's game text.
                         Add(index, Lore, (text.Length > 0 ? text : "$piece_lorestone") + note, HintPin, prefab, spots);
                         explained = true;
                     }
-                    if (pair.Trader != null)
+                    if (facts.Trader != null)
                     {
                         // An empty trader name falls back to TraderNames, and then to the prefab
                         // name.
-                        string name = pair.Trader.Length > 0 ? pair.Trader
+                        string name = facts.Trader.Length > 0 ? facts.Trader
                             : TraderNames.TryGetValue(prefab, out string known) ? known : prefab;
                         Add(index, Traders, name, HousePin, prefab, spots);
                         explained = true;

@@ -50,8 +50,8 @@ namespace AdminMenu
         public static Sprite GetCreatureIcon(string prefab)
         {
             if (string.IsNullOrEmpty(prefab)) return null;
-            GameObject obj = ZNetScene.instance?.GetPrefab(prefab);
-            return obj && obj.GetComponent<Character>() && !obj.GetComponent<Player>() ? CreatureIcons.Get(obj) : null;
+            GameObject creature = ZNetScene.instance?.GetPrefab(prefab);
+            return creature && creature.GetComponent<Character>() && !creature.GetComponent<Player>() ? CreatureIcons.Get(creature) : null;
         }
 
         /// <summary>The mods that have a settings menu, as JSON.</summary>
@@ -61,7 +61,7 @@ namespace AdminMenu
             WelvotraMenus.Update();
             return Newtonsoft.Json.JsonConvert.SerializeObject(new
             {
-                api = 1,
+                api = ApiVersion,
                 mods = WelvotraMenus.Entries.Select(e => new { id = e.Id, name = e.Name, version = e.Version }).ToArray()
             });
         }

@@ -114,17 +114,17 @@ namespace AdminMenu
         {
             var sb = new System.Text.StringBuilder();
             sb.Append(rule.Station.Length == 0 ? "-" : rule.Station.ToLowerInvariant())
-              .Append(',').Append(Clamp(rule.Level, 1, RecipeRuleText.MaxLevel))
-              .Append(',').Append(Clamp(rule.Amount, 1, RecipeRuleText.MaxAmount)).Append(',');
+              .Append(',').Append(Clamp(rule.Level, 1, MaxLevel))
+              .Append(',').Append(Clamp(rule.Amount, 1, MaxAmount)).Append(',');
 
-            for (int i = 0; i < rule.Resources.Count && i < RecipeRuleText.MaxResources; i++)
+            for (int i = 0; i < rule.Resources.Count && i < MaxResources; i++)
             {
                 RecipeResource res = rule.Resources[i];
                 if (i > 0) sb.Append('/');
                 if (res.Upgrade) sb.Append('^');
                 sb.Append(res.Item.ToLowerInvariant()).Append('*')
-                  .Append(Clamp(res.Amount, 0, RecipeRuleText.MaxAmount)).Append('*')
-                  .Append(Clamp(res.PerLevel, 0, RecipeRuleText.MaxAmount));
+                  .Append(Clamp(res.Amount, 0, MaxAmount)).Append('*')
+                  .Append(Clamp(res.PerLevel, 0, MaxAmount));
             }
             return sb.ToString();
         }
@@ -144,8 +144,8 @@ namespace AdminMenu
             var rule = new RecipeRule
             {
                 Station = station == "-" ? "" : station,
-                Level = Clamp(level, 1, RecipeRuleText.MaxLevel),
-                Amount = Clamp(amount, 1, RecipeRuleText.MaxAmount),
+                Level = Clamp(level, 1, MaxLevel),
+                Amount = Clamp(amount, 1, MaxAmount),
             };
 
             // Ingredients are separated by '/', name written before count — "*"
@@ -164,10 +164,10 @@ namespace AdminMenu
                         return null;
 
                     // Ingredients past the tenth are still checked but not kept.
-                    if (rule.Resources.Count < RecipeRuleText.MaxResources)
+                    if (rule.Resources.Count < MaxResources)
                         rule.Resources.Add(new RecipeResource(item,
-                            Clamp(count, 0, RecipeRuleText.MaxAmount),
-                            Clamp(perLevel, 0, RecipeRuleText.MaxAmount), upgrade));
+                            Clamp(count, 0, MaxAmount),
+                            Clamp(perLevel, 0, MaxAmount), upgrade));
                 }
             return rule;
         }
@@ -369,7 +369,7 @@ namespace AdminMenu
 
                 // Recover and single-only-extra are not part of the line format; keep whatever the
                 // original ingredient had.
-                Piece.Requirement old = System.Array.Find(original.Resources, delegate(Piece.Requirement q) { return q != null && q.m_resItem == drop; });
+                Piece.Requirement old = Array.Find(original.Resources, delegate(Piece.Requirement q) { return q != null && q.m_resItem == drop; });
                 // An ingredient counts as an upgrade resource if either the rule or the original
                 // ingredient marks it.
                 resources.Add(new Piece.Requirement

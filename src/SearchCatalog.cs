@@ -379,9 +379,9 @@ namespace AdminMenu
                     catch { continue; }
                     // Dictionary fields contribute their values and other enumerable fields their
                     // elements; a string is excluded because it enumerates characters.
-                    var entries = value is System.Collections.IDictionary dict
-                        ? (System.Collections.IEnumerable)dict.Values
-                        : value as System.Collections.IEnumerable;
+                    var entries = value is IDictionary dict
+                        ? (IEnumerable)dict.Values
+                        : value as IEnumerable;
                     if (entries == null || value is string) continue;
                     foreach (var entry in entries) AddMod(entry, mods);
                 }
@@ -484,18 +484,18 @@ namespace AdminMenu
                 var type = AccessTools.TypeByName("Jotunn.Managers.LocalizationManager");
                 var instance = type == null ? null : AccessTools.Property(type, "Instance")?.GetValue(null, null);
                 if (instance == null) return;
-                var tables = AccessTools.Field(type, "Localizations")?.GetValue(instance) as System.Collections.IDictionary;
+                var tables = AccessTools.Field(type, "Localizations")?.GetValue(instance) as IDictionary;
                 if (tables == null) return;
                 foreach (var table in tables.Values)
                 {
                     if (table == null) continue;
-                    var map = AccessTools.Property(table.GetType(), "Map")?.GetValue(table, null) as System.Collections.IDictionary;
+                    var map = AccessTools.Property(table.GetType(), "Map")?.GetValue(table, null) as IDictionary;
                     if (map == null) continue;
-                    foreach (System.Collections.DictionaryEntry language in map)
+                    foreach (DictionaryEntry language in map)
                     {
-                        var strings = language.Value as System.Collections.IDictionary;
+                        var strings = language.Value as IDictionary;
                         if (strings == null) continue;
-                        foreach (System.Collections.DictionaryEntry text in strings)
+                        foreach (DictionaryEntry text in strings)
                         {
                             var token = Bare(text.Key as string ?? "");
                             if (wanted.Contains(token)) AddName(names, token, text.Value as string);

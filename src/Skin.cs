@@ -615,7 +615,7 @@ namespace AdminMenu
             {
                 Vector2 segment = points[i + 1] - points[i];
                 // Clamping the projection to 0..1 measures to the nearest point on the segment
-                // rather than on its endpless line.
+                // rather than on its endless line.
                 float along = Mathf.Clamp01(Vector2.Dot(p - points[i], segment) / segment.sqrMagnitude);
                 distance = Mathf.Min(distance, Vector2.Distance(p, points[i] + segment * along));
             }

@@ -181,12 +181,10 @@ namespace AdminMenu
             // effective game layer is the host's instead.
             RuleSet game = OnOthersServer ? ParseLayer(hostGame) : gameSet;
 
-            float? repair = worldSet.RepairRadius;
             // Precedence is world, then game, then default. For example, no world value and game
             // 10 gives 10; neither gives 0.
-            RepairRadius = repair ?? game.RepairRadius ?? 0f;
-            float? stack = worldSet.StackMultiplier;
-            StackMultiplier = stack ?? game.StackMultiplier ?? 1f;
+            RepairRadius = worldSet.RepairRadius ?? game.RepairRadius ?? 0f;
+            StackMultiplier = worldSet.StackMultiplier ?? game.StackMultiplier ?? 1f;
 
             // Merged into the shared readonly dictionaries in place, so every holder of a
             // reference sees the new rules.
@@ -382,10 +380,10 @@ namespace AdminMenu
 
         internal static int CountOf(Dictionary<string, string> rules)
         {
-            Dictionary<string, string> one = NewLayer();
-            foreach (KeyValuePair<string, string> set in rules) if (one.ContainsKey(set.Key)) one[set.Key] = set.Value ?? "";
+            Dictionary<string, string> layer = NewLayer();
+            foreach (KeyValuePair<string, string> one in rules) if (layer.ContainsKey(one.Key)) layer[one.Key] = one.Value ?? "";
             // Counts valid rules in a table without storing or applying it.
-            return ParseLayer(one).Count;
+            return ParseLayer(layer).Count;
         }
 
         // ---- Запись ------------------------------------------------------
@@ -563,7 +561,7 @@ namespace AdminMenu
 
         internal static void Sync(ItemDrop.ItemData item)
         {
-            if ((item != null ? item.m_shared : null) == null || !item.m_dropPrefab) return;
+            if (item?.m_shared == null || !item.m_dropPrefab) return;
             ItemDrop drop = item.m_dropPrefab.GetComponent<ItemDrop>();
             ItemDrop.ItemData.SharedData prefab = drop ? drop.m_itemData?.m_shared : null;
             // Only items holding their own SharedData object with the prefab's name are updated.
@@ -599,13 +597,13 @@ namespace AdminMenu
         /// Direct access to the inventory's grid size, so existing inventories can be resized in
         /// place.
         /// </summary>
-        private static readonly HarmonyLib.AccessTools.FieldRef<Inventory, int> Width = HarmonyLib.AccessTools.FieldRefAccess<Inventory, int>("m_width");
-        private static readonly HarmonyLib.AccessTools.FieldRef<Inventory, int> Height = HarmonyLib.AccessTools.FieldRefAccess<Inventory, int>("m_height");
-        private static readonly HarmonyLib.AccessTools.FieldRef<Container, ZNetView> View = HarmonyLib.AccessTools.FieldRefAccess<Container, ZNetView>("m_nview");
+        private static readonly AccessTools.FieldRef<Inventory, int> Width = AccessTools.FieldRefAccess<Inventory, int>("m_width");
+        private static readonly AccessTools.FieldRef<Inventory, int> Height = AccessTools.FieldRefAccess<Inventory, int>("m_height");
+        private static readonly AccessTools.FieldRef<Container, ZNetView> View = AccessTools.FieldRefAccess<Container, ZNetView>("m_nview");
         private static readonly Func<Inventory, bool, Vector2i> FindEmptySlot =
-            HarmonyLib.AccessTools.MethodDelegate<Func<Inventory, bool, Vector2i>>(HarmonyLib.AccessTools.Method(typeof(Inventory), "FindEmptySlot", new[] { typeof(bool) }));
+            AccessTools.MethodDelegate<Func<Inventory, bool, Vector2i>>(AccessTools.Method(typeof(Inventory), "FindEmptySlot", new[] { typeof(bool) }));
         private static readonly Action<Inventory, bool, bool> Changed =
-            HarmonyLib.AccessTools.MethodDelegate<Action<Inventory, bool, bool>>(HarmonyLib.AccessTools.Method(typeof(Inventory), "Changed", new[] { typeof(bool), typeof(bool) }));
+            AccessTools.MethodDelegate<Action<Inventory, bool, bool>>(AccessTools.Method(typeof(Inventory), "Changed", new[] { typeof(bool), typeof(bool) }));
 
         // Какой это контейнер: имя префаба корня, а не m_name.
         internal static string PrefabOf(Container container)
@@ -618,7 +616,7 @@ namespace AdminMenu
         internal static bool Resizable(Container container)
         {
             // Tombstones are never resized.
-            return !(bool)container.GetComponentInParent<TombStone>();
+            return !container.GetComponentInParent<TombStone>();
         }
 
         /// <summary>
@@ -747,7 +745,7 @@ namespace AdminMenu
     {
         private const string RowsKey = "adminmenu_rows";
         private const string FreezeKey = "adminmenu_freeze";
-        private static readonly HarmonyLib.AccessTools.FieldRef<Inventory, int> Height = HarmonyLib.AccessTools.FieldRefAccess<Inventory, int>("m_height");
+        private static readonly AccessTools.FieldRef<Inventory, int> Height = AccessTools.FieldRefAccess<Inventory, int>("m_height");
 
         /// <summary>Rows the world gives every player; 0 when each keeps their own.</summary>
         internal static int InventoryRows { get; private set; }

@@ -130,7 +130,7 @@ namespace AdminMenu
         {
             void add(GameObject item)
             {
-                if (item) gear.Add(item.gameObject.name);
+                if (item) gear.Add(item.name);
             }
             void all(GameObject[] items)
             {
@@ -155,8 +155,8 @@ namespace AdminMenu
                 if (!character || character is Player) continue;
                 Monsters.Add(new Entry
                 {
-                    Prefab = prefab.gameObject.name, Object = prefab,
-                    Name = Name(character.m_name, prefab.gameObject.name),
+                    Prefab = prefab.name, Object = prefab,
+                    Name = Name(character.m_name, prefab.name),
                     Category = character.m_boss ? Bosses : Creatures,
                     Icon = TrophyIcon(prefab),
                     Tameable = prefab.GetComponent<Tameable>()
@@ -263,7 +263,7 @@ namespace AdminMenu
             if (!player || !drop || amount <= 0) return;
             Entry entry = new Entry
             {
-                Object = prefab, Name = Name(drop.m_itemData.m_shared.m_name, prefab.gameObject.name),
+                Object = prefab, Name = Name(drop.m_itemData.m_shared.m_name, prefab.name),
                 MaxStack = Mathf.Max(1, drop.m_itemData.m_shared.m_maxStackSize),
                 MaxQuality = Mathf.Max(1, drop.m_itemData.m_shared.m_maxQuality)
             };
