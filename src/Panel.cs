@@ -502,7 +502,7 @@ namespace AdminMenu
                 // units and clamped to 360–1600. For example, on a 1920 px screen with the panel
                 // on the right, the mouse at x 1220 is 700 px, which is 500 at scale 1.4.
                 resizeWidth = Mathf.Clamp((right ? Screen.width - Event.current.mousePosition.x
-                    : Event.current.mousePosition.x) / Skin.S, 360f, 1600f);
+                    : Event.current.mousePosition.x) / Skin.Scale, 360f, 1600f);
                 Event.current.Use();
             }
             else if (resizing && Event.current.type == EventType.MouseUp)

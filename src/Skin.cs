@@ -18,7 +18,7 @@ namespace AdminMenu
             Line, DayGradient, Mark, Tick;
 
         // One scale for the menu; every fixed size below already goes through it.
-        internal static float S = 1f;
+        internal static float Scale = 1f;
         private static float builtFor = -1f;
         private static int builtLook = -1;
         private static Texture2D track;
@@ -39,14 +39,14 @@ namespace AdminMenu
         internal static float Px(float value)
         {
             // Rounding to whole pixels keeps frame edges and padding on pixel boundaries.
-            return Mathf.Round(value * S);
+            return Mathf.Round(value * Scale);
         }
 
         // Text follows the scale but never drops below eight points.
         private static int Pt(float size)
         {
             // For example, size 12 at scale 0.5 gives 6, which is raised to 8.
-            return Mathf.Max(8, Mathf.RoundToInt(size * S));
+            return Mathf.Max(8, Mathf.RoundToInt(size * Scale));
         }
 
         private static RectOffset Pad(float horizontal, float vertical)
@@ -73,8 +73,8 @@ namespace AdminMenu
 
             builtFor = scale;
             builtLook = UiLook.Version;
-            // Px and Pt read S, so it has to be set before the styles are built.
-            S = scale;
+            // Px and Pt read Scale, so it has to be set before the styles are built.
+            Scale = scale;
             BuildStyles();
             // A failing theme is logged, and the built-in styles from above stay in place.
             try
