@@ -498,13 +498,9 @@ namespace AdminMenu
         {
             Pages = new string[] { "tab.player", "tab.world", "tab.time", "tab.spawn", "tab.effects", "tab.search", "tab.server", "tab.rules" };
             ForcedPlayers = AccessTools.FieldRefAccess<Game, int>("m_forcePlayers");
-            later = new List<Action>();
             DefaultFolded = new string[] { "looks", "reset", "lock", "search:loc.other", "search:loc.prefabs" };
             folded = new HashSet<string>(DefaultFolded);
             TabOrder = new int[] { 0, 1, 3, 4, 5, 6, 7 };
-            openCards = new HashSet<long>();
-            dragged = new Dictionary<string, float>();
-            onRelease = new Dictionary<string, Action<float>>();
             logSeen = -1;
             gotoX = "";
             gotoZ = "";
@@ -521,7 +517,6 @@ namespace AdminMenu
             MenuPages = new int[] { 3, 7 };
             ruleScope = RuleScope.World;
             TabIconItems = new string[] { "HelmetBronze", "Stone", "", "Coins", "MeadHealthMinor", "Wishbone", "Lantern", "Hammer" };
-            tabIcons = new Dictionary<int, Sprite>();
             dropCells = new List<DropCell>();
             dropMessage = "";
             dropChance = "100";
@@ -529,27 +524,19 @@ namespace AdminMenu
             effectDuration = "";
             effectInput = "";
             effectFilter = "";
-            favorites = new List<string>();
             byLabelLanguage = -1;
             BannedList = AccessTools.FieldRefAccess<ZNet, SyncedList>("m_bannedList");
             targetName = "";
             rowsWanted = -2;
-            recipeChoices = new List<Recipe>();
             recipeSlot = -1;
             recipeSearch = "";
             recipeCategory = AllCategories;
             recipeEntries = new Dictionary<string, Spawner.Entry>();
-            recipeStations = new List<KeyValuePair<string, CraftingStation>>();
-            itemRecipes = new List<Recipe>();
-            stepperText = new Dictionary<string, string>();
-            pickerShown = new List<Spawner.Entry>();
             pickerVersion = -1;
             pickerLanguage = -1;
-            stationLevels = new Dictionary<string, int>();
             SpeedSteps = new float[] { 0.1f, 0.25f, 0.5f, 0.75f, 1f, 1.25f, 1.5f, 2f, 3f, 4f, 5f, 10f, 20f, 50f, 100f };
             rulesItemCount = -1;
             rulesReadCount = -1;
-            openStations = new HashSet<string>();
             repairRadius = -1f;
             repairNowRadius = 30f;
             chestInput = "";
@@ -575,12 +562,10 @@ namespace AdminMenu
             searchShown = "";
             searchMode = SearchMode.All;
             searchIndexLanguage = -1;
-            foundPanel = new List<SearchHit>();
             foundThings = new List<FoundThing>[] { new List<FoundThing>(), new List<FoundThing>(), new List<FoundThing>() };
             bookmarkName = "";
             itemSetKeep = true;
             savedState = "";
-            foldedByAll = new HashSet<string>();
             spawnCategory = AllCategories;
             spawnAmount = "1";
             spawnCount = "1";
@@ -588,16 +573,11 @@ namespace AdminMenu
             spawnFilter = "";
             spawnQuality = 1;
             spawnLevel = 1;
-            tooltips = new Dictionary<string, string>();
             // Matches any tag other than an opening or closing color, b or i.
             UnsupportedTags = new Regex("<(?!/?(color|b|i)\\b)[^>]*>");
-            spawnShown = new List<Spawner.Entry>();
             shownVersion = -1;
             shownLanguage = -1;
-            categoryLabels = new List<string>();
-            categoryNames = new List<string>();
             stackInput = "";
-            iconParts = new Dictionary<Sprite, Rect>();
             // Private game methods are bound to delegates once, here, instead of being looked up
             // on every call.
             UpdateKnownRecipes = AccessTools.MethodDelegate<Action<Player>>(AccessTools.Method(typeof(Player), "UpdateKnownRecipesList"));
